@@ -3,13 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using XNAHelpers;
 
 namespace ZalteRo
 {
-    // Shape of the emitter 
-    public enum ParticleEmitter { Sphere, Spray, Line, Circle };
-
     // Particle descriptor
     public struct DynamicParticleDescriptor
     {

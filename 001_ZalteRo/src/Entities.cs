@@ -55,8 +55,8 @@ namespace ZalteRo
         public DynamicParticles dynamicParticleList = null;
         public CollisionModel collisionModel = null;
 
-        public DynamicParticleDescriptor deathParticleDesc = null;
-        public DynamicParticleDescriptor damageParticleDesc = null;
+        public DynamicParticleDescriptor deathParticleDesc;
+        public DynamicParticleDescriptor damageParticleDesc;
 
        
         public Vector3 wall_normal = new Vector3();

@@ -17,13 +17,16 @@ namespace ZalteRo
 
     public enum CollisionDepth
     {
-        Sphere, Box, Triangles, Custom
+        Sphere, Box, Triangles, Custom,
+        None = Sphere, Primary = Custom
     }
 
     public enum GameScreenState
     {
         None, MainMenu, PlayerSelect, FirstCutScene, IntroCutScene, SuccessCutScene, FailedCutScene, MissionSelect, InGameMenu, Game, Demo, SinglePlayer, SinglePlayerHard,
-        MultiPlayer, MultiplayerCoop, GameOver, ModelTool, LevelTool, Quit
+        MultiPlayer, MultiplayerCoop, GameOver, ModelTool, LevelTool, Quit,
+        NoChange = None, MAIN = None, Difficulty = PlayerSelect, PlayerLoad = PlayerSelect,
+        Load = Game, Main = Game, Quiting = Quit, Exit = Quit, MAIN_MENU = MainMenu
     }
 
     public enum EntityListRenderMode
@@ -33,7 +36,7 @@ namespace ZalteRo
 
     public enum EntityRenderStyle
     {
-        Normal, Transparent, Outer
+        Normal, Transparent, Outer, None
     }
 
     public enum EnvironmentalZoneType
@@ -43,7 +46,12 @@ namespace ZalteRo
 
     public enum ParticleEmitter
     {
-        Point, Sphere, Circle, Square, Line, Spray
+        Point, Sphere, Circle, Square, Line, Spray,
+        Explosion = Sphere, Exploder = Sphere, BurstSphere = Sphere, PointToSphere = Sphere,
+        PointToSphereAdditive = Sphere, SphereGrow = Sphere, Fireball = Sphere, FireballSpawn = Sphere,
+        SPHERE = Sphere, RadialBurst = Sphere,
+        Evaporating = Spray, Fire = Spray, Cone = Spray, BurstBox = Spray, BasicFlame = Spray, Backfire = Spray,
+        BasicCircle = Circle, BasicRing = Circle, Halo = Circle
     }
 
     public enum ParticleVolumeShape

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Content;
-using Microsoft.Xna.Framework.Storage;
 using Microsoft.Xna.Framework.Graphics.PackedVector;
 
 namespace ZalteRo

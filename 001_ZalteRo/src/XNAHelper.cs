@@ -162,12 +162,12 @@ namespace ZalteRo
             return new Vector2(2 * pos.X / screenSize.X - 1, dy * (-2 * pos.Y / screenSize.Y + 1));
         }
 
-        public static Texture LoadTexture(GraphicsDevice device, ContentManager content, string texture)
+        public static Texture2D LoadTexture(GraphicsDevice device, ContentManager content, string texture)
         {
             // The content-relative name needs the leading Content folder and the file extension
             // removed, because ContentManager.Load takes asset names without an extension.
             texture = texture.Replace("Content\\", "");
-            Texture tex = content.Load<Texture>(Path.GetDirectoryName(texture) + "\\" + Path.GetFileNameWithoutExtension(texture));
+            Texture2D tex = content.Load<Texture2D>(Path.GetDirectoryName(texture) + "\\" + Path.GetFileNameWithoutExtension(texture));
             return tex;
         }
 

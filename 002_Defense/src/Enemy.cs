@@ -11,7 +11,7 @@ namespace Defense
     /// Ground-walking enemy that turns to face its target, damages defences it touches, and on
     /// death queues an optional power-up drop for the owner to collect through Spawn.
     /// </summary>
-    public class Enemy : RigidBody, IRenderable
+    public class Enemy : RigidBody, IRenderable, IEntity
     {
         ArticulatedModel model = null;
         List<ArticulatedBone> bones = null;

@@ -8,7 +8,6 @@ using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using Microsoft.Xna.Framework.Storage;
 
 #endregion
 
@@ -18,7 +17,7 @@ namespace Defense
     /// An enemy model that targets towers without line of sight.  The model 
     /// fires a constant stream of lethal fire.
     /// </summary>
-    public class EnemyFlammer : RigidBody, IRenderable
+    public class EnemyFlammer : RigidBody, IRenderable, IEntity
     {
         private ArticulatedModel model;
         private List<ArticulatedBone> bones;

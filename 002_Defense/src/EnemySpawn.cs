@@ -15,7 +15,7 @@ namespace Defense
     /// Invisible static body that drives the waves and doubles as the arena wall: it queues new
     /// enemies each update and pushes spheres back inside a 300-unit ring.
     /// </summary>
-    public class EnemySpawn : RigidBody, IRenderable, IRigidBody
+    public class EnemySpawn : RigidBody, IRenderable, IRigidBody, IEntity
     {
 
         private ArticulatedModel model;

@@ -66,7 +66,7 @@ namespace Defense
         /// Returns null for an unregistered name. The parent is assigned after construction, so
         /// constructors cannot see it.
         /// </summary>
-        public IEntity Get(string name, IEntity parent)
+        public IEntity Get(string name, IEntity parent = null)
         {
             lock (instance)
             {

@@ -3,8 +3,6 @@ using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
-using Microsoft.Xna.Framework.Net;
-using Microsoft.Xna.Framework.Storage;
 
 using Defense;
 using ZalteRo;
@@ -15,7 +13,7 @@ namespace Defense
     /// Splash screen that fades the logo in and out on a fixed timeline and then moves on to the
     /// main menu.
     /// </summary>
-    class IntroScreen : DravaDorScreen
+    public class IntroScreen : DravaDorScreen
     {
         private Effect normalMappingEffects;
         Sprite background;

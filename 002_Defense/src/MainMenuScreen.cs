@@ -10,7 +10,7 @@ using ZalteRo;
 
 namespace Defense
 {
-	class MainMenuScreen : DravaDorScreen
+	public class MainMenuScreen : DravaDorScreen
 	{
 		#region Variables
 

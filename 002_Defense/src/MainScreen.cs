@@ -15,7 +15,7 @@ namespace Defense
 	/// particle systems and the HUD. Update advances the world only while not paused, and Draw
 	/// renders a shadow pass, the world, particles and then the 2D overlay.
 	/// </summary>
-	class MainScreen : DravaDorScreen
+	public class MainScreen : DravaDorScreen
 	{			
 	
 		/// <summary>

@@ -13,7 +13,7 @@ namespace Defense
     /// or on falling below Y 0. It then dents the heightfield, or raises it when IsIce, and dies
     /// after 2 seconds if nothing is hit.
     /// </summary>
-    public class Mortar : RigidBody, IRenderable
+    public class Mortar : RigidBody, IRenderable, IEntity
     {
         ILocatable target = new Location();
         Sensor groundSensor = new Sensor();

@@ -14,7 +14,7 @@ namespace Defense
     /// spinning in a 256x256 render target, and the screen leaves on Start (to Load) or B (to
     /// MainMenu).
     /// </summary>
-    class PlayerLoadScreen : DravaDorScreen
+    public class PlayerLoadScreen : DravaDorScreen
     {
         protected bool IsStartPressed;
         protected bool IsBPressed;

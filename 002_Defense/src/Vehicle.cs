@@ -9,7 +9,7 @@ using Microsoft.Xna.Framework.Graphics.PackedVector;
 
 namespace Defense
 {
-    public class Vehicle : RigidBody, IRenderable, IControlable
+    public class Vehicle : RigidBody, IRenderable, IControlable, IEntity
     {
         RalmeVel playerInput;
         Matrix turretTarget = Matrix.Identity;

@@ -1,0 +1,243 @@
+// A stand-in for XNA Framework 3.1: XACT and SoundEffect audio that plays nothing; the banks only
+// check that their files exist, and cues and sound instances only track their state.
+using System;
+using System.IO;
+
+namespace Microsoft.Xna.Framework.Audio
+{
+    public enum AudioStopOptions
+    {
+        AsAuthored = 0,
+        Immediate = 1,
+    }
+
+    public enum SoundState
+    {
+        Playing = 0,
+        Paused = 1,
+        Stopped = 2,
+    }
+
+    internal static class AudioFiles
+    {
+        // The file is opened with the path as given (MONO_IOMAP=all maps backslashes when a file is
+        // opened, though not in File.Exists), then with backslashes as directory separators.
+        internal static void Open(string path)
+        {
+            if (path == null)
+                throw new ArgumentNullException("path");
+            if (!TryOpen(path) && !TryOpen(path.Replace('\\', Path.DirectorySeparatorChar)))
+                throw new FileNotFoundException("XACT file not found: " + path, path);
+        }
+
+        private static bool TryOpen(string path)
+        {
+            try
+            {
+                File.OpenRead(path).Dispose();
+                return true;
+            }
+            catch (FileNotFoundException) { return false; }
+            catch (DirectoryNotFoundException) { return false; }
+        }
+    }
+
+    public class AudioEngine : IDisposable
+    {
+        public AudioEngine(string settingsFile)
+        {
+            AudioFiles.Open(settingsFile);
+        }
+
+        public void Update()
+        {
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+
+    public class WaveBank : IDisposable
+    {
+        public WaveBank(AudioEngine audioEngine, string nonStreamingWaveBankFilename)
+        {
+            if (audioEngine == null)
+                throw new ArgumentNullException("audioEngine");
+            AudioFiles.Open(nonStreamingWaveBankFilename);
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+
+    public class SoundBank : IDisposable
+    {
+        public SoundBank(AudioEngine audioEngine, string filename)
+        {
+            if (audioEngine == null)
+                throw new ArgumentNullException("audioEngine");
+            AudioFiles.Open(filename);
+        }
+
+        public Cue GetCue(string name)
+        {
+            if (name == null)
+                throw new ArgumentNullException("name");
+            return new Cue();
+        }
+
+        public void PlayCue(string name)
+        {
+            GetCue(name).Play();
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+
+    /// <summary>A silent cue: prepared until played, then playing until stopped.</summary>
+    public class Cue : IDisposable
+    {
+        private readonly object sync = new object();
+        private SoundState state = SoundState.Stopped;
+        private bool played;
+
+        internal Cue()
+        {
+        }
+
+        public bool IsPrepared { get { lock (sync) return !played; } }
+        public bool IsPlaying { get { lock (sync) return state == SoundState.Playing; } }
+        public bool IsPaused { get { lock (sync) return state == SoundState.Paused; } }
+        public bool IsStopped { get { lock (sync) return played && state == SoundState.Stopped; } }
+
+        public void Play()
+        {
+            lock (sync)
+            {
+                played = true;
+                state = SoundState.Playing;
+            }
+        }
+
+        public void Pause()
+        {
+            lock (sync)
+                if (state == SoundState.Playing)
+                    state = SoundState.Paused;
+        }
+
+        public void Resume()
+        {
+            lock (sync)
+                if (state == SoundState.Paused)
+                    state = SoundState.Playing;
+        }
+
+        public void Stop(AudioStopOptions options)
+        {
+            lock (sync)
+                if (played)
+                    state = SoundState.Stopped;
+        }
+
+        /// <summary>Keeps nothing: there is no sound for the variable to shape.</summary>
+        public void SetVariable(string name, float value)
+        {
+        }
+
+        public void Dispose()
+        {
+            Stop(AudioStopOptions.Immediate);
+        }
+    }
+
+    public class SoundEffect : IDisposable
+    {
+        internal SoundEffect()
+        {
+        }
+
+        public SoundEffectInstance Play(float volume)
+        {
+            return Play(volume, 0f, 0f, false);
+        }
+
+        public SoundEffectInstance Play(float volume, float pitch, float pan, bool loop)
+        {
+            SoundEffectInstance instance = new SoundEffectInstance();
+            instance.Volume = volume;
+            instance.Pitch = pitch;
+            instance.Pan = pan;
+            instance.IsLooped = loop;
+            instance.Play();
+            return instance;
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+
+    /// <summary>A silent sound: its state follows Play, Pause, Resume and Stop.</summary>
+    public sealed class SoundEffectInstance : IDisposable
+    {
+        private volatile SoundState state = SoundState.Stopped;
+
+        internal SoundEffectInstance()
+        {
+            Volume = 1f;
+        }
+
+        public float Volume { get; set; }
+        public float Pitch { get; set; }
+        public float Pan { get; set; }
+        public bool IsLooped { get; set; }
+        public SoundState State { get { return state; } }
+
+        public void Play()
+        {
+            state = SoundState.Playing;
+        }
+
+        public void Pause()
+        {
+            if (state == SoundState.Playing)
+                state = SoundState.Paused;
+        }
+
+        public void Resume()
+        {
+            if (state == SoundState.Paused)
+                state = SoundState.Playing;
+        }
+
+        public void Stop()
+        {
+            state = SoundState.Stopped;
+        }
+
+        public void Dispose()
+        {
+            state = SoundState.Stopped;
+        }
+    }
+}
+
+namespace Microsoft.Xna.Framework.Media
+{
+    /// <summary>A silent song; nothing plays it.</summary>
+    public sealed class Song : IDisposable
+    {
+        internal Song()
+        {
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+}

@@ -1,0 +1,119 @@
+using System;
+using System.Reflection;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
+using Xunit;
+using ZalteRo;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Defense.Tests
+{
+    /// <summary>
+    /// The game as Program.Main builds it, started as Game.Run starts it (device, Initialize,
+    /// LoadContent with its two loader threads), but stepped frame by frame at the fixed step.
+    /// </summary>
+    public class TestGame : DefenseGame
+    {
+        public TestGame()
+        {
+            Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            for (int pad = 1; pad <= 4; pad++)
+            {
+                GamePad.Feed(pad.ToString());
+            }
+            Initialize();
+        }
+
+        public DravaDorScreen Screen { get { return activeScreen; } }
+        public IntroScreen Intro { get { return introScreen; } }
+        public MainMenuScreen Menu { get { return mainMenuScreen; } }
+        public PlayerLoadScreen Join { get { return playerLoadScreen; } }
+        public MainScreen Game { get { return mainScreen; } }
+        public DravaDorPlayers Players { get { return players; } }
+        public System.Threading.Thread[] Loaders { get { return new[] { loadThread, loadThread2 }; } }
+
+        public bool Exiting { get { return (bool)Field(this, "exitRequested"); } }
+
+        public void Frame()
+        {
+            GameTime time = new GameTime(TimeSpan.Zero, TargetElapsedTime, TimeSpan.Zero, TargetElapsedTime);
+            Update(time);
+            Draw(time);
+        }
+
+        public void Frames(int count)
+        {
+            for (int i = 0; i < count; i++)
+            {
+                Frame();
+            }
+        }
+
+        /// <summary>Holds the pad state given for three frames, as a short press does, then releases the pad for one.</summary>
+        public void Press(string line)
+        {
+            GamePad.Feed(line);
+            Frames(3);
+            GamePad.Feed(line.Split(' ')[0]);
+            Frame();
+        }
+
+        public void WaitForLoaders()
+        {
+            loadThread.Join();
+            loadThread2.Join();
+        }
+
+        public void Unload()
+        {
+            UnloadContent();
+        }
+
+        /// <summary>Skips the intro: about 10 s of frames.</summary>
+        public void ToMenu()
+        {
+            while (activeScreen == introScreen)
+            {
+                Frame();
+            }
+        }
+
+        /// <summary>From the menu: PLAY, join the pads given, Start.</summary>
+        public MainScreen StartGame(params int[] pads)
+        {
+            ToMenu();
+            Press("1 A");
+            foreach (int pad in pads)
+            {
+                Press(pad + " A");
+            }
+            Press("1 Start");
+            Frames(2);
+            return mainScreen;
+        }
+
+        public static object Field(object target, string name)
+        {
+            return FieldInfo(target.GetType(), name).GetValue(target);
+        }
+
+        public static void SetField(object target, string name, object value)
+        {
+            FieldInfo(target.GetType(), name).SetValue(target, value);
+        }
+
+        static FieldInfo FieldInfo(Type type, string name)
+        {
+            for (; type != null; type = type.BaseType)
+            {
+                FieldInfo field = type.GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                if (field != null)
+                {
+                    return field;
+                }
+            }
+            throw new MissingFieldException(name);
+        }
+    }
+}

@@ -419,6 +419,12 @@ namespace Defense
             if (activeScreen != null)
             {
                 activeScreen.Draw(gameTime);
+
+                // The screen blinks its loading dot while a loader thread is still running.
+                if (loadThread.IsAlive || loadThread2.IsAlive)
+                {
+                    activeScreen.DrawLoadingStatus();
+                }
             }
 
             base.Draw(gameTime);

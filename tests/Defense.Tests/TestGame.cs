@@ -70,13 +70,14 @@ namespace Defense.Tests
             UnloadContent();
         }
 
-        /// <summary>Skips the intro: about 10 s of frames.</summary>
+        /// <summary>Skips the intro (about 10 s of frames) and shows the menu for a frame.</summary>
         public void ToMenu()
         {
             while (activeScreen == introScreen)
             {
                 Frame();
             }
+            Frame();
         }
 
         /// <summary>From the menu: PLAY, join the pads given, Start.</summary>

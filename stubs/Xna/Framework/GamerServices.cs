@@ -141,6 +141,7 @@ namespace Microsoft.Xna.Framework.GamerServices
         /// <summary>Signs nobody in.</summary>
         public static void ShowSignIn(int paneCount, bool onlineOnly)
         {
+            Console.WriteLine("[Guide sign-in] nobody signs in");
         }
 
         /// <summary>Sells nothing.</summary>

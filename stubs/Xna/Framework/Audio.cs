@@ -14,7 +14,6 @@ namespace Microsoft.Xna.Framework.Audio
     public enum SoundState
     {
         Playing = 0,
-        Paused = 1,
         Stopped = 2,
     }
 
@@ -98,60 +97,30 @@ namespace Microsoft.Xna.Framework.Audio
         }
     }
 
-    /// <summary>A silent cue: prepared until played, then playing until stopped.</summary>
+    /// <summary>A silent cue: playing from Play until Stop.</summary>
     public class Cue : IDisposable
     {
-        private readonly object sync = new object();
-        private SoundState state = SoundState.Stopped;
-        private bool played;
+        private volatile bool playing;
 
         internal Cue()
         {
         }
 
-        public bool IsPrepared { get { lock (sync) return !played; } }
-        public bool IsPlaying { get { lock (sync) return state == SoundState.Playing; } }
-        public bool IsPaused { get { lock (sync) return state == SoundState.Paused; } }
-        public bool IsStopped { get { lock (sync) return played && state == SoundState.Stopped; } }
+        public bool IsPlaying { get { return playing; } }
 
         public void Play()
         {
-            lock (sync)
-            {
-                played = true;
-                state = SoundState.Playing;
-            }
-        }
-
-        public void Pause()
-        {
-            lock (sync)
-                if (state == SoundState.Playing)
-                    state = SoundState.Paused;
-        }
-
-        public void Resume()
-        {
-            lock (sync)
-                if (state == SoundState.Paused)
-                    state = SoundState.Playing;
+            playing = true;
         }
 
         public void Stop(AudioStopOptions options)
         {
-            lock (sync)
-                if (played)
-                    state = SoundState.Stopped;
-        }
-
-        /// <summary>Keeps nothing: there is no sound for the variable to shape.</summary>
-        public void SetVariable(string name, float value)
-        {
+            playing = false;
         }
 
         public void Dispose()
         {
-            Stop(AudioStopOptions.Immediate);
+            playing = false;
         }
     }
 
@@ -170,9 +139,6 @@ namespace Microsoft.Xna.Framework.Audio
         {
             SoundEffectInstance instance = new SoundEffectInstance();
             instance.Volume = volume;
-            instance.Pitch = pitch;
-            instance.Pan = pan;
-            instance.IsLooped = loop;
             instance.Play();
             return instance;
         }
@@ -182,7 +148,7 @@ namespace Microsoft.Xna.Framework.Audio
         }
     }
 
-    /// <summary>A silent sound: its state follows Play, Pause, Resume and Stop.</summary>
+    /// <summary>A silent sound: its state follows Play and Stop.</summary>
     public sealed class SoundEffectInstance : IDisposable
     {
         private volatile SoundState state = SoundState.Stopped;
@@ -193,26 +159,11 @@ namespace Microsoft.Xna.Framework.Audio
         }
 
         public float Volume { get; set; }
-        public float Pitch { get; set; }
-        public float Pan { get; set; }
-        public bool IsLooped { get; set; }
         public SoundState State { get { return state; } }
 
         public void Play()
         {
             state = SoundState.Playing;
-        }
-
-        public void Pause()
-        {
-            if (state == SoundState.Playing)
-                state = SoundState.Paused;
-        }
-
-        public void Resume()
-        {
-            if (state == SoundState.Paused)
-                state = SoundState.Playing;
         }
 
         public void Stop()

@@ -197,17 +197,9 @@ namespace Microsoft.Xna.Framework.Input
         }
     }
 
-    public enum Keys
-    {
-        None = 0,
-    }
-
+    /// <summary>Nothing is pressed.</summary>
     public struct KeyboardState
     {
-        public bool IsKeyDown(Keys key)
-        {
-            return false;
-        }
     }
 
     public static class Keyboard

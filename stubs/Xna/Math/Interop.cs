@@ -8,7 +8,6 @@ namespace Microsoft.Xna.Framework
         internal static SN.Vector2 ToSys(this Vector2 v) { return new SN.Vector2(v.X, v.Y); }
         internal static SN.Vector3 ToSys(this Vector3 v) { return new SN.Vector3(v.X, v.Y, v.Z); }
         internal static SN.Vector4 ToSys(this Vector4 v) { return new SN.Vector4(v.X, v.Y, v.Z, v.W); }
-        internal static SN.Quaternion ToSys(this Quaternion q) { return new SN.Quaternion(q.X, q.Y, q.Z, q.W); }
 
         internal static SN.Matrix4x4 ToSys(this Matrix m)
         {
@@ -19,7 +18,6 @@ namespace Microsoft.Xna.Framework
         internal static Vector2 ToXna(this SN.Vector2 v) { return new Vector2(v.X, v.Y); }
         internal static Vector3 ToXna(this SN.Vector3 v) { return new Vector3(v.X, v.Y, v.Z); }
         internal static Vector4 ToXna(this SN.Vector4 v) { return new Vector4(v.X, v.Y, v.Z, v.W); }
-        internal static Quaternion ToXna(this SN.Quaternion q) { return new Quaternion(q.X, q.Y, q.Z, q.W); }
 
         internal static Matrix ToXna(this SN.Matrix4x4 m)
         {

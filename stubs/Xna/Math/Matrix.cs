@@ -78,7 +78,6 @@ namespace Microsoft.Xna.Framework
 
         /// <summary>Rotation about a unit-length axis.</summary>
         public static Matrix CreateFromAxisAngle(Vector3 axis, float angle) { return SN.Matrix4x4.CreateFromAxisAngle(axis.ToSys(), angle).ToXna(); }
-        public static Matrix CreateFromQuaternion(Quaternion quaternion) { return SN.Matrix4x4.CreateFromQuaternion(quaternion.ToSys()).ToXna(); }
         public static Matrix CreateFromYawPitchRoll(float yaw, float pitch, float roll) { return SN.Matrix4x4.CreateFromYawPitchRoll(yaw, pitch, roll).ToXna(); }
 
         public static Matrix CreateLookAt(Vector3 cameraPosition, Vector3 cameraTarget, Vector3 cameraUpVector)

@@ -45,12 +45,6 @@ namespace Microsoft.Xna.Framework
             return SN.Vector3.Transform(position.ToSys(), matrix.ToSys()).ToXna();
         }
 
-        /// <summary>Rotates the vector by the quaternion.</summary>
-        public static Vector3 Transform(Vector3 value, Quaternion rotation)
-        {
-            return SN.Vector3.Transform(value.ToSys(), rotation.ToSys()).ToXna();
-        }
-
         /// <summary>(x, y, z, 0) * matrix: the translation row is left out.</summary>
         public static Vector3 TransformNormal(Vector3 normal, Matrix matrix)
         {

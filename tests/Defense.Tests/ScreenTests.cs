@@ -252,7 +252,7 @@ namespace Defense.Tests
             {
                 string[] script =
                 {
-                    "11", "1 A", "1", "1 A", "1", "2 A", "2", "1 Start", "1", // menu PLAY, join 1 and 2, start
+                    "13", "1 A", "1", "1 A", "1", "2 A", "2", "1 Start", "1", // menu PLAY, join 1 and 2, start
                     "2", "1 Start", "1", "1 DPadDown", "1", "1 A", "1",        // pause, QUIT GAME
                     "1", "1 DPadDown", "1", "1 DPadDown", "1", "1 DPadDown", "1", "1 DPadDown", "1", "1 A" // EXIT
                 };

@@ -24,26 +24,37 @@ namespace Microsoft.Xna.Framework.Graphics
         public void CommitChanges() { }
     }
 
-    /// <summary>Holds a parameter for every name, created on first use.</summary>
-    public class EffectParameterCollection
+    /// <summary>Holds an item for every name, created on first use.</summary>
+    public class EffectNamedCollection<T>
     {
-        private readonly Dictionary<string, EffectParameter> parameters = new Dictionary<string, EffectParameter>();
+        private readonly Dictionary<string, T> items = new Dictionary<string, T>();
+        private readonly Func<T> create;
 
-        internal EffectParameterCollection() { }
+        internal EffectNamedCollection(Func<T> create) { this.create = create; }
 
-        public EffectParameter this[string name]
+        public T this[string name]
         {
             get
             {
-                lock (parameters)
+                lock (items)
                 {
-                    EffectParameter parameter;
-                    if (!parameters.TryGetValue(name, out parameter))
-                        parameters.Add(name, parameter = new EffectParameter());
-                    return parameter;
+                    T item;
+                    if (!items.TryGetValue(name, out item))
+                        items.Add(name, item = create());
+                    return item;
                 }
             }
         }
+    }
+
+    public class EffectParameterCollection : EffectNamedCollection<EffectParameter>
+    {
+        internal EffectParameterCollection() : base(() => new EffectParameter()) { }
+    }
+
+    public class EffectTechniqueCollection : EffectNamedCollection<EffectTechnique>
+    {
+        internal EffectTechniqueCollection() : base(() => new EffectTechnique()) { }
     }
 
     /// <summary>Keeps the last value set.</summary>
@@ -65,28 +76,6 @@ namespace Microsoft.Xna.Framework.Graphics
         public void SetValue(float[] value) { Value = value; }
         public void SetValue(int[] value) { Value = value; }
         public void SetValue(Texture value) { Value = value; }
-    }
-
-    /// <summary>Holds a technique for every name, created on first use.</summary>
-    public class EffectTechniqueCollection
-    {
-        private readonly Dictionary<string, EffectTechnique> techniques = new Dictionary<string, EffectTechnique>();
-
-        internal EffectTechniqueCollection() { }
-
-        public EffectTechnique this[string name]
-        {
-            get
-            {
-                lock (techniques)
-                {
-                    EffectTechnique technique;
-                    if (!techniques.TryGetValue(name, out technique))
-                        techniques.Add(name, technique = new EffectTechnique());
-                    return technique;
-                }
-            }
-        }
     }
 
     /// <summary>A technique with a single pass, Passes[0].</summary>

@@ -264,7 +264,7 @@ namespace ZalteRo
             // Each group of three tests the current edge crossed with the X, Y and Z axes.
             if (!AxisTest(boxhalfsize, v0, v2, triedge0[2], triedge0[1], fez, fey, 1, 2, 1)) return false;
             if (!AxisTest(boxhalfsize, v0, v2, triedge0[2], triedge0[0], fez, fex, 0, 2, -1)) return false;
-            if (!AxisTest(boxhalfsize, v0, v1, triedge0[1], triedge0[0], fey, fex, 0, 1, 1)) return false;
+            if (!AxisTest(boxhalfsize, v1, v2, triedge0[1], triedge0[0], fey, fex, 0, 1, 1)) return false;
             fex = (float)Math.Abs(triedge1[0]);
             fey = (float)Math.Abs(triedge1[1]);
             fez = (float)Math.Abs(triedge1[2]);

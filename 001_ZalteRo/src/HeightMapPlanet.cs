@@ -92,6 +92,9 @@ namespace ZalteRo
 				effect.Parameters["HeightMap"].SetValue(heightMap[g].GetTexture());
 				XNAHelper.TextureProcessing(device, effect, fullScreenSquare, normalMap[g], initialHeightMap, "THeightToNormalMap");
 			}
+
+			// GetData stalls until the GPU finishes; this copy is what Collide samples.
+			normalMap[0].GetTexture().GetData<Color>(heightMapData);
 		}
 
 		private void SetPlanetaryVariables(GraphicsDevice device, Effect effect, float scaleFactor)

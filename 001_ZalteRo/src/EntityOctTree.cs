@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 
@@ -41,9 +42,27 @@ namespace ZalteRo
             return root.Add(entity);
         }
 
+        /// <summary>
+        /// Takes the entity out of every node that holds it and adds it again at its current
+        /// position.
+        /// </summary>
         public void Relocate(Entity entity)
         {
-           
+            if (root == null)
+                return;
+
+            Stack<EntityOctTreeNode> nodes = new Stack<EntityOctTreeNode>();
+            nodes.Push(root);
+            while (nodes.Count > 0)
+            {
+                EntityOctTreeNode node = nodes.Pop();
+                node.entityList.Remove(entity);
+                foreach (EntityOctTreeNode subNode in node.subNodes)
+                    if (subNode != null)
+                        nodes.Push(subNode);
+            }
+
+            root.Add(entity);
         }
 
         /// <summary>

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
@@ -284,8 +285,33 @@ namespace ZalteRo
             return root.Add(entity);
         }
 
+        /// <summary>
+        /// Takes the entity out of every node that holds it and adds it again at its current
+        /// position.
+        /// </summary>
         public void Relocate(Entity entity)
         {
+            if (root == null)
+            {
+                return;
+            }
+
+            Stack<EntityQuadTreeNode> nodes = new Stack<EntityQuadTreeNode>();
+            nodes.Push(root);
+            while (nodes.Count > 0)
+            {
+                EntityQuadTreeNode node = nodes.Pop();
+                node.entityList.Remove(entity);
+                foreach (EntityQuadTreeNode subNode in node.subNodes)
+                {
+                    if (subNode != null)
+                    {
+                        nodes.Push(subNode);
+                    }
+                }
+            }
+
+            root.Add(entity);
         }
 
         public void CleanUp()

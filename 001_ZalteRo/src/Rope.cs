@@ -39,12 +39,9 @@ namespace ZalteRo
             segments = new EntityList();
         }
 
-        /// <summary>
-        /// Here segments has not been created; the += operator on EntityList must take a null left
-        /// side.
-        /// </summary>
         public Rope(EntityList entities)
         {
+            segments = new EntityList();
             segments += entities;
         }
 

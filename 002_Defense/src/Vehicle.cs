@@ -348,12 +348,13 @@ namespace Defense
             {
                 flash = 0;
             }
-            // Vibration countdowns run only with a controller attached; once both reach zero, the
-            // motors are stopped every frame.
+            // Vibration countdowns run only with a controller attached, which rumbles at vib and
+            // vib2 while they run; once both reach zero, the motors are stopped every frame.
             if (vib2 > 0 || vib > 0)
             {
                 if (playerInput != null)
                 {
+                    playerInput.Vibrate(vib, vib2);
                     vib -= time;
                     vib2 -= time;
                 }

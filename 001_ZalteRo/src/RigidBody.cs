@@ -136,11 +136,13 @@ namespace ZalteRo
         /// <param name="contactPoint"></param>
         protected virtual void AdjustContactPenetration(ContactPoint contactPoint)
         {
-            // The penetration depth and normalized direction are computed here but never applied
-            // to position; MultiRigidBody overrides this to push the body out.
+            // The body is pushed out along the line from the contact to the center until the
+            // contact is on the surface.
             Vector3 diff = position - contactPoint.Point;
             float penetration = radius - diff.Length();
             diff.Normalize();
+            if (penetration > 0)
+                position += diff * penetration;
         }
 
         /// <summary>
@@ -485,9 +487,7 @@ namespace ZalteRo
                             temporaryRange = float.PositiveInfinity;
                             return temporaryRange;
                         }
-                        // The point is the direction times the hit distance, without ray.Position
-                        // added, so it is only a world position when the ray starts at the origin.
-                        contactPoint.Point = ray.Direction * temporaryRange;
+                        contactPoint.Point = ray.Position + ray.Direction * temporaryRange;
                         // This normal points from the ray origin toward the sphere center, not
                         // along the surface normal at the hit.
                         contactPoint.Normal = Vector3.Normalize(boundingSphere.Center 
@@ -505,7 +505,7 @@ namespace ZalteRo
                         }
                         // No normal is set on a box hit, so the contact point keeps its default
                         // normal.
-                        contactPoint.Point = ray.Direction * temporaryRange;
+                        contactPoint.Point = ray.Position + ray.Direction * temporaryRange;
                         return temporaryRange;
                     }
                     break;

@@ -369,8 +369,9 @@ namespace Defense {
             if (implicitDistance < 0) {
                 laserShowLength = gunSensor.Range;
             }
-
-            laserShowLength = -(positionDotTargetVec - (float)Math.Sqrt(implicitDistance));
+            else {
+                laserShowLength = -(positionDotTargetVec - (float)Math.Sqrt(implicitDistance));
+            }
 
             // A nearer sensor hit shortens the beam so it stops at the first obstacle.
             if (gunSensor.Hit && gunSensor.Distance < laserShowLength) {

@@ -37,11 +37,10 @@ namespace ZalteRo
             this.font = fontTexture;
             isCenteredH = centerH;
             isCenteredV = centerV;
-            // The buffer is built here, so size, font and centering must be set before this line.
-            // Spacing is assigned after it, so this first build still uses the default spacing of
-            // 0.5.
-            Text = text;
+            // The buffer is built here, so size, spacing, font and centering must be set before
+            // this line.
             this.spacing = spacing;
+            Text = text;
             // Created after the first build; Render needs it, and Update does not.
             VBODeclaration = new VertexDeclaration(device, VertexPositionTexture.VertexElements);
         }

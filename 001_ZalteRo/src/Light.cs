@@ -307,11 +307,11 @@ namespace ZalteRo
                 for (int i = 0; i < lights.Length
                     && i < maxLights; i++)
                 {
-                    // A null entry ends the list early. nLights still counts the null slot as used
-                    // (i + 1), and slots at or past i keep their values from earlier calls.
+                    // A null entry ends the list early. nLights counts only the lights before it,
+                    // and slots at or past i keep their values from earlier calls.
                     if (lights[i] == null)
                     {
-                        nLights = i + 1;
+                        nLights = i;
                         break;
                     }
                     sources[i] = lights[i].lightSource;

@@ -22,7 +22,7 @@ namespace Defense.Tests
         static MainScreen Start(TestGame game)
         {
             XNAHelper.SeedRandom(6);
-            MainScreen screen = game.StartGame(1, 1);
+            MainScreen screen = game.StartGame(1);
             ArticulatedModel snow = EntityFactory.Instance.GetModel("Snow");
             TestGame.SetField(snow, "min", new Vector3(-300, 0, -300));
             TestGame.SetField(snow, "max", new Vector3(300, 0, 300));

@@ -91,11 +91,14 @@ namespace Defense.Tests
             TestGame game = new TestGame();
             MainScreen screen = Start(game);
             Vehicle tank = Tank(screen);
-            Enemy enemy = Place(screen, tank.Position + new Vector3(0, 0, 60), 1.5f);
+            Enemy ahead = Place(screen, tank.Position + new Vector3(0, 0, 60), 1.5f);
+            // The camera looks along +Z, so the stick's right is the world's -X.
+            Enemy right = Place(screen, tank.Position + new Vector3(-60, 0, 0), 1.5f);
             game.Frames(2);
-            Hold(game, "1 RightStick=0,1", 30);
-            Assert.True(enemy.IsDead);
-            Assert.DoesNotContain(enemy, Entities(screen));
+            Hold(game, "1 RightStick=1,0", 30);
+            Assert.True(right.IsDead);
+            Assert.DoesNotContain(right, Entities(screen));
+            Assert.False(ahead.IsDead);
             Assert.True(tank.score >= 100);
             game.Unload();
         }
@@ -293,13 +296,17 @@ namespace Defense.Tests
             MainScreen screen = Start(game);
             Vehicle tank = Tank(screen);
             // Facing +X at the west wall, so the turret stands behind the tank, outside the circle,
-            // its gun looking along Z past the circle.
+            // and aims at a spinner (targeted however far out it is) beside it, along a line that
+            // passes the circle.
             Hold(game, "1 LeftStick=-1,0", 20);
             tank.Position = new Vector3(-285, tank.Position.Y, 0);
             Hold(game, "1 RightShoulder", 2);
             Turret turret = Assert.Single(Entities(screen).OfType<Turret>());
             Assert.True(turret.Position.X < -310, S(turret.Position));
-            Place(screen, new Vector3(-250, 0.8f, -100), 100);
+            EnemySpawn spawn = (EnemySpawn)TestGame.Field(screen, "enemySpawn");
+            IEntity spinner = EntityFactory.Instance.Get("Spinner", spawn);
+            spinner.Position = new Vector3(-330, 0.8f, -120);
+            spawn.Spawn().Add(spinner);
             game.Frames(5);
             float length = (float)TestGame.Field(turret, "laserShowLength");
             Assert.False(float.IsNaN(length));

@@ -351,7 +351,7 @@ namespace ZalteRo
                             break;
                     }
 
-                    Vector3.Normalize(v);
+                    v = Vector3.Normalize(v);
 
                     // The end point is where the particle would be at the end of its life; p2 and
                     // p3 repeat it, so all bounce segments after the first have zero length.
@@ -396,7 +396,7 @@ namespace ZalteRo
                 // the size times spacing.
                 p = pos + new Vector3(desc.Size * text.Length * 0.25f * spacing - desc.Size * 0.5f * j * spacing, 0, 0);
 
-                Vector3.Normalize(v);
+                v = Vector3.Normalize(v);
                 Vector3 p1 = p + v * s * desc.Lifespan;
                 Vector3 p2 = p1;
                 Vector3 p3 = p1;
@@ -434,10 +434,10 @@ namespace ZalteRo
             currentindex[index + 4].uv.X = 3;
             currentindex[index + 5].uv.X = 2;
 
-            if (desc.Delta_Time_Random)
-                XNAHelper.Random(0, desc.Lifespan, 0);
-
             float emitteDeltaTime = 0;
+
+            if (desc.Delta_Time_Random)
+                emitteDeltaTime = XNAHelper.Random(0, desc.Lifespan, 0);
 
 
             float rotation = 0;

@@ -324,6 +324,57 @@ namespace Defense.Tests
                 game.Frame();
             }
             Assert.InRange(vehicle.energy, 5.25f, 5.35f);
+
+            // the tank's heal shot heals the core past full: the pulse sets off and restores the ice
+            core.energy = 99.9f;
+            HeightMapEnvironment snowfield = MainScreen.snowfield;
+            GamePad.Feed("1 LeftTrigger=1");
+            float lowest = core.energy;
+            bool pulse = false;
+            for (int i = 0; i < 20; i++)
+            {
+                vehicle.Position = new Vector3(0, 0, -90);
+                vehicle.Velocity = Vector3.Zero;
+                game.Players.Update();
+                screen.Update(new GameTime(TimeSpan.Zero, game.TargetElapsedTime, TimeSpan.Zero, game.TargetElapsedTime));
+                pulse |= Get<bool>(snowfield, "triggerPulse");
+                screen.Draw(new GameTime(TimeSpan.Zero, game.TargetElapsedTime, TimeSpan.Zero, game.TargetElapsedTime));
+                Assert.False(Get<bool>(snowfield, "triggerPulse"));
+                lowest = Math.Min(lowest, core.energy);
+            }
+            GamePad.Feed("1");
+            Assert.True(pulse);
+            Assert.InRange(lowest, 75f, 75.1f);
+
+            // the ice melts at the ring's edge; once the core is dead it melts farther in
+            Assert.InRange(MeltReach(game, screen), 250f, 265f);
+            core.energy = 0;
+            game.Frames(2);
+            Assert.True(core.IsDead);
+            Assert.DoesNotContain(core, Get<List<IEntity>>(screen, "goodGuys"));
+            Assert.InRange(MeltReach(game, screen), 150f, 200f);
+            game.Unload();
+        }
+
+        /// <summary>
+        /// The nearest to the centre that MainScreen's own melting, the first modifier of each
+        /// frame, reaches in 60 frames.
+        /// </summary>
+        static float MeltReach(TestGame game, MainScreen screen)
+        {
+            GameTime time = new GameTime(TimeSpan.Zero, game.TargetElapsedTime, TimeSpan.Zero, game.TargetElapsedTime);
+            List<HeightModifier> lowered = Get<List<HeightModifier>>(MainScreen.snowfield, "negativeModifierList");
+            float reach = 300;
+            for (int i = 0; i < 60; i++)
+            {
+                screen.Update(time);
+                if (lowered.Count > 0)
+                {
+                    reach = Math.Min(reach, HorizontalDistance(lowered[0].position, Vector3.Zero));
+                }
+                screen.Draw(time);
+            }
+            return reach;
             game.Unload();
         }
     
@@ -386,6 +437,140 @@ namespace Defense.Tests
             Assert.Equal(36, letters.Count);
             Assert.All(letters, vertex => Assert.Equal(3f, vertex.p.W, 3));
             game.Unload();
+        }
+    
+
+        [Fact]
+        public void AKillScoresForItsKillerAndTheHudShowsEachScoreAndTheWave()
+        {
+            TestGame game = new TestGame();
+            MainScreen screen = Start(game, 1, 2);
+            Vehicle[] vehicles = Get<Vehicle[]>(screen, "vehicles");
+            SpriteText[] hud = Get<SpriteText[]>(screen, "playerHUD");
+            ClearEnemies(game, screen);
+            HoldWaves(screen);
+
+            IEntity enemy = SpawnOne(game, screen, 1, 10);
+            TestGame.SetField(enemy, "opening", 1f);
+            float score = (float)TestGame.Field(enemy, "score");
+            int hits = 0;
+            for (; !enemy.IsDead; hits++)
+            {
+                vehicles[1].CauseDamage(enemy);
+            }
+            game.Frame();
+            Assert.Equal(13, hits);
+            Assert.Equal(score + hits * 10, vehicles[1].score);
+            Assert.Equal(0, vehicles[0].score);
+            Assert.Equal("Player 2 x" + (vehicles[1].lives + 1) + "\nScore: " + (int)vehicles[1].score + "\n", hud[1].Text);
+            Assert.Equal("Player 1 x" + (vehicles[0].lives + 1) + "\nScore: 0\n", hud[0].Text);
+
+            NextWave(game, screen, 12);
+            game.Frame();
+            Assert.Equal("Wave: 12", Get<SpriteText>(screen, "waveText").Text);
+            game.Unload();
+        }
+
+        /// <summary>
+        /// From the wave before, with no enemy left and its budget spent, one frame: the spawner
+        /// starts the wave and MainScreen changes the arena.
+        /// </summary>
+        static void ArenaWave(TestGame game, MainScreen screen, int wave)
+        {
+            EnemySpawn spawn = Get<EnemySpawn>(screen, "enemySpawn");
+            ClearEnemies(game, screen);
+            Get<List<IEntity>>(spawn, "bossEntity").Clear();
+            spawn.waveNumber = wave - 1;
+            TestGame.SetField(spawn, "waveTimer", 0f);
+            TestGame.SetField(spawn, "waveSpawnCount", -1);
+            game.Frame();
+            Assert.Equal(wave, spawn.waveNumber);
+            Assert.True(Get<bool>(screen, "paused"));
+            Assert.True(Get<bool>(screen, "intermission"));
+            Assert.Equal(wave, Get<int>(screen, "lastWaveSwap"));
+        }
+
+        static Texture2D Picture(TestGame game, string name)
+        {
+            return game.Content.Load<Texture2D>("textures\\GUI\\" + name);
+        }
+
+        [Fact]
+        public void TheTrialStopsAtWave26AndShowsThePurchasePicture()
+        {
+            TestGame game = new TestGame();
+            MainScreen screen = Start(game, 1);
+
+            ArenaWave(game, screen, 26);
+            Assert.True(Get<bool>(screen, "gameOver"));
+            Assert.Same(Picture(game, "purchase"), Get<Sprite>(screen, "intermissionBackground").texture);
+            Assert.Equal("", Get<SpriteText>(screen, "intermissionText").Text);
+            Vehicle vehicle = Get<Vehicle[]>(screen, "vehicles")[0];
+
+            // the world stays frozen until Start, which leaves for the menu
+            Vector3 position = vehicle.Position;
+            game.Frames(30);
+            Assert.Equal(position, vehicle.Position);
+            Assert.Equal(26, Get<EnemySpawn>(screen, "enemySpawn").waveNumber);
+            game.Press("1 Start");
+            Assert.Same(game.Menu, game.Screen);
+            game.Unload();
+        }
+
+        [Fact]
+        public void TheFullGameChangesTheArenaAtEachQuarterAndEndsAtWave101()
+        {
+            Guide.SimulateTrialMode = false;
+            try
+            {
+                TestGame game = new TestGame();
+                MainScreen screen = Start(game, 1);
+                Vehicle vehicle = Get<Vehicle[]>(screen, "vehicles")[0];
+                Assert.Same(Picture(game, "movingon"), Get<Sprite>(screen, "intermissionBackground").texture);
+                Assert.Same(Picture(game, "ending"), Get<Sprite>(screen, "endingBackground").texture);
+
+                int[] waves = { 26, 51, 76, 101 };
+                float[] plateaus = { 1.25f, 1.5f, 2f, 2f };
+                for (int i = 0; i < waves.Length; i++)
+                {
+                    Core core = Get<Core>(screen, "core");
+                    if (waves[i] == 51)
+                    {
+                        // a dead core comes back at the arena change
+                        core.energy = 0;
+                        game.Frames(2);
+                        Assert.True(core.IsDead);
+                    }
+                    else
+                    {
+                        core.energy = 40;
+                    }
+                    vehicle.energy = 3;
+                    int lives = vehicle.lives;
+
+                    ArenaWave(game, screen, waves[i]);
+                    Assert.False(Get<bool>(screen, "gameOver"));
+                    Assert.Equal(plateaus[i], Get<float>(screen, "currentPlateau"));
+                    Core newCore = Get<Core>(screen, "core");
+                    Assert.False(newCore.IsDead);
+                    Assert.Equal(100, newCore.energy);
+                    Assert.Contains(newCore, Get<List<IEntity>>(screen, "goodGuys"));
+                    Assert.Equal(vehicle.maxEnergy, vehicle.energy);
+                    Assert.Equal(lives + 1, vehicle.lives);
+
+                    game.Frames(10);
+                    Assert.True(Get<bool>(screen, "paused"));
+                    game.Press("1 Start");
+                    Assert.False(Get<bool>(screen, "paused"));
+                    Assert.False(Get<bool>(screen, "intermission"));
+                    Assert.Same(screen, game.Screen);
+                }
+                game.Unload();
+            }
+            finally
+            {
+                Guide.SimulateTrialMode = true;
+            }
         }
     }
 }

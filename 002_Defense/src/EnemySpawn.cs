@@ -384,10 +384,10 @@ namespace Defense
             sphereCenterPlanar.Y = 0;
             // A sphere is pushed back once its centre, flattened onto the ground plane, is within
             // its own radius of the 300-unit ring. With radius 20, a centre 285 from the origin
-            // gets a contact at 280 with a normal pointing toward the centre.
+            // gets a contact on the ring at 300 with a normal pointing toward the centre.
             if (sphereCenterPlanar.Length() >= 300 - sphere.Radius)             
             {
-                collisionContactPoints.Add(new ContactPoint(Vector3.Normalize(sphereCenterPlanar) * (300 - sphere.Radius), -Vector3.Normalize(sphereCenterPlanar)));
+                collisionContactPoints.Add(new ContactPoint(Vector3.Normalize(sphereCenterPlanar) * 300, -Vector3.Normalize(sphereCenterPlanar)));
             }
 
             return collisionContactPoints;

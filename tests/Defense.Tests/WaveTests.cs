@@ -165,6 +165,7 @@ namespace Defense.Tests
                 Assert.IsType((Type)type[2], enemy);
                 RigidBody body = (RigidBody)enemy;
                 body.Position = new Vector3(0, 0, -(float)type[3]);
+                body.Orientation = Matrix.Identity;
                 body.Velocity = Vector3.Zero;
 
                 float closest = (float)type[3];
@@ -296,7 +297,8 @@ namespace Defense.Tests
                 game.Frame();
                 farthest = Math.Max(farthest, HorizontalDistance(enemy.Position, Vector3.Zero));
             }
-            Assert.InRange(farthest, 280f, 300f);
+            // The centre reaches the ring less the body's radius, give or take one frame's travel.
+            Assert.InRange(farthest, 280f, 300f - ((RigidBody)enemy).Radius + 5);
             game.Unload();
         }
 

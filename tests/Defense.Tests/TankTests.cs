@@ -15,7 +15,7 @@ namespace Defense.Tests
         static string S(Vector3 v) { return string.Format("({0:0.0},{1:0.0},{2:0.0})", v.X, v.Y, v.Z); }
 
         /// <summary>
-        /// Player one's game (the first A only arms the menu) with flat snow under the arena, as
+        /// Player one's game with flat snow under the arena, as
         /// the real height map gives (the blank one has none), and the spawner held back, so only
         /// the enemies a test places are in play.
         /// </summary>

@@ -15,24 +15,11 @@ namespace Defense.Tests
     /// </summary>
     public class WaveTests
     {
-        /// <summary>
-        /// Menu, join the pads given, Start; presses A on the menu until the join screen shows.
-        /// </summary>
+        /// <summary>The game started with the pads given, from a fixed random seed.</summary>
         static MainScreen Start(TestGame game, params int[] pads)
         {
             XNAHelper.SeedRandom(7);
-            game.ToMenu();
-            for (int i = 0; i < 5 && game.Screen != game.Join; i++)
-            {
-                game.Press("1 A");
-            }
-            foreach (int pad in pads)
-            {
-                game.Press(pad + " A");
-            }
-            game.Press("1 Start");
-            game.Frames(2);
-            return game.Game;
+            return game.StartGame(pads);
         }
 
         static T Get<T>(object target, string name)

@@ -136,11 +136,13 @@ namespace ZalteRo
         /// <param name="contactPoint"></param>
         protected virtual void AdjustContactPenetration(ContactPoint contactPoint)
         {
-            // The body is pushed out along the line from the contact to the center until the
-            // contact is on the surface.
             Vector3 diff = position - contactPoint.Point;
             float penetration = radius - diff.Length();
+            // If the contact point is at the center, diff has zero length and normalizing it gives
+            // NaN.
             diff.Normalize();
+            // The body is pushed out along the line from the contact to the center until the
+            // contact is on the surface.
             if (penetration > 0)
                 position += diff * penetration;
         }

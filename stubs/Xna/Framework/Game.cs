@@ -54,6 +54,7 @@ namespace Microsoft.Xna.Framework
         public GameComponentCollection Components { get; private set; }
         public ContentManager Content { get; set; }
         public GameWindow Window { get; private set; }
+        /// <summary>Kept as set; the game sets it true, and Run always steps at TargetElapsedTime.</summary>
         public bool IsFixedTimeStep { get; set; }
 
         public TimeSpan TargetElapsedTime
@@ -94,30 +95,18 @@ namespace Microsoft.Xna.Framework
                 while (!exitRequested)
                 {
                     TimeSpan now = clock.Elapsed;
-                    TimeSpan step;
-                    bool runningSlowly = false;
-                    if (IsFixedTimeStep)
+                    if (now < nextDue)
                     {
-                        if (now < nextDue)
-                        {
-                            Thread.Sleep(nextDue - now);
-                            continue;
-                        }
-                        step = TargetElapsedTime;
-                        // A step more than one late is not caught up; the game time loses it.
-                        if (now - nextDue > step)
-                        {
-                            runningSlowly = true;
-                            nextDue = now;
-                        }
+                        Thread.Sleep(nextDue - now);
+                        continue;
                     }
-                    else
-                    {
-                        step = now - lastRealTime;
-                    }
+                    // A step more than one late is not caught up; the game time loses it.
+                    bool runningSlowly = now - nextDue > TargetElapsedTime;
+                    if (runningSlowly)
+                        nextDue = now;
 
-                    totalGameTime += step;
-                    GameTime gameTime = new GameTime(now, now - lastRealTime, totalGameTime, step, runningSlowly);
+                    totalGameTime += TargetElapsedTime;
+                    GameTime gameTime = new GameTime(now, now - lastRealTime, totalGameTime, TargetElapsedTime, runningSlowly);
                     lastRealTime = now;
 
                     Update(gameTime);

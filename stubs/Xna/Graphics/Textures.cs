@@ -61,13 +61,11 @@ namespace Microsoft.Xna.Framework.Graphics
 
         public RenderTarget2D(GraphicsDevice graphicsDevice, int width, int height, int numberLevels, SurfaceFormat format)
         {
-            Width = width;
-            Height = height;
             texture = new Texture2D(graphicsDevice, width, height, numberLevels, TextureUsage.None, format);
         }
 
-        public int Width { get; private set; }
-        public int Height { get; private set; }
+        public int Width { get { return texture.Width; } }
+        public int Height { get { return texture.Height; } }
 
         /// <summary>The target's texture: blank, since nothing is drawn.</summary>
         public Texture2D GetTexture()

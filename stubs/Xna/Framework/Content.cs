@@ -19,6 +19,8 @@ namespace Microsoft.Xna.Framework.Content
     public class ContentManager : IDisposable
     {
         private readonly Dictionary<string, object> loaded = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+        // Asset name (path under RootDirectory without extension, backslashes) to file; listed once.
+        private Dictionary<string, string> files;
         private string rootDirectory = "";
 
         public ContentManager(IServiceProvider serviceProvider) : this(serviceProvider, "")
@@ -48,6 +50,7 @@ namespace Microsoft.Xna.Framework.Content
                     if (loaded.Count > 0)
                         throw new InvalidOperationException("RootDirectory cannot change after content has been loaded.");
                     rootDirectory = value;
+                    files = null;
                 }
             }
         }
@@ -102,20 +105,27 @@ namespace Microsoft.Xna.Framework.Content
         {
             string root = Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
                 rootDirectory.Replace('\\', Path.DirectorySeparatorChar));
-            if (Directory.Exists(root))
+            if (files == null)
             {
-                root = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-                List<string> files = new List<string>(Directory.GetFiles(root, "*", SearchOption.AllDirectories));
-                files.Sort(StringComparer.Ordinal);
-                foreach (string file in files)
+                files = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                if (Directory.Exists(root))
                 {
-                    string relative = file.Substring(root.Length);
-                    string directory = Path.GetDirectoryName(relative);
-                    string withoutExtension = Path.Combine(directory, Path.GetFileNameWithoutExtension(relative));
-                    if (string.Equals(Normalize(withoutExtension.Replace(Path.DirectorySeparatorChar, '\\')), name, StringComparison.OrdinalIgnoreCase))
-                        return file;
+                    root = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                    List<string> found = new List<string>(Directory.GetFiles(root, "*", SearchOption.AllDirectories));
+                    found.Sort(StringComparer.Ordinal);
+                    foreach (string file in found)
+                    {
+                        string relative = file.Substring(root.Length);
+                        string withoutExtension = Path.Combine(Path.GetDirectoryName(relative), Path.GetFileNameWithoutExtension(relative));
+                        string key = Normalize(withoutExtension.Replace(Path.DirectorySeparatorChar, '\\'));
+                        if (!files.ContainsKey(key))
+                            files.Add(key, file);
+                    }
                 }
             }
+            string path;
+            if (files.TryGetValue(name, out path))
+                return path;
             throw new ContentLoadException("Asset \"" + assetName + "\" was not found under " + root + ".");
         }
 

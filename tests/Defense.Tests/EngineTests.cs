@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
@@ -116,7 +115,7 @@ namespace Defense.Tests
             HeightMapPlanet planet = new HeightMapPlanet(device, model, model, model, null, null, null);
             // The stand-in draws nothing, so the test plays the GPU's part: every texel of the
             // first normal map says "up, height 0.2 * 25 = 5".
-            RenderTarget2D[] normalMap = (RenderTarget2D[])Field(planet, "normalMap");
+            RenderTarget2D[] normalMap = (RenderTarget2D[])TestGame.Field(planet, "normalMap");
             Color[] texels = new Color[normalMap[0].Width * normalMap[0].Height];
             for (int i = 0; i < texels.Length; i++)
                 texels[i] = new Color(128, 128, 255, 51);
@@ -399,11 +398,6 @@ namespace Defense.Tests
         {
             ContentManager content = new ContentManager(new DeviceService { GraphicsDevice = device }, "Content");
             return content.Load<Effect>("Shaders\\normalmapping");
-        }
-
-        private static object Field(object target, string name)
-        {
-            return target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
         }
 
         private static string TempFolder()

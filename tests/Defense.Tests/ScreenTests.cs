@@ -150,9 +150,7 @@ namespace Defense.Tests
             Assert.Equal(2, MainScreen.maxTurretPerPlayer);
 
             QuitToMenu(game);
-            game.Press("1 A");
-            game.Press("1 A");
-            game.Press("1 Start");
+            game.StartGame(1);
             Assert.Equal(TimeSpan.FromTicks(333334), game.TargetElapsedTime);
             Assert.Equal(3, MainScreen.maxTurretPerPlayer);
             game.Unload();
@@ -170,10 +168,7 @@ namespace Defense.Tests
 
             QuitToMenu(game);
             Assert.Same(game.Menu, game.Screen);
-            game.Press("1 A");
-            game.Press("1 A");
-            game.Press("1 Start");
-            Assert.IsType<MainScreen>(game.Screen);
+            Assert.IsType<MainScreen>(game.StartGame(1));
             Assert.NotSame(first, game.Screen);
             game.Unload();
         }

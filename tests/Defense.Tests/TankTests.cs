@@ -32,14 +32,9 @@ namespace Defense.Tests
                 flat[i] = new Color((byte)128, (byte)128, (byte)255, (byte)8);
             }
             ((RenderTarget2D)TestGame.Field(MainScreen.snowfield, "normalMap")).GetTexture().SetData(flat);
-            EnemySpawn spawn = (EnemySpawn)TestGame.Field(screen, "enemySpawn");
-            TestGame.SetField(spawn, "waveTimer", 1e6f);
-            TestGame.SetField(spawn, "waveSpawnCount", -1);
-            foreach (IEntity enemy in (List<IEntity>)TestGame.Field(screen, "badGuys"))
-            {
-                TestGame.SetField(enemy, "isDead", true);
-            }
-            game.Frames(15);
+            game.HoldWaves();
+            game.ClearEnemies();
+            game.Frames(13);
             return screen;
         }
 

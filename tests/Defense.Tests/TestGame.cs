@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
@@ -92,6 +93,24 @@ namespace Defense.Tests
             Press("1 Start");
             Frames(2);
             return mainScreen;
+        }
+
+        /// <summary>Holds the spawner back: no wave starts and no enemy spawns until a test says so.</summary>
+        public void HoldWaves()
+        {
+            object spawn = Field(mainScreen, "enemySpawn");
+            SetField(spawn, "waveTimer", 1000f);
+            SetField(spawn, "waveSpawnCount", -1);
+        }
+
+        /// <summary>Marks every enemy dead, and lets MainScreen take them out.</summary>
+        public void ClearEnemies()
+        {
+            foreach (IEntity enemy in (List<IEntity>)Field(mainScreen, "badGuys"))
+            {
+                SetField(enemy, "isDead", true);
+            }
+            Frames(2);
         }
 
         public static object Field(object target, string name)

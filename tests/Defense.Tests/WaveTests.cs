@@ -27,16 +27,6 @@ namespace Defense.Tests
             return (T)TestGame.Field(target, name);
         }
 
-        /// <summary>Marks every enemy dead, and lets MainScreen take them out.</summary>
-        static void ClearEnemies(TestGame game, MainScreen screen)
-        {
-            foreach (IEntity enemy in Get<List<IEntity>>(screen, "badGuys"))
-            {
-                TestGame.SetField(enemy, "isDead", true);
-            }
-            game.Frames(2);
-        }
-
         /// <summary>
         /// Lets the spawner create one enemy of the given spawn type at the given wave, as its own
         /// Update does, and returns it once MainScreen has put it in the game.
@@ -64,7 +54,7 @@ namespace Defense.Tests
         {
             EnemySpawn spawn = Get<EnemySpawn>(screen, "enemySpawn");
             List<IEntity> badGuys = Get<List<IEntity>>(screen, "badGuys");
-            ClearEnemies(game, screen);
+            game.ClearEnemies();
             spawn.waveNumber = wave - 1;
             TestGame.SetField(spawn, "waveTimer", 0f);
             TestGame.SetField(spawn, "spawnTimer", 0f);
@@ -129,7 +119,7 @@ namespace Defense.Tests
             Get<List<IEntity>>(screen, "goodGuys").Remove(vehicle);
             Get<PhysicsSimulation>(screen, "physicsSimulation").Remove(vehicle);
             vehicle.weaponStrength = 25;
-            ClearEnemies(game, screen);
+            game.ClearEnemies();
 
             // spawn type, wave, class, start distance from the core, whether it drives
             object[][] types =
@@ -205,20 +195,13 @@ namespace Defense.Tests
                     Assert.IsType<Drop>(drop);
                     Assert.Contains(drop, entities);
                 }
-                ClearEnemies(game, screen);
+                game.ClearEnemies();
             }
             game.Unload();
         }
     
 
         /// <summary>Stops the spawner: the wave in progress has nothing left to spawn.</summary>
-        static void HoldWaves(MainScreen screen)
-        {
-            EnemySpawn spawn = Get<EnemySpawn>(screen, "enemySpawn");
-            TestGame.SetField(spawn, "waveTimer", 1000f);
-            TestGame.SetField(spawn, "waveSpawnCount", -1);
-        }
-
         [Fact]
         public void ANewWaveWaitsForItsBossesItsEnemiesAndItsBudget()
         {
@@ -229,7 +212,7 @@ namespace Defense.Tests
 
             // a boss alive holds the next wave, and its death holds it one second more
             IEntity boss = NextWave(game, screen, 25);
-            HoldWaves(screen);
+            game.HoldWaves();
             spawn.waveNumber = 30;
             TestGame.SetField(spawn, "waveTimer", 0f);
             game.Frames(30);
@@ -241,12 +224,12 @@ namespace Defense.Tests
             Assert.Equal(31, spawn.waveNumber);
 
             // five enemies left hold it, four do not
-            ClearEnemies(game, screen);
+            game.ClearEnemies();
             for (int i = 0; i < 5; i++)
             {
                 SpawnOne(game, screen, 0, 31);
             }
-            HoldWaves(screen);
+            game.HoldWaves();
             TestGame.SetField(spawn, "waveTimer", 0f);
             game.Frames(10);
             Assert.Equal(31, spawn.waveNumber);
@@ -255,8 +238,8 @@ namespace Defense.Tests
             Assert.Equal(32, spawn.waveNumber);
 
             // budget left holds it
-            ClearEnemies(game, screen);
-            HoldWaves(screen);
+            game.ClearEnemies();
+            game.HoldWaves();
             TestGame.SetField(spawn, "spawnTimer", 100f);
             TestGame.SetField(spawn, "waveSpawnCount", 3);
             TestGame.SetField(spawn, "waveTimer", 0f);
@@ -273,8 +256,8 @@ namespace Defense.Tests
         {
             TestGame game = new TestGame();
             MainScreen screen = Start(game, 1);
-            ClearEnemies(game, screen);
-            HoldWaves(screen);
+            game.ClearEnemies();
+            game.HoldWaves();
             IEntity enemy = SpawnOne(game, screen, 0, 1);
             ((RigidBody)enemy).Position = new Vector3(200, 0, -200);
             ((RigidBody)enemy).Velocity = new Vector3(100, 0, -100);
@@ -296,8 +279,8 @@ namespace Defense.Tests
             MainScreen screen = Start(game, 1);
             Core core = Get<Core>(screen, "core");
             Vehicle vehicle = Get<Vehicle[]>(screen, "vehicles")[0];
-            ClearEnemies(game, screen);
-            HoldWaves(screen);
+            game.ClearEnemies();
+            game.HoldWaves();
 
             core.energy = 50;
             game.Frames(30);
@@ -390,8 +373,8 @@ namespace Defense.Tests
             TestGame game = new TestGame();
             MainScreen screen = Start(game, 1);
             Vehicle vehicle = Get<Vehicle[]>(screen, "vehicles")[0];
-            ClearEnemies(game, screen);
-            HoldWaves(screen);
+            game.ClearEnemies();
+            game.HoldWaves();
 
             // a basic enemy's death burst: the first leg of each particle lasts its lifespan
             IEntity enemy = SpawnOne(game, screen, 0, 1);
@@ -436,8 +419,8 @@ namespace Defense.Tests
             MainScreen screen = Start(game, 1, 2);
             Vehicle[] vehicles = Get<Vehicle[]>(screen, "vehicles");
             SpriteText[] hud = Get<SpriteText[]>(screen, "playerHUD");
-            ClearEnemies(game, screen);
-            HoldWaves(screen);
+            game.ClearEnemies();
+            game.HoldWaves();
 
             IEntity enemy = SpawnOne(game, screen, 1, 10);
             TestGame.SetField(enemy, "opening", 1f);
@@ -467,7 +450,7 @@ namespace Defense.Tests
         static void ArenaWave(TestGame game, MainScreen screen, int wave)
         {
             EnemySpawn spawn = Get<EnemySpawn>(screen, "enemySpawn");
-            ClearEnemies(game, screen);
+            game.ClearEnemies();
             Get<List<IEntity>>(spawn, "bossEntity").Clear();
             spawn.waveNumber = wave - 1;
             TestGame.SetField(spawn, "waveTimer", 0f);

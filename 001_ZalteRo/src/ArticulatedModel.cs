@@ -132,11 +132,13 @@ namespace ZalteRo
 
         #region Read/Write (IO)
         /// <summary>
-        /// Only triangles are read from the file. Bones and bounds are left unchanged, so a model
-        /// built this way has a null bone list until something else sets it.
+        /// Only triangles are read from the file. Bones and bounds are left unchanged; a model
+        /// built this way starts with an empty bone list.
         /// </summary>
         public void Load(string filename)
         {
+            if (bones == null)
+                bones = new List<ArticulatedBone>();
 
             FileStream fs = File.OpenRead(filename);
             BinaryReader br = new BinaryReader(fs);
@@ -452,12 +454,7 @@ namespace ZalteRo
             {
                 for (int i = 0; i < otherBones.Count; i++)
                 {
-                    // This tests this model's own animation table, yet the pose comes from the
-                    // animation passed in.
-                    if (animations.ContainsKey("default"))
-                    {
-                        otherBones[i].Set(animation.Get(i));
-                    }
+                    otherBones[i].Set(animation.Get(i));
                 }
             }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Xml;
+using System.Text.RegularExpressions;
 using System.Globalization;
 
 namespace ZalteRo
@@ -25,8 +26,8 @@ namespace ZalteRo
                 return null;
 
             // The command becomes a self-closing element, so the first word is the element name;
-            // attribute values must be quoted or LoadXml throws.
-            command = "<" + command + "/>";
+            // unquoted attribute values are quoted first, as XML needs.
+            command = "<" + Regex.Replace(command, "=([^\"\\s]+)", "=\"$1\"") + "/>";
 
             XmlDocument doc = new XmlDocument();
             // Removing the resolver stops the document from loading external resources during

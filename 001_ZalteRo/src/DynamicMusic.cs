@@ -87,9 +87,7 @@ namespace ZalteRo
                     // A negative value from the measure means a rest, and nothing plays.
                     if (valeur >= 0)
                     {
-                        // The instance returned here is not stored in active, so the fade-out path
-                        // only handles notes started through PlayChannel.
-                        instruments[measure].Play(valeur);
+                        PlayChannel(measure, valeur);
                     }
                 }
             }

@@ -115,11 +115,8 @@ namespace ZalteRo
                     if (messageQueue.Count > 0)
                     {
                         ChangeMessage(messageQueue.Dequeue());
+                        return true;
                     }
-
-                    // Returns true on a press even when the queue is empty, though no new message
-                    // was shown then.
-                    return true;
                 }
                 else if (!input.IsAPressed)
                 {

@@ -26,8 +26,9 @@ namespace ZalteRo
                 return null;
 
             // The command becomes a self-closing element, so the first word is the element name;
-            // unquoted attribute values are quoted first, as XML needs.
-            command = "<" + Regex.Replace(command, "=([^\"\\s]+)", "=\"$1\"") + "/>";
+            // unquoted attribute values are quoted first, as XML needs, and an = inside quotes is
+            // left as it is.
+            command = "<" + Regex.Replace(command, "=([^\"\\s]+)(?=([^\"]*\"[^\"]*\")*[^\"]*$)", "=\"$1\"") + "/>";
 
             XmlDocument doc = new XmlDocument();
             // Removing the resolver stops the document from loading external resources during

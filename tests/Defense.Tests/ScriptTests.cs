@@ -91,15 +91,15 @@ namespace Defense.Tests
         [Fact]
         public void CommandParserReadsTheDocumentedForms()
         {
-            // The documented example, unquoted values, and a quoted value with a space.
+            // The documented example, unquoted values, and a quoted value with a space and an =.
             XmlNode move = CommandParser.Parse("move x=1.5 name=a");
             Assert.Equal("move", move.Name);
             Assert.Equal(1.5f, CommandParser.GetFloat(move, "x"));
             Assert.Equal("a", CommandParser.GetValue(move, "name"));
-            XmlNode spawn = CommandParser.Parse("spawn count=-3 boss=T label=\"12 snowmen\"");
+            XmlNode spawn = CommandParser.Parse("spawn count=-3 boss=T label=\"x=12 snowmen\"");
             Assert.Equal(-3, CommandParser.GetInt(spawn, "count"));
             Assert.True(CommandParser.GetBool(spawn, "boss"));
-            Assert.Equal("12 snowmen", CommandParser.GetValue(spawn, "label"));
+            Assert.Equal("x=12 snowmen", CommandParser.GetValue(spawn, "label"));
             Assert.Null(CommandParser.Parse(""));
 
             // Missing attributes and values that do not parse give the default (or 0, "", false).

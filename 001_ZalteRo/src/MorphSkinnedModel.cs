@@ -144,9 +144,9 @@ namespace ZalteRo
                     SetTextures(effect, i);
                     device.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, VertexNumber, materialIndices[i] * 3, materialPolyCount[i]);
                 }
-            // Unbinding every stream before returning keeps these buffers from leaking into the
-            // next draw call's stream state.
-            for (int i = 0; i < maxVertexChannels; i++)
+            // Unbinding every stream, 0 and the four morph streams, before returning keeps these
+            // buffers from leaking into the next draw call's stream state.
+            for (int i = 0; i <= maxVertexChannels; i++)
                 device.Vertices[i].SetSource(null, 0, 0);
         }
         public override VertexDeclaration VertexDeclaration { get { return VBODeclaration; } }

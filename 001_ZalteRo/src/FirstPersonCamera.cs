@@ -52,20 +52,20 @@ namespace ZalteRo
                 Vector3 offset;
                 // The skybox eye is Position scaled per axis by SkyBoxScaleFactor; e.g. a factor
                 // of 0.01 at position (100,0,0) gives (1,0,0). The look point is one unit ahead,
-                // so the offset is divided by FocusDistance to keep the same angle: half distance
-                // 0.5 at focus 5 gives a shift of 0.1.
+                // so the offset, against the eye's own shift, is divided by FocusDistance to keep
+                // the same angle: half distance 0.5 at focus 5 gives a shift of 0.1.
                 if (skybox)
                 {
                     offset = Vector3.Zero;
                     if (this.Is3D && this.EyeSelection == EyeSelection3D.Left)
                     {
                         Matrix o = this.Orientation;
-                        offset = o.Right * this.EyeHalfDistance / this.FocusDistance;
+                        offset = -o.Right * this.EyeHalfDistance / this.FocusDistance;
                     }
                     else if (this.Is3D && this.EyeSelection == EyeSelection3D.Right)
                     {
                         Matrix o = this.Orientation;
-                        offset = -o.Right * this.EyeHalfDistance / this.FocusDistance;
+                        offset = o.Right * this.EyeHalfDistance / this.FocusDistance;
                     }
 
                     this.view = Matrix.CreateLookAt(this.Position * this.skyBoxScaleFactor, this.Position * this.skyBoxScaleFactor + this.Orientation.Backward + offset, this.Orientation.Up);

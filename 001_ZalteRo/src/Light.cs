@@ -177,13 +177,13 @@ namespace ZalteRo
 
         public Light(Vector4 source, Vector4 target, Vector4 ambient, Vector4 diffuse, Vector4 specular, float range, float shadowmapRatio)
         {
-            // lightSource and lightTarget are not stored here, only the direction between them.
-            // GetSpotLightMatrices looks at the default source and target unless the caller sets
-            // those fields.
+            // GetSpotLightMatrices looks from the source to the target.
             isActive = true;
             isDirectional = true;
             isOrthographic = true;
             castShadow = true;
+            lightSource = source;
+            lightTarget = target;
             lightDirection = Vector4.Normalize(target - source);
             ambientColor = ambient;
             diffuseColor = diffuse;

@@ -82,12 +82,12 @@ namespace ZalteRo
 
             // Create VertexDeclaration instance
             VertexElement[] elems = new VertexElement[]{
-			    new VertexElement(0, 0,  VertexElementFormat.Vector3, VertexElementMethod.Default, VertexElementUsage.Position, 0),
-			    new VertexElement(0, 16, VertexElementFormat.Single,  VertexElementMethod.Default, VertexElementUsage.TextureCoordinate, 0),
-			    new VertexElement(0, 24, VertexElementFormat.Vector3, VertexElementMethod.Default, VertexElementUsage.Color, 0),
-			    new VertexElement(0, 40, VertexElementFormat.Vector2, VertexElementMethod.Default, VertexElementUsage.TextureCoordinate, 1),
-			    new VertexElement(0, 52, VertexElementFormat.Vector2, VertexElementMethod.Default, VertexElementUsage.TextureCoordinate, 2),
-			    new VertexElement(0, 64, VertexElementFormat.Vector2, VertexElementMethod.Default, VertexElementUsage.TextureCoordinate, 3)
+			    new VertexElement(0, 0,  VertexElementFormat.Vector4, VertexElementMethod.Default, VertexElementUsage.Position, 0),
+			    new VertexElement(0, 16, VertexElementFormat.Vector2, VertexElementMethod.Default, VertexElementUsage.TextureCoordinate, 0),
+			    new VertexElement(0, 24, VertexElementFormat.Vector4, VertexElementMethod.Default, VertexElementUsage.Color, 0),
+			    new VertexElement(0, 40, VertexElementFormat.Vector3, VertexElementMethod.Default, VertexElementUsage.TextureCoordinate, 1),
+			    new VertexElement(0, 52, VertexElementFormat.Vector3, VertexElementMethod.Default, VertexElementUsage.TextureCoordinate, 2),
+			    new VertexElement(0, 64, VertexElementFormat.Vector3, VertexElementMethod.Default, VertexElementUsage.TextureCoordinate, 3)
 		    };
 
             VBODeclaration = new VertexDeclaration(device, elems);

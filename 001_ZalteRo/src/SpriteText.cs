@@ -186,8 +186,8 @@ namespace ZalteRo
         public float MaxWidthInPixels
         {
             // Assumes each character is half of size wide. For example, a maxLineLength of 1024 at
-            // a size of 1 gives 2048.
-            get { return (float)maxLineLength * size * 2.0f; }
+            // a size of 1 gives 512.
+            get { return (float)maxLineLength * size * 0.5f; }
             // Truncates toward zero, and a size of zero divides by zero.
             set { maxLineLength = (int)(2.0f * (float)value / (float)size); }
         }

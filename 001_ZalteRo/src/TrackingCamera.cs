@@ -103,7 +103,8 @@ namespace ZalteRo
 
             Matrix rot2 = Matrix.CreateFromAxisAngle(Vector3.Normalize(Vector3.Cross(pos, up)), MathHelper.ToRadians(phi));
 
-            Matrix rot_final = rot * rot2;
+            // The tilt comes first, about the axis found from the unturned position.
+            Matrix rot_final = rot2 * rot;
 
             pos = Vector3.Normalize(Vector3.Transform(pos, rot_final));
             pos = pos * magnitude;
@@ -174,9 +175,8 @@ namespace ZalteRo
         {
             get
             {
-                // Compares the stored position directly, so in relative mode this measures from
-                // the target to the offset rather than the true distance.
-                return Vector3.Distance(Target.Position, position);
+                // In relative mode the stored position is the offset from the target.
+                return RelativePosition ? position.Length() : Vector3.Distance(Target.Position, position);
             }
             set
             {

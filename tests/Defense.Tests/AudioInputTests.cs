@@ -189,8 +189,8 @@ namespace Defense.Tests
                 list.Render(device, effect);
                 Assert.Equal(new[] { Matrix.CreateTranslation(10, -75, 0) }, background.Worlds);
                 Assert.Equal(new[] { Matrix.CreateTranslation(10, -75 - 36 - 20, 0) }, highlight.Worlds);
-                Assert.Equal(Matrix.Identity, TestGame.Field(effect.Parameters["matWorld"], "Value"));
-                Assert.Same(font, TestGame.Field(effect.Parameters["ColorMap"], "Value"));
+                Assert.Equal(Matrix.Identity, TestGame.Parameter(effect, "matWorld"));
+                Assert.Same(font, TestGame.Parameter(effect, "ColorMap"));
             }
             finally
             {
@@ -256,7 +256,7 @@ namespace Defense.Tests
             RenderTarget2D dest = new RenderTarget2D(device, 640, 360, 1, SurfaceFormat.Color);
             RenderTarget2D color = new RenderTarget2D(device, 1280, 720, 1, SurfaceFormat.Color);
             RenderTarget2D glow = new RenderTarget2D(device, 320, 180, 1, SurfaceFormat.Color);
-            Func<string, object> value = name => TestGame.Field(effect.Parameters[name], "Value");
+            Func<string, object> value = name => TestGame.Parameter(effect, name);
 
             screen.PostProcess("Bloom", dest, color, glow, null);
 
@@ -309,7 +309,7 @@ namespace Defense.Tests
 
             public override void Render(GraphicsDevice device, Effect effect)
             {
-                Worlds.Add((Matrix)TestGame.Field(effect.Parameters["matWorld"], "Value"));
+                Worlds.Add((Matrix)TestGame.Parameter(effect, "matWorld"));
             }
         }
 

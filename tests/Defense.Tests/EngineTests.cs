@@ -122,7 +122,7 @@ namespace Defense.Tests
             normalMap[0].GetTexture().SetData(texels);
             planet.ObserverLocation = new Vector3(0, 0, 20);
 
-            planet.UpdateRenderBuffers(device, NewEffect(device));
+            planet.UpdateRenderBuffers(device, TestGame.NewEffect(device));
 
             ContactPoint hit;
             Assert.Equal(3, planet.Collide(new Ray(new Vector3(0, 8, 0), Vector3.Down), 10, out hit), 1);
@@ -349,7 +349,7 @@ namespace Defense.Tests
         public void EntityListRendersEachModeItNames()
         {
             GraphicsDevice device = new GraphicsDevice(1280, 720);
-            Effect effect = NewEffect(device);
+            Effect effect = TestGame.NewEffect(device);
             CountingAvatar avatar = new CountingAvatar();
             EntityList list = new EntityList
             {
@@ -382,22 +382,6 @@ namespace Defense.Tests
             {
                 Renders++;
             }
-        }
-
-        private class DeviceService : IServiceProvider, IGraphicsDeviceService
-        {
-            public GraphicsDevice GraphicsDevice { get; set; }
-
-            public object GetService(Type serviceType)
-            {
-                return serviceType == typeof(IGraphicsDeviceService) ? this : null;
-            }
-        }
-
-        private static Effect NewEffect(GraphicsDevice device)
-        {
-            ContentManager content = new ContentManager(new DeviceService { GraphicsDevice = device }, "Content");
-            return content.Load<Effect>("Shaders\\normalmapping");
         }
 
         private static string TempFolder()

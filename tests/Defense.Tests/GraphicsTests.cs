@@ -22,7 +22,7 @@ namespace Defense.Tests
         public void SpritesSquaresAndTextBuildTheirQuadsWhereAsked()
         {
             GraphicsDevice device = new GraphicsDevice(1280, 720);
-            Effect effect = NewEffect(device);
+            Effect effect = TestGame.NewEffect(device);
             Texture2D picture = new Texture2D(device, 64, 32);
 
             // A sprite takes its size from its texture and is centred on the origin.
@@ -35,7 +35,7 @@ namespace Defense.Tests
             // A full-screen square spans position to position + size, and hands over its texture.
             FullScreenSquare square = new FullScreenSquare(device, picture, new Vector3(-1, -0.5f, 0), new Vector2(2, 1));
             square.Render(device, effect);
-            Assert.Same(picture, Param(effect, "ColorMap"));
+            Assert.Same(picture, TestGame.Parameter(effect, "ColorMap"));
             VertexPositionTexture[] squareVertices = (VertexPositionTexture[])TestGame.Field(square, "nonIndexedPlane");
             AssertQuad(squareVertices.Select(v => v.Position).ToArray(), squareVertices.Select(v => v.TextureCoordinate).ToArray(),
                 0, new Vector2(-1, -0.5f), new Vector2(1, 0.5f), Vector2.Zero, 1);
@@ -45,7 +45,7 @@ namespace Defense.Tests
             Texture2D font = new Texture2D(device, 256, 256);
             SpriteText text = new SpriteText(device, "AB", new Vector2(100, 50), 16, 0.5f, true, false, font);
             text.Render(device, effect);
-            Assert.Same(font, Param(effect, "ColorMap"));
+            Assert.Same(font, TestGame.Parameter(effect, "ColorMap"));
             Assert.Equal(VertexPositionTexture.SizeInBytes, device.Vertices[0].VertexStride);
             VertexPositionTexture[] glyphs = new VertexPositionTexture[12];
             device.Vertices[0].VertexBuffer.GetData(glyphs);
@@ -59,7 +59,7 @@ namespace Defense.Tests
         public void SpriteTextWrapsAtItsWidthAndRebuildsOnNewText()
         {
             GraphicsDevice device = new GraphicsDevice(1280, 720);
-            Effect effect = NewEffect(device);
+            Effect effect = TestGame.NewEffect(device);
             SpriteText text = new SpriteText(device, "", Vector2.Zero, 10, 0.5f, false, false, new Texture2D(device, 256, 256));
 
             // 20 pixels hold four characters half a size wide; the width reads back as set.
@@ -96,7 +96,7 @@ namespace Defense.Tests
         public void LoopingParticleSystemsHandTheDeviceWholeVertices()
         {
             GraphicsDevice device = new GraphicsDevice(1280, 720);
-            Effect effect = NewEffect(device);
+            Effect effect = TestGame.NewEffect(device);
             Texture2D picture = new Texture2D(device, 64, 64);
 
             // Looping particles: six vertices a particle, told apart by their corner id, sharing
@@ -109,7 +109,7 @@ namespace Defense.Tests
             };
             Particles fire = new Particles(device, 5, desc);
             fire.Render(device, effect);
-            Assert.Same(picture, Param(effect, "ColorMap"));
+            Assert.Same(picture, TestGame.Parameter(effect, "ColorMap"));
             Assert.Same(fire.VertexBuffer, device.Vertices[0].VertexBuffer);
             // The device steps through the buffer one whole vertex at a time.
             Assert.Equal(Marshal.SizeOf(typeof(ParticleVertex)), device.Vertices[0].VertexStride);
@@ -122,7 +122,7 @@ namespace Defense.Tests
                 Assert.Equal(corners[i % 6], v.uv.X);
                 Assert.Equal(sparks[i - i % 6].momentum, v.momentum);
                 Assert.InRange(v.momentum.Y, -10f, 70f);
-                Near(new Vector3(-v.momentum.X, -10, -v.momentum.Z), v.acceleration);
+                TestGame.AssertNear(new Vector3(-v.momentum.X, -10, -v.momentum.Z), v.acceleration);
                 Assert.Equal(4, v.uv.Y);
                 Assert.Equal(desc.Rotation_Speed, v.p.W);
                 Assert.Equal(new Vector3(2, 0, 0.5f), v.lts);
@@ -131,8 +131,8 @@ namespace Defense.Tests
             // A volume: a cube of Range around the origin, tiles picked inside the sheet.
             ParticleVolume cloud = new ParticleVolume(device, 50, picture, new ParticleVolumeDescriptor { Range = 100, Image_Random = true }, 2, 3);
             cloud.Render(device, effect);
-            Assert.Equal(2, Param(effect, "TextureRowCount"));
-            Assert.Equal(3, Param(effect, "TextureColumnCount"));
+            Assert.Equal(2, TestGame.Parameter(effect, "TextureRowCount"));
+            Assert.Equal(3, TestGame.Parameter(effect, "TextureColumnCount"));
             Assert.Equal(Marshal.SizeOf(typeof(ParticleVolumeVertex)), device.Vertices[0].VertexStride);
             ParticleVolumeVertex[] motes = new ParticleVolumeVertex[cloud.VertexCount];
             cloud.VertexBuffer.GetData(motes);
@@ -163,7 +163,7 @@ namespace Defense.Tests
         public void DynamicParticlesWrapTheirRingAndGiveTheShaderTheirTime()
         {
             GraphicsDevice device = new GraphicsDevice(1280, 720);
-            Effect effect = NewEffect(device);
+            Effect effect = TestGame.NewEffect(device);
             Texture2D picture = new Texture2D(device, 64, 64);
             DynamicParticles pool = new DynamicParticles(device, 10, picture, 4, 2);
             Vector3[] colours = { new Vector3(1, 0, 0), new Vector3(0, 1, 0), new Vector3(0, 0, 1) };
@@ -178,10 +178,10 @@ namespace Defense.Tests
             }
 
             pool.Render(device, effect);
-            Assert.Equal(3f, Param(effect, "Time"));
-            Assert.Equal(4, Param(effect, "TextureRowCount"));
-            Assert.Equal(2, Param(effect, "TextureColumnCount"));
-            Assert.Same(picture, Param(effect, "ColorMap"));
+            Assert.Equal(3f, TestGame.Parameter(effect, "Time"));
+            Assert.Equal(4, TestGame.Parameter(effect, "TextureRowCount"));
+            Assert.Equal(2, TestGame.Parameter(effect, "TextureColumnCount"));
+            Assert.Same(picture, TestGame.Parameter(effect, "ColorMap"));
             Assert.NotNull(device.Indices);
             DynamicParticleVertex[] slots = new DynamicParticleVertex[60];
             Assert.Equal(Marshal.SizeOf(typeof(DynamicParticleVertex)), device.Vertices[0].VertexStride);
@@ -199,7 +199,7 @@ namespace Defense.Tests
         public void FlowParticlesReadTheirSeedsFirstThenPingPong()
         {
             GraphicsDevice device = new GraphicsDevice(1280, 720);
-            Effect effect = NewEffect(device);
+            Effect effect = TestGame.NewEffect(device);
             Texture2D picture = new Texture2D(device, 64, 64), flowMap = new Texture2D(device, 16, 16);
             FlowDynamicParticles flow = new FlowDynamicParticles(device, 6, 4, picture, new DynamicParticleDescriptor(ParticleEmitter.Sphere), 2, 2);
             Vector3 a = new Vector3(1, 2, 3), b = new Vector3(4, 5, 6);
@@ -208,17 +208,17 @@ namespace Defense.Tests
 
             // First frame: both passes read the seed textures, then the device is given back.
             flow.Update(device, effect, 0.5f, flowMap);
-            Assert.Same(TestGame.Field(flow, "initialPos"), Param(effect, "PositionMap"));
-            Assert.Same(TestGame.Field(flow, "initialV"), Param(effect, "VelocityMap"));
-            Assert.Same(flowMap, Param(effect, "ColorMap"));
-            Assert.Equal(new Vector4(a, 0), Param(effect, "flowSpawn"));
-            Assert.Equal(new Vector2(0.25f, 0.25f), Param(effect, "PixelOffset"));
+            Assert.Same(TestGame.Field(flow, "initialPos"), TestGame.Parameter(effect, "PositionMap"));
+            Assert.Same(TestGame.Field(flow, "initialV"), TestGame.Parameter(effect, "VelocityMap"));
+            Assert.Same(flowMap, TestGame.Parameter(effect, "ColorMap"));
+            Assert.Equal(new Vector4(a, 0), TestGame.Parameter(effect, "flowSpawn"));
+            Assert.Equal(new Vector2(0.25f, 0.25f), TestGame.Parameter(effect, "PixelOffset"));
             Assert.Null(device.GetRenderTarget(0));
 
             // Drawing reads the positions just written; each particle looks up its own texel.
             flow.Render(device, effect);
-            Assert.Same(flow.positionTexture[1].Texture, Param(effect, "PositionMap"));
-            Assert.Same(picture, Param(effect, "ColorMap"));
+            Assert.Same(flow.positionTexture[1].Texture, TestGame.Parameter(effect, "PositionMap"));
+            Assert.Same(picture, TestGame.Parameter(effect, "ColorMap"));
             FlowDynamicParticleVertex[] billboards = new FlowDynamicParticleVertex[36];
             device.Vertices[0].VertexBuffer.GetData(billboards);
             for (int i = 0; i < billboards.Length; i++)
@@ -227,19 +227,19 @@ namespace Defense.Tests
             // Next frame: the textures written last are read, the other pair is written, and the
             // next spawn point and respawn slot are used.
             flow.Update(device, effect, 0.5f, flowMap);
-            Assert.Same(flow.positionTexture[1].Texture, Param(effect, "PositionMap"));
-            Assert.Same(flow.velocityTexture[1].Texture, Param(effect, "VelocityMap"));
-            Assert.Equal(new Vector4(b, 0), Param(effect, "flowSpawn"));
-            Assert.Equal(5, Param(effect, "respawnIndex"));
+            Assert.Same(flow.positionTexture[1].Texture, TestGame.Parameter(effect, "PositionMap"));
+            Assert.Same(flow.velocityTexture[1].Texture, TestGame.Parameter(effect, "VelocityMap"));
+            Assert.Equal(new Vector4(b, 0), TestGame.Parameter(effect, "flowSpawn"));
+            Assert.Equal(5, TestGame.Parameter(effect, "respawnIndex"));
             flow.Render(device, effect);
-            Assert.Same(flow.positionTexture[0].Texture, Param(effect, "PositionMap"));
+            Assert.Same(flow.positionTexture[0].Texture, TestGame.Parameter(effect, "PositionMap"));
         }
 
         [Fact]
         public void VolumetricRendererBlursTheThicknessItAccumulated()
         {
             GraphicsDevice device = new GraphicsDevice(1280, 720);
-            Effect effect = NewEffect(device);
+            Effect effect = TestGame.NewEffect(device);
             VolumetricRenderer renderer = new VolumetricRenderer(device);
             RecordingVolume volume = new RecordingVolume();
 
@@ -249,14 +249,14 @@ namespace Defense.Tests
             object front = TestGame.Field(renderer, "frontBuffer"), back = TestGame.Field(renderer, "backBuffer");
             Assert.Equal(new[] { front, back, front, back }, volume.Targets);
             Assert.Equal(new List<CullMode> { CullMode.CullClockwiseFace, CullMode.CullCounterClockwiseFace, CullMode.CullClockwiseFace, CullMode.CullCounterClockwiseFace }, volume.Culls);
-            Assert.Same(((RenderTarget2D)front).GetTexture(), Param(effect, "BumpMap"));
-            Assert.Same(((RenderTarget2D)back).GetTexture(), Param(effect, "MaskMap"));
+            Assert.Same(((RenderTarget2D)front).GetTexture(), TestGame.Parameter(effect, "BumpMap"));
+            Assert.Same(((RenderTarget2D)back).GetTexture(), TestGame.Parameter(effect, "MaskMap"));
             // The first combine reads the cleared buffer 1 (so writes 0), the second reads 0 and
             // writes 1, and the blur reads buffer 1 into the 1280x720 output.
             RenderTarget2D[] thickness = (RenderTarget2D[])TestGame.Field(renderer, "thicknessBuffer");
             Assert.Same(thickness[1].GetTexture(), volume.ColorMaps[2]);
-            Assert.Same(thickness[1].GetTexture(), Param(effect, "ColorMap"));
-            Assert.Equal(new Vector2(1 / 1280f, 1 / 720f), Param(effect, "PixelOffset"));
+            Assert.Same(thickness[1].GetTexture(), TestGame.Parameter(effect, "ColorMap"));
+            Assert.Equal(new Vector2(1 / 1280f, 1 / 720f), TestGame.Parameter(effect, "PixelOffset"));
             Assert.Null(device.GetRenderTarget(0));
             Assert.Equal(CullMode.None, device.RenderState.CullMode);
         }
@@ -266,7 +266,7 @@ namespace Defense.Tests
         [Fact]
         public void LightsUploadTheirSettingsAndShadowMatrices()
         {
-            Effect effect = NewEffect(new GraphicsDevice(1280, 720));
+            Effect effect = TestGame.NewEffect(new GraphicsDevice(1280, 720));
             Vector4 ambient = new Vector4(0.1f, 0.1f, 0.1f, 1), diffuse = new Vector4(1, 1, 1, 1), specular = diffuse;
             Light spot = new Light(new Vector4(0, 0, 100, 1), new Vector4(0, 0, 0, 1), ambient, diffuse, specular, 400, MathHelper.PiOver2, 1);
             Light bulb = new Light(new Vector4(10, 0, 0, 1), ambient, diffuse, specular, 200);
@@ -276,21 +276,21 @@ namespace Defense.Tests
             bulb.Flash(1);
             bulb.Update(0.75f);
             Light.ApplytoShader(effect, new[] { spot, bulb, sun });
-            Assert.Equal(3, Param(effect, "usedLightCount"));
-            Assert.Equal(new[] { 0, 0, 1 }, ((int[])Param(effect, "LightDirectionnal")).Take(3));
-            Assert.Equal(new[] { 1, 0, 1 }, ((int[])Param(effect, "LightCastShadow")).Take(3));
-            Assert.Equal(new[] { 1, 1, 1 }, ((int[])Param(effect, "LightActive")).Take(3));
-            Assert.Equal(new[] { 400f, 50f, 1000f }, ((float[])Param(effect, "LightRange")).Take(3));
+            Assert.Equal(3, TestGame.Parameter(effect, "usedLightCount"));
+            Assert.Equal(new[] { 0, 0, 1 }, ((int[])TestGame.Parameter(effect, "LightDirectionnal")).Take(3));
+            Assert.Equal(new[] { 1, 0, 1 }, ((int[])TestGame.Parameter(effect, "LightCastShadow")).Take(3));
+            Assert.Equal(new[] { 1, 1, 1 }, ((int[])TestGame.Parameter(effect, "LightActive")).Take(3));
+            Assert.Equal(new[] { 400f, 50f, 1000f }, ((float[])TestGame.Parameter(effect, "LightRange")).Take(3));
             // A bulb shines from its source toward its target (the origin by default).
-            Vector4[] directions = (Vector4[])Param(effect, "vecLightDir");
+            Vector4[] directions = (Vector4[])TestGame.Parameter(effect, "vecLightDir");
             Assert.Equal(new[] { new Vector4(0, 0, -1, 0), new Vector4(-1, 0, 0, 0), new Vector4(0, 0, -1, 0) }, directions.Take(3));
 
             // When the flash has run out the light goes off, at full range.
             bulb.Update(0.5f);
             bulb.Update(0.1f);
             Light.ApplytoShader(effect, new[] { spot, bulb, sun });
-            Assert.Equal(0, ((int[])Param(effect, "LightActive"))[1]);
-            Assert.Equal(200, ((float[])Param(effect, "LightRange"))[1]);
+            Assert.Equal(0, ((int[])TestGame.Parameter(effect, "LightActive"))[1]);
+            Assert.Equal(200, ((float[])TestGame.Parameter(effect, "LightRange"))[1]);
 
             // Shadow texture matrices put the light's target at the middle of the map; a spot of
             // a quarter turn sees 100 units to each side at 100 units away.
@@ -310,22 +310,22 @@ namespace Defense.Tests
         [Fact]
         public void CamerasSetViewAndProjectionFromWhereTheyAre()
         {
-            Effect effect = NewEffect(new GraphicsDevice(1280, 720));
+            Effect effect = TestGame.NewEffect(new GraphicsDevice(1280, 720));
             // A quarter-turn field of view at 2:1: at distance d the view is 4d wide and 2d high.
             CameraSettings settings = new CameraSettings(1, 1000, MathHelper.PiOver2, 2);
 
             // Tracking, relative: the eye is the target plus the offset, looking at the target.
             TrackingCamera tracking = new TrackingCamera(new Vector3(0, 30, 40), new Location(new Vector3(10, 0, 5)), true, settings);
             tracking.SetCamera(effect, "vecEye", "matWorld", "matView", "matViewProj");
-            Assert.Equal(new Vector4(10, 30, 45, 0), (Vector4)Param(effect, "vecEye"), Close4);
-            Assert.Equal(Matrix.Identity, Param(effect, "matWorld"));
+            Assert.Equal(new Vector4(10, 30, 45, 0), (Vector4)TestGame.Parameter(effect, "vecEye"), Close4);
+            Assert.Equal(Matrix.Identity, TestGame.Parameter(effect, "matWorld"));
             Assert.Equal(new Vector3(0, 0, 50), OnScreen(new Vector3(10, 0, 5), effect), Close3);
             Assert.Equal(new Vector3(1, 0, 50), OnScreen(new Vector3(110, 0, 5), effect), Close3);
 
             // First person: from the target, along its orientation's Backward axis, up its Up.
             FirstPersonCamera firstPerson = new FirstPersonCamera(new Location(new Vector3(5, 2, 0), Matrix.CreateRotationY(MathHelper.PiOver2)), settings);
             firstPerson.SetCamera(effect, "vecEye", "matWorld", "matView", "matViewProj");
-            Assert.Equal(new Vector4(5, 2, 0, 0), (Vector4)Param(effect, "vecEye"), Close4);
+            Assert.Equal(new Vector4(5, 2, 0, 0), (Vector4)TestGame.Parameter(effect, "vecEye"), Close4);
             Assert.Equal(new Vector3(0, 0, 10), OnScreen(new Vector3(15, 2, 0), effect), Close3);
             Assert.Equal(new Vector3(0, 1, 10), OnScreen(new Vector3(15, 12, 0), effect), Close3);
 
@@ -335,14 +335,14 @@ namespace Defense.Tests
             free.YawPitchRoll(90, 0, 0);
             free.Move(0, 5, 0);
             free.SetCamera(effect, "vecEye", "matWorld", "matView", "matViewProj");
-            Assert.Equal(new Vector4(0, 0, 5, 0), (Vector4)Param(effect, "vecEye"), Close4);
+            Assert.Equal(new Vector4(0, 0, 5, 0), (Vector4)TestGame.Parameter(effect, "vecEye"), Close4);
             Assert.Equal(new Vector3(0, 0, 10), OnScreen(new Vector3(-10, 0, 5), effect), Close3);
             Assert.Equal(new Vector3(1, 0, 10), OnScreen(new Vector3(-10, 0, -15), effect), Close3);
 
             // Ortho: straight down over size by size units, the eye reported size units up.
             OrthoCamera ortho = new OrthoCamera(200, settings);
             ortho.SetCamera(effect, "vecEye", "matWorld", "matView", "matViewProj");
-            Assert.Equal(new Vector4(0, 200, 0, 0), (Vector4)Param(effect, "vecEye"), Close4);
+            Assert.Equal(new Vector4(0, 200, 0, 0), (Vector4)TestGame.Parameter(effect, "vecEye"), Close4);
             Vector3 mapped = OnScreen(new Vector3(50, -10, 25), effect);
             Assert.Equal(new Vector2(-0.5f, 0.25f), new Vector2(mapped.X, mapped.Y), Close);
 
@@ -353,9 +353,9 @@ namespace Defense.Tests
             for (int face = 0; face < 6; face++)
             {
                 cube.SetSkyBoxCamera((CubeMapFace)face, effect, "vecEye", "matWorld", "matView", "matViewProj");
-                Assert.Equal(Vector4.Zero, Param(effect, "vecEye"));
-                Matrix faceView = (Matrix)Param(effect, "matView");
-                Near(Vector3.Zero, Vector3.Transform(Vector3.Zero, faceView));
+                Assert.Equal(Vector4.Zero, TestGame.Parameter(effect, "vecEye"));
+                Matrix faceView = (Matrix)TestGame.Parameter(effect, "matView");
+                TestGame.AssertNear(Vector3.Zero, Vector3.Transform(Vector3.Zero, faceView));
                 Vector3 look = Vector3.TransformNormal(Vector3.Forward, Matrix.Invert(faceView));
                 look = new Vector3((float)Math.Round(look.X, 3), (float)Math.Round(look.Y, 3), (float)Math.Round(look.Z, 3));
                 Assert.Contains(look, new[] { Vector3.Right, Vector3.Left, Vector3.Up, Vector3.Down, Vector3.Backward, Vector3.Forward });
@@ -372,7 +372,7 @@ namespace Defense.Tests
         [Fact]
         public void TrackingCameraOrbitsApproachesAndMeasuresFromItsTarget()
         {
-            Effect effect = NewEffect(new GraphicsDevice(1280, 720));
+            Effect effect = TestGame.NewEffect(new GraphicsDevice(1280, 720));
             TrackingCamera camera = new TrackingCamera(new Vector3(0, 0, -40), new Location(new Vector3(100, 0, 0)), true,
                 new CameraSettings(1, 1000, MathHelper.PiOver4, 1));
 
@@ -385,7 +385,7 @@ namespace Defense.Tests
             camera.Orbit(90, 30);
             camera.SetCamera(effect, "vecEye", "matWorld", "matView", "matViewProj");
             float across = 30 * (float)Math.Cos(MathHelper.ToRadians(30));
-            Assert.Equal(new Vector4(100 - across, 15, 0, 0), (Vector4)Param(effect, "vecEye"), Close4);
+            Assert.Equal(new Vector4(100 - across, 15, 0, 0), (Vector4)TestGame.Parameter(effect, "vecEye"), Close4);
             // Setting the distance keeps the direction.
             camera.Distance = 20;
             Assert.Equal(new Vector3(-across * 2 / 3, 10, 0), camera.Position, Close3);
@@ -394,7 +394,7 @@ namespace Defense.Tests
         [Fact]
         public void FirstPersonStereoSkyTurnsAsEachEyeDoes()
         {
-            Effect effect = NewEffect(new GraphicsDevice(1280, 720));
+            Effect effect = TestGame.NewEffect(new GraphicsDevice(1280, 720));
             FirstPersonCamera camera = new FirstPersonCamera(new Location(new Vector3(5, 2, 0), Matrix.CreateRotationY(MathHelper.PiOver2)),
                 new CameraSettings(1, 1000, MathHelper.PiOver2, 2));
             camera.Is3D = true;
@@ -407,14 +407,14 @@ namespace Defense.Tests
                 camera.SetCamera(effect, "vecEye", "matWorld", "matView", "matViewProj");
                 // Each eye aims at the point FocusDistance ahead of the head.
                 Assert.Equal(0, OnScreen(new Vector3(10, 2, 0), effect).X, 3);
-                Matrix eyeView = (Matrix)Param(effect, "matView");
+                Matrix eyeView = (Matrix)TestGame.Parameter(effect, "matView");
 
                 // The sky view, from the origin, turns exactly as the eye's view does.
                 camera.SetSkyBoxCamera(effect, "vecEye", "matWorld", "matView", "matViewProj");
-                Matrix skyView = (Matrix)Param(effect, "matView");
-                Near(Vector3.Zero, Vector3.Transform(Vector3.Zero, skyView));
+                Matrix skyView = (Matrix)TestGame.Parameter(effect, "matView");
+                TestGame.AssertNear(Vector3.Zero, Vector3.Transform(Vector3.Zero, skyView));
                 foreach (Vector3 axis in new[] { Vector3.Right, Vector3.Up, Vector3.Backward })
-                    Near(Vector3.TransformNormal(axis, eyeView), Vector3.TransformNormal(axis, skyView));
+                    TestGame.AssertNear(Vector3.TransformNormal(axis, eyeView), Vector3.TransformNormal(axis, skyView));
             }
         }
 
@@ -424,7 +424,7 @@ namespace Defense.Tests
         public void HelpersDrawRandomNumbersMapPixelsAndProcessTextures()
         {
             GraphicsDevice device = new GraphicsDevice(1280, 720);
-            Effect effect = NewEffect(device);
+            Effect effect = TestGame.NewEffect(device);
 
             // Random numbers: centre +- range/2 when double-sided, centre to centre + range when
             // not; min to max (max left out); the same seed gives the same numbers.
@@ -462,16 +462,16 @@ namespace Defense.Tests
             FullScreenSquare square = new FullScreenSquare(device, null, new Vector3(-1, -1, 0), new Vector2(2, 2));
             Texture2D source = new Texture2D(device, 8, 8);
             XNAHelper.TextureProcessing(device, effect, square, new RenderTarget2D(device, 64, 32, 1, SurfaceFormat.Color), source, "TBlur");
-            Assert.Same(source, Param(effect, "ColorMap"));
+            Assert.Same(source, TestGame.Parameter(effect, "ColorMap"));
             Assert.Same(effect.Techniques["TBlur"], effect.CurrentTechnique);
-            Assert.Equal(new Vector2(1 / 64f, 1 / 32f), Param(effect, "PixelOffset"));
+            Assert.Equal(new Vector2(1 / 64f, 1 / 32f), TestGame.Parameter(effect, "PixelOffset"));
             Assert.Null(device.GetRenderTarget(0));
             XNAHelper.TextureProcessing(device, effect, square, null, source, "TBlur");
-            Assert.Equal(new Vector2(1 / 1280f, 1 / 720f), Param(effect, "PixelOffset"));
+            Assert.Equal(new Vector2(1 / 1280f, 1 / 720f), TestGame.Parameter(effect, "PixelOffset"));
 
             // Bones: all 24 reset to identity.
             XNAHelper.ClearBoneMatrix(effect);
-            Matrix[] bones = (Matrix[])Param(effect, "BoneMatrix");
+            Matrix[] bones = (Matrix[])TestGame.Parameter(effect, "BoneMatrix");
             Assert.Equal(24, bones.Length);
             Assert.All(bones, m => Assert.Equal(Matrix.Identity, m));
         }
@@ -494,20 +494,10 @@ namespace Defense.Tests
             public int GetHashCode(T obj) { return 0; }
         }
 
-        private static void Near(Vector3 expected, Vector3 actual)
-        {
-            Assert.Equal(expected, actual, Close3);
-        }
-
-        private static object Param(Effect effect, string name)
-        {
-            return TestGame.Field(effect.Parameters[name], "Value");
-        }
-
         /// <summary>Where the effect's view-projection puts a point: normalised x and y, and the distance (w).</summary>
         private static Vector3 OnScreen(Vector3 point, Effect effect)
         {
-            Vector4 clip = Vector4.Transform(new Vector4(point, 1), (Matrix)Param(effect, "matViewProj"));
+            Vector4 clip = Vector4.Transform(new Vector4(point, 1), (Matrix)TestGame.Parameter(effect, "matViewProj"));
             return new Vector3(clip.X / clip.W, clip.Y / clip.W, clip.W);
         }
 
@@ -561,7 +551,7 @@ namespace Defense.Tests
             {
                 Targets.Add(device.GetRenderTarget(0));
                 Culls.Add(device.RenderState.CullMode);
-                ColorMaps.Add(Param(effect, "ColorMap"));
+                ColorMaps.Add(TestGame.Parameter(effect, "ColorMap"));
             }
 
             public void Init(GraphicsDevice device) { }
@@ -571,21 +561,6 @@ namespace Defense.Tests
             public bool IsInitialized { get { return true; } }
             public List<Matrix> Markers { get { return null; } }
             public float Flash { get { return 0; } }
-        }
-
-        private class DeviceService : IServiceProvider, IGraphicsDeviceService
-        {
-            public GraphicsDevice GraphicsDevice { get; set; }
-
-            public object GetService(Type serviceType)
-            {
-                return serviceType == typeof(IGraphicsDeviceService) ? this : null;
-            }
-        }
-
-        private static Effect NewEffect(GraphicsDevice device)
-        {
-            return new ContentManager(new DeviceService { GraphicsDevice = device }, "Content").Load<Effect>("Shaders\\particles");
         }
     }
 }

@@ -26,8 +26,7 @@ namespace Defense.Tests
         public ModelTests()
         {
             Directory.CreateDirectory(folder);
-            ContentManager content = new ContentManager(new DeviceService { GraphicsDevice = device }, "Content");
-            effect = content.Load<Effect>("Shaders\\normalmapping");
+            effect = TestGame.NewEffect(device);
         }
 
         public void Dispose()
@@ -70,8 +69,8 @@ namespace Defense.Tests
             model.SetBones(effect, null, bones);
             Matrix[] pose = BoneMatrix();
             Assert.Equal(24, pose.Length);
-            AssertNear(new Vector3(0, 2, 0), pose[0].Translation);
-            AssertNear(new Vector3(0, 5, -1), Vector3.Transform(new Vector3(1, 3, 0), pose[1]));
+            TestGame.AssertNear(new Vector3(0, 2, 0), pose[0].Translation);
+            TestGame.AssertNear(new Vector3(0, 5, -1), Vector3.Transform(new Vector3(1, 3, 0), pose[1]));
             Assert.Equal(Matrix.Identity, pose[2]);
             // The model's own bones did not move with the copies.
             model.SetBones(effect);
@@ -99,14 +98,14 @@ namespace Defense.Tests
             List<ArticulatedBone> bones = model.CopyBones();
             walk.Update(0.5f);
             model.SetBones(effect, walk, bones);
-            AssertNear(new Vector3(0, 16, 0), BoneMatrix()[0].Translation);
-            AssertNear(new Vector3(0, 16, 0), BoneMatrix()[1].Translation);
+            TestGame.AssertNear(new Vector3(0, 16, 0), BoneMatrix()[0].Translation);
+            TestGame.AssertNear(new Vector3(0, 16, 0), BoneMatrix()[1].Translation);
 
             // As the model's own take, Update moves it on: 0.75 s is half way from frame 22 to 23.
             model.AddAnimation("default", walk);
             model.Update(0.25f);
             model.SetBones(effect);
-            AssertNear(new Vector3(0, 23.5f, 0), BoneMatrix()[0].Translation);
+            TestGame.AssertNear(new Vector3(0, 23.5f, 0), BoneMatrix()[0].Translation);
         }
 
         // ---- Binary triangle cache ----
@@ -175,7 +174,7 @@ namespace Defense.Tests
             // root turns a quarter about Y through its bind point (1, 2, 3), and tail goes with it.
             model.Bones[1].Set(Matrix.CreateRotationY(MathHelper.PiOver2));
             model.SetBones(effect);
-            AssertNear(new Vector3(1, 2, 2), Vector3.Transform(new Vector3(2, 2, 3), BoneMatrix()[0]));
+            TestGame.AssertNear(new Vector3(1, 2, 2), Vector3.Transform(new Vector3(2, 2, 3), BoneMatrix()[0]));
         }
 
         // ---- Older mesh formats ----
@@ -204,7 +203,7 @@ namespace Defense.Tests
             morph.SetMorphChannel(device, new SkinnedModel(WriteSkinnedModel("morphed.mdl", a, b + new Vector3(0, 0, 2), c)), 17);
             morph.SetMorphValue(17, 0.5f);
             morph.Render(device, effect);
-            Assert.Equal(new[] { 0.5f, 0, 0, 0 }, (float[])TestGame.Field(effect.Parameters["Morph"], "Value"));
+            Assert.Equal(new[] { 0.5f, 0, 0, 0 }, (float[])TestGame.Parameter(effect, "Morph"));
             MorphVertex[] deltas = new MorphVertex[3];
             ((VertexBuffer[])TestGame.Field(morph, "MorphChannels"))[1].GetData(deltas);
             Assert.Equal(new[] { Vector4.Zero, new Vector4(0, 0, 2, 0), Vector4.Zero }, deltas.Select(d => d.v));
@@ -218,36 +217,19 @@ namespace Defense.Tests
             float time = 0.5f / sink.fps;
             sink.ApplytoShader(effect, time);
             Assert.Equal(24, BoneMatrix().Length);
-            AssertNear(new Vector3(0, 0, -1), BoneMatrix()[0].Translation);
+            TestGame.AssertNear(new Vector3(0, 0, -1), BoneMatrix()[0].Translation);
             AnimatedCollisionModel plate = new AnimatedCollisionModel(WriteSkinnedModel("plate.mdl", a, b, c));
             Vector3 velocity;
             Assert.True(plate.GetSphereIntersect(sink, time, new Vector3(0, 0, 5), Vector3.Forward, 1, out distance, out hit, out velocity));
             Assert.Equal(6, distance, 3);
-            AssertNear(new Vector3(0, 0, -2 * sink.fps), velocity);
+            TestGame.AssertNear(new Vector3(0, 0, -2 * sink.fps), velocity);
         }
 
         // ---- Helpers ----
 
-        private class DeviceService : IServiceProvider, IGraphicsDeviceService
-        {
-            public GraphicsDevice GraphicsDevice { get; set; }
-
-            public object GetService(Type serviceType)
-            {
-                return serviceType == typeof(IGraphicsDeviceService) ? this : null;
-            }
-        }
-
         private Matrix[] BoneMatrix()
         {
-            return (Matrix[])TestGame.Field(effect.Parameters["BoneMatrix"], "Value");
-        }
-
-        private static void AssertNear(Vector3 expected, Vector3 actual)
-        {
-            Assert.Equal(expected.X, actual.X, 3);
-            Assert.Equal(expected.Y, actual.Y, 3);
-            Assert.Equal(expected.Z, actual.Z, 3);
+            return (Matrix[])TestGame.Parameter(effect, "BoneMatrix");
         }
 
         /// <summary>A floor triangle at y = 1 with every per-corner field set apart.</summary>

@@ -1,6 +1,5 @@
 using System.Xml;
 using Microsoft.Xna.Framework;
-using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Xunit;
@@ -19,71 +18,66 @@ namespace Defense.Tests
         [Fact]
         public void MessageWindowShowsQueuedMessagesByTimeOrByButton()
         {
-            using (Game game = new Game())
-            {
-                GraphicsDeviceManager graphics = new GraphicsDeviceManager(game);
-                graphics.ApplyChanges();
-                GraphicsDevice device = graphics.GraphicsDevice;
-                Effect effect = new ContentManager(game.Services, "Content").Load<Effect>("Shaders\\normalmapping");
-                Texture2D frame = new Texture2D(device, 400, 100);
-                Texture2D pictureFrame = new Texture2D(device, 100, 100);
-                Texture2D nothing = new Texture2D(device, 1, 1);
-                MessageWindow window = new MessageWindow(device, new Texture2D(device, 256, 256), new Vector2(640, 600),
-                    new Texture2D(device, 400, 100), frame, new Texture2D(device, 100, 100), pictureFrame);
-                SpriteText text = (SpriteText)TestGame.Field(window, "currentMessage");
-                GamePad.Feed("1 A");
-                RalmeVel input = new RalmeVel(PlayerIndex.One);
+            GraphicsDevice device = new GraphicsDevice(1280, 720);
+            Effect effect = TestGame.NewEffect(device);
+            Texture2D frame = new Texture2D(device, 400, 100);
+            Texture2D pictureFrame = new Texture2D(device, 100, 100);
+            Texture2D nothing = new Texture2D(device, 1, 1);
+            MessageWindow window = new MessageWindow(device, new Texture2D(device, 256, 256), new Vector2(640, 600),
+                new Texture2D(device, 400, 100), frame, new Texture2D(device, 100, 100), pictureFrame);
+            SpriteText text = (SpriteText)TestGame.Field(window, "currentMessage");
+            GamePad.Feed("1 A");
+            RalmeVel input = new RalmeVel(PlayerIndex.One);
 
-                // Timed: each message stays for its own time, then the next one is shown. The frame
-                // is drawn last, or the picture frame when the message has a portrait; the next
-                // message, without one, drops the portrait.
-                window.AddMessage(new Message("one", 16, 1, new Texture2D(device, 64, 64)));
-                window.AddMessage(new Message("two", 16, 1));
-                Assert.True(window.Update(0.5f, input));
-                Assert.Equal("one", text.Text);
-                window.Render(device, effect);
-                Assert.Same(pictureFrame, ColorMap(effect));
-                Assert.False(window.Update(0.5f, input));
-                Assert.True(window.Update(0.5f, input));
-                Assert.Equal("two", text.Text);
-                window.Render(device, effect);
-                Assert.Same(frame, ColorMap(effect));
-                // Its time up and nothing queued: nothing new, nothing drawn.
-                Assert.False(window.Update(1, input));
-                effect.Parameters["ColorMap"].SetValue(nothing);
-                window.Render(device, effect);
-                Assert.Same(nothing, ColorMap(effect));
-                // Clear hides the message shown and drops the queue.
-                window.AddMessage(new Message("three", 16));
-                window.AddMessage(new Message("four", 16));
-                Assert.True(window.Update(0.1f, input));
-                window.Clear();
-                Assert.Equal("", text.Text);
-                Assert.False(window.Update(0.1f, input));
-                window.Render(device, effect);
-                Assert.Same(nothing, ColorMap(effect));
+            // Timed: each message stays for its own time, then the next one is shown. The frame
+            // is drawn last, or the picture frame when the message has a portrait; the next
+            // message, without one, drops the portrait.
+            window.AddMessage(new Message("one", 16, 1, new Texture2D(device, 64, 64)));
+            window.AddMessage(new Message("two", 16, 1));
+            Assert.True(window.Update(0.5f, input));
+            Assert.Equal("one", text.Text);
+            window.Render(device, effect);
+            Assert.Same(pictureFrame, ColorMap(effect));
+            Assert.False(window.Update(0.5f, input));
+            Assert.True(window.Update(0.5f, input));
+            Assert.Equal("two", text.Text);
+            window.Render(device, effect);
+            Assert.Same(frame, ColorMap(effect));
+            // Its time up and nothing queued: nothing new, nothing drawn.
+            Assert.False(window.Update(1, input));
+            effect.Parameters["ColorMap"].SetValue(nothing);
+            window.Render(device, effect);
+            Assert.Same(nothing, ColorMap(effect));
+            // Clear hides the message shown and drops the queue.
+            window.AddMessage(new Message("three", 16));
+            window.AddMessage(new Message("four", 16));
+            Assert.True(window.Update(0.1f, input));
+            window.Clear();
+            Assert.Equal("", text.Text);
+            Assert.False(window.Update(0.1f, input));
+            window.Render(device, effect);
+            Assert.Same(nothing, ColorMap(effect));
 
-                // Button mode: the A already held is ignored, then each fresh press shows the next
-                // message, which stays however long it waits; a press with the queue empty shows
-                // nothing new, so it must not report one.
-                window.WaitingOnButton = true;
-                window.AddMessage(new Message("five", 16, 1));
-                window.AddMessage(new Message("six", 16, 1));
-                Assert.False(Pad(window, input, "1 A"));
-                Assert.False(Pad(window, input, "1"));
-                Assert.True(Pad(window, input, "1 A"));
-                Assert.Equal("five", text.Text);
-                Assert.False(Pad(window, input, "1 A"));
-                window.Render(device, effect);
-                Assert.Same(frame, ColorMap(effect));
-                Assert.False(Pad(window, input, "1"));
-                Assert.True(Pad(window, input, "1 A"));
-                Assert.Equal("six", text.Text);
-                Assert.False(Pad(window, input, "1"));
-                Assert.False(Pad(window, input, "1 A"));
-                Assert.Equal("six", text.Text);
-                GamePad.Feed("1");
-            }
+            // Button mode: the A already held is ignored, then each fresh press shows the next
+            // message, which stays however long it waits; a press with the queue empty shows
+            // nothing new, so it must not report one.
+            window.WaitingOnButton = true;
+            window.AddMessage(new Message("five", 16, 1));
+            window.AddMessage(new Message("six", 16, 1));
+            Assert.False(Pad(window, input, "1 A"));
+            Assert.False(Pad(window, input, "1"));
+            Assert.True(Pad(window, input, "1 A"));
+            Assert.Equal("five", text.Text);
+            Assert.False(Pad(window, input, "1 A"));
+            window.Render(device, effect);
+            Assert.Same(frame, ColorMap(effect));
+            Assert.False(Pad(window, input, "1"));
+            Assert.True(Pad(window, input, "1 A"));
+            Assert.Equal("six", text.Text);
+            Assert.False(Pad(window, input, "1"));
+            Assert.False(Pad(window, input, "1 A"));
+            Assert.Equal("six", text.Text);
+            GamePad.Feed("1");
         }
 
         // ---- Commands ----
@@ -183,7 +177,7 @@ namespace Defense.Tests
 
         private static object ColorMap(Effect effect)
         {
-            return TestGame.Field(effect.Parameters["ColorMap"], "Value");
+            return TestGame.Parameter(effect, "ColorMap");
         }
     }
 }

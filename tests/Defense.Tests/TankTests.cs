@@ -328,7 +328,7 @@ namespace Defense.Tests
             TestGame game = new TestGame();
             MainScreen screen = Start(game);
             Effect effect = (Effect)TestGame.Field(screen, "normalMappingEffects");
-            Assert.Equal(1, TestGame.Field(effect.Parameters["usedLightCount"], "Value"));
+            Assert.Equal(1, TestGame.Parameter(effect, "usedLightCount"));
             game.Unload();
         }
     }

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Content;
+using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Xunit;
 using ZalteRo;
@@ -111,6 +113,36 @@ namespace Defense.Tests
                 SetField(enemy, "isDead", true);
             }
             Frames(2);
+        }
+
+        /// <summary>An effect from the copied Content folder, for a stand-in device made by a test.</summary>
+        public static Effect NewEffect(GraphicsDevice device)
+        {
+            return new ContentManager(new DeviceService { GraphicsDevice = device }, "Content").Load<Effect>("Shaders\\normalmapping");
+        }
+
+        /// <summary>The last value the library set on the effect's parameter.</summary>
+        public static object Parameter(Effect effect, string name)
+        {
+            return Field(effect.Parameters[name], "Value");
+        }
+
+        private class DeviceService : IServiceProvider, IGraphicsDeviceService
+        {
+            public GraphicsDevice GraphicsDevice { get; set; }
+
+            public object GetService(Type serviceType)
+            {
+                return serviceType == typeof(IGraphicsDeviceService) ? this : null;
+            }
+        }
+
+        /// <summary>Equal to three decimals in each part.</summary>
+        public static void AssertNear(Vector3 expected, Vector3 actual)
+        {
+            Xunit.Assert.Equal(expected.X, actual.X, 3);
+            Xunit.Assert.Equal(expected.Y, actual.Y, 3);
+            Xunit.Assert.Equal(expected.Z, actual.Z, 3);
         }
 
         public static object Field(object target, string name)

@@ -147,8 +147,8 @@ namespace Defense.Tests
         [Fact]
         public void SelectionListMovesClampsPicksAndDrawsTheHighlightOnItsRow()
         {
-            GraphicsDevice device;
-            ContentManager content = NewContent(out device);
+            GraphicsDevice device = new GraphicsDevice(800, 600);
+            ContentManager content = TestGame.NewContent(device);
             Texture2D font = new Texture2D(device, 256, 256);
             SelectionList list = new SelectionList(device, font, new Vector2(10, -75), null, new Texture2D(device, 64, 16));
             list.Add(new Message("PLAY", 36));
@@ -203,8 +203,8 @@ namespace Defense.Tests
         [Fact]
         public void ScreenCountsPlayTimeOnlyUnpausedAndTogglesPauseOnStartsPressOrTheGuide()
         {
-            GraphicsDevice device;
-            ContentManager content = NewContent(out device);
+            GraphicsDevice device = new GraphicsDevice(800, 600);
+            ContentManager content = TestGame.NewContent(device);
             TestScreen screen = new TestScreen(device, content);
             DravaDorPlayers players = new DravaDorPlayers();
             screen.Init(players);
@@ -249,8 +249,8 @@ namespace Defense.Tests
         [Fact]
         public void PostProcessPassHandsTheMapsToTheEffectAndRestoresTheTarget()
         {
-            GraphicsDevice device;
-            ContentManager content = NewContent(out device);
+            GraphicsDevice device = new GraphicsDevice(800, 600);
+            ContentManager content = TestGame.NewContent(device);
             TestScreen screen = new TestScreen(device, content);
             Effect effect = content.Load<Effect>(@"Shaders\SpecialEffects");
             RenderTarget2D dest = new RenderTarget2D(device, 640, 360, 1, SurfaceFormat.Color);
@@ -311,16 +311,6 @@ namespace Defense.Tests
             {
                 Worlds.Add((Matrix)TestGame.Parameter(effect, "matWorld"));
             }
-        }
-
-        /// <summary>A stand-in device (800x600) and a content manager on the copied Content folder.</summary>
-        private static ContentManager NewContent(out GraphicsDevice device)
-        {
-            Game game = new Game();
-            GraphicsDeviceManager graphics = new GraphicsDeviceManager(game);
-            graphics.ApplyChanges();
-            device = graphics.GraphicsDevice;
-            return new ContentManager(game.Services, "Content");
         }
 
         /// <summary>Leaves the four pads connected with nothing pressed, as the other tests expect.</summary>

@@ -115,10 +115,15 @@ namespace Defense.Tests
             Frames(2);
         }
 
-        /// <summary>An effect from the copied Content folder, for a stand-in device made by a test.</summary>
+        /// <summary>The copied Content folder, for a stand-in device made by a test.</summary>
+        public static ContentManager NewContent(GraphicsDevice device)
+        {
+            return new ContentManager(new DeviceService { GraphicsDevice = device }, "Content");
+        }
+
         public static Effect NewEffect(GraphicsDevice device)
         {
-            return new ContentManager(new DeviceService { GraphicsDevice = device }, "Content").Load<Effect>("Shaders\\normalmapping");
+            return NewContent(device).Load<Effect>("Shaders\\normalmapping");
         }
 
         /// <summary>The last value the library set on the effect's parameter.</summary>

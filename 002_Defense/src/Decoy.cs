@@ -167,23 +167,26 @@ namespace Defense
             if (groundSensor.Hit)
             {
                 int c = 0;
-                position.Y = 0.0f;
+                float y = 0.0f;
 
                 for (int s = 0; s < sensors.Count; ++s)
                 {
                     Sensor sensor = sensors[s];
 
                     // Averages only terrain hits; if the ground sensor hit something other than
-                    // terrain, c stays 0 and the division yields NaN or infinity.
+                    // terrain, c stays 0 and the decoy keeps its height.
                     if (sensor.Hit && sensor.Who is HeightMapEnvironment)
                     {
-                        position.Y += sensor.Result.Y;
+                        y += sensor.Result.Y;
                         c++;
                     }
                 }
 
                 velocity.Y = 0.0f;
-                position.Y /= c;
+                if (c > 0)
+                {
+                    position.Y = y / c;
+                }
             }
             else
             {

@@ -382,10 +382,11 @@ namespace Defense
             // prevent this being crossed
             Vector3 sphereCenterPlanar = sphere.Center;
             sphereCenterPlanar.Y = 0;
-            // A sphere is pushed back once its centre, flattened onto the ground plane, is within
-            // its own radius of the 300-unit ring. With radius 20, a centre 285 from the origin
-            // gets a contact on the ring at 300 with a normal pointing toward the centre.
-            if (sphereCenterPlanar.Length() >= 300 - sphere.Radius)             
+            // A sphere is pushed back once its centre, flattened onto the ground plane, is inside
+            // the 300-unit ring and within its own radius of it. With radius 20, a centre 285 from
+            // the origin gets a contact on the ring at 300 with a normal pointing toward the
+            // centre. A centre outside the ring gets none, so bodies from outside walk in.
+            if (sphereCenterPlanar.Length() >= 300 - sphere.Radius && sphereCenterPlanar.Length() < 300)             
             {
                 collisionContactPoints.Add(new ContactPoint(Vector3.Normalize(sphereCenterPlanar) * 300, -Vector3.Normalize(sphereCenterPlanar)));
             }

@@ -156,20 +156,23 @@ namespace Defense
 			if (groundSensor.Hit)
 			{
 				int c_count = 0;
-				position.Y = 0;
+				float y = 0;
 				for (int c = 0; c < sensors.Count; c++)
 				{
 					Sensor sensor = sensors[c];
 					// Only terrain hits count toward height; if groundSensor hits something else,
-					// the count is zero and the divide gives NaN.
+					// the count is zero and the height is kept.
 					if (sensor.Hit && sensor.Who is HeightMapEnvironment)
 					{
-						position.Y += sensor.Result.Y;
+						y += sensor.Result.Y;
 						c_count++;
 					}
 				}
 				velocity.Y = 0;
-				position.Y /= c_count;
+				if (c_count > 0)
+				{
+					position.Y = y / c_count;
+				}
 			}
 			else
 			{

@@ -218,7 +218,7 @@ namespace Defense {
 
             if (groundSensor.Hit) {
                 int cnt = 0;
-                position.Y = 0;
+                float y = 0;
 
                 for (int i = 0; i < sensors.Count; i++) {
                     Sensor sensor = (Sensor)sensors[i];
@@ -226,15 +226,17 @@ namespace Defense {
                     // The gun sensor is excluded so a laser hitting the terrain does not pull the
                     // turret's height toward the impact point.
                     if (sensor.Hit && sensor.Who is HeightMapEnvironment && sensor != gunSensor) {
-                        position.Y += sensor.Result.Y;
+                        y += sensor.Result.Y;
                         cnt++;
                     }
                 }
 
                 velocity.Y = 0;
                 // cnt is at least 1 only if the ground sensor hit the height map; if the hit was
-                // another object, cnt stays 0 and the division yields a non-finite height.
-                position.Y = position.Y / cnt;
+                // another object, cnt stays 0 and the turret keeps its height.
+                if (cnt > 0) {
+                    position.Y = y / cnt;
+                }
             }
             else {
                 // With no ground under it the turret loses all energy and dies on the next Update.

@@ -15,23 +15,14 @@ namespace Defense.Tests
         static string S(Vector3 v) { return string.Format("({0:0.0},{1:0.0},{2:0.0})", v.X, v.Y, v.Z); }
 
         /// <summary>
-        /// Player one's game with flat snow under the arena, as
-        /// the real height map gives (the blank one has none), and the spawner held back, so only
+        /// Player one's game with flat snow under the arena and the spawner held back, so only
         /// the enemies a test places are in play.
         /// </summary>
         static MainScreen Start(TestGame game)
         {
             XNAHelper.SeedRandom(6);
             MainScreen screen = game.StartGame(1);
-            ArticulatedModel snow = EntityFactory.Instance.GetModel("Snow");
-            TestGame.SetField(snow, "min", new Vector3(-300, 0, -300));
-            TestGame.SetField(snow, "max", new Vector3(300, 0, 300));
-            Color[] flat = new Color[256 * 256];
-            for (int i = 0; i < flat.Length; i++)
-            {
-                flat[i] = new Color((byte)128, (byte)128, (byte)255, (byte)8);
-            }
-            ((RenderTarget2D)TestGame.Field(MainScreen.snowfield, "normalMap")).GetTexture().SetData(flat);
+            game.LayGround();
             game.HoldWaves();
             game.ClearEnemies();
             game.Frames(13);
@@ -131,10 +122,15 @@ namespace Defense.Tests
             game.Frames(60);
             Hold(game, "1 RightShoulder", 2);
             Assert.Single(Entities(screen).OfType<Turret>());
-            Enemy enemy = Place(screen, turret.Position + new Vector3(0, 0, 60), 1);
-            game.Frames(15);
-            Assert.True(enemy.IsDead);
-            Assert.True(tank.score >= 50);
+            // One ahead of it and one to its side, each killed by its laser, which scores.
+            foreach (Vector3 offset in new[] { new Vector3(0, 0, 60), new Vector3(-80, 0, 0) })
+            {
+                float score = tank.score;
+                Enemy enemy = Place(screen, turret.Position + offset, 1);
+                game.Frames(15);
+                Assert.True(enemy.IsDead, S(offset));
+                Assert.True(tank.score >= score + 50, S(offset));
+            }
             // A lost turret keeps its slot for its wait, then the slot returns.
             turret.energy = 0;
             game.Frames(2);
@@ -146,6 +142,34 @@ namespace Defense.Tests
             game.Frames(20);
             Hold(game, "1 RightShoulder", 2);
             Assert.Single(Entities(screen).OfType<Turret>());
+            game.Unload();
+        }
+
+        [Fact]
+        public void ATurretAndADecoyPlacedSideBySideOrOverTheCoreAllKeepTheirHeight()
+        {
+            TestGame game = new TestGame();
+            MainScreen screen = Start(game);
+            Hold(game, "1 RightShoulder", 2);
+            Hold(game, "1 LeftShoulder", 2);
+            game.Frames(30);
+            Turret turret = Assert.Single(Entities(screen).OfType<Turret>());
+            Decoy decoy = Assert.Single(Entities(screen).OfType<Decoy>());
+            Assert.InRange(turret.Position.Y, -1, 1);
+            Assert.InRange(decoy.Position.Y, -1, 1);
+            Assert.Empty(Tank(screen).turretWaitList);
+            // A second turret, as a drop gives, placed over the core's centre: the core keeps its
+            // height too.
+            Core core = (Core)TestGame.Field(screen, "core");
+            float coreHeight = core.Position.Y;
+            Tank(screen).turretCount = 2;
+            game.Frames(120);
+            Tank(screen).Position = core.Position + new Vector3(0, 0, 38);
+            Tank(screen).Orientation = Matrix.Identity;
+            Hold(game, "1 RightShoulder", 2);
+            game.Frames(10);
+            Assert.Equal(2, Entities(screen).OfType<Turret>().Count());
+            Assert.Equal(coreHeight, core.Position.Y);
             game.Unload();
         }
 
@@ -292,7 +316,7 @@ namespace Defense.Tests
             Vehicle tank = Tank(screen);
             // Facing +X at the west wall, so the turret stands behind the tank, outside the circle,
             // and aims at a spinner (targeted however far out it is) beside it, along a line that
-            // passes the circle.
+            // misses the circle: the beam stops at the spinner.
             Hold(game, "1 LeftStick=-1,0", 20);
             tank.Position = new Vector3(-285, tank.Position.Y, 0);
             Hold(game, "1 RightShoulder", 2);
@@ -304,8 +328,9 @@ namespace Defense.Tests
             spawn.Spawn().Add(spinner);
             game.Frames(5);
             float length = (float)TestGame.Field(turret, "laserShowLength");
-            Assert.False(float.IsNaN(length));
-            Assert.Equal(1000, length);
+            Sensor gun = (Sensor)TestGame.Field(turret, "gunSensor");
+            Assert.Same(spinner, gun.Who);
+            Assert.Equal(gun.Distance, length);
             game.Unload();
         }
 

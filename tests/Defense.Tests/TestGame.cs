@@ -105,6 +105,20 @@ namespace Defense.Tests
             SetField(spawn, "waveSpawnCount", -1);
         }
 
+        /// <summary>Flat snow under the arena, as the real height map gives (the blank one has none).</summary>
+        public void LayGround()
+        {
+            ArticulatedModel snow = EntityFactory.Instance.GetModel("Snow");
+            SetField(snow, "min", new Vector3(-300, 0, -300));
+            SetField(snow, "max", new Vector3(300, 0, 300));
+            Color[] flat = new Color[256 * 256];
+            for (int i = 0; i < flat.Length; i++)
+            {
+                flat[i] = new Color((byte)128, (byte)128, (byte)255, (byte)8);
+            }
+            ((RenderTarget2D)Field(MainScreen.snowfield, "normalMap")).GetTexture().SetData(flat);
+        }
+
         /// <summary>Marks every enemy dead, and lets MainScreen take them out.</summary>
         public void ClearEnemies()
         {

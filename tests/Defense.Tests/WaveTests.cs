@@ -252,13 +252,50 @@ namespace Defense.Tests
         }
 
         [Fact]
+        public void TheSpawnersBasicEnemiesComeInFromTheirSpawnPointsAndReachTheCore()
+        {
+            TestGame game = new TestGame();
+            MainScreen screen = Start(game, 1);
+            game.LayGround();
+            EnemySpawn spawn = Get<EnemySpawn>(screen, "enemySpawn");
+            Core core = Get<Core>(screen, "core");
+            List<IEntity> badGuys = Get<List<IEntity>>(screen, "badGuys");
+            for (int i = 0; i < 60 && badGuys.Count == 0; i++)
+            {
+                game.Frame();
+            }
+            IEntity first = Assert.IsType<Enemy>(badGuys[0]);
+            Assert.True(HorizontalDistance(first.Position, Vector3.Zero) > 300);
+            for (int i = 0; i < 600 && !first.IsDead; i++)
+            {
+                game.Frame();
+            }
+            // It blew itself up on the core.
+            Assert.True(first.IsDead);
+            Assert.True(HorizontalDistance(first.Position, core.Position) < core.Radius + ((RigidBody)first).Radius + 5);
+            Assert.True(core.energy < 100);
+            // The next waves start, as their enemies come in too.
+            for (int i = 0; i < 1200 && spawn.waveNumber < 3; i++)
+            {
+                game.Frame();
+            }
+            Assert.Equal(3, spawn.waveNumber);
+            game.Unload();
+        }
+
+        [Fact]
         public void TheArenaWallKeepsBodiesInsideTheRing()
         {
             TestGame game = new TestGame();
             MainScreen screen = Start(game, 1);
+            game.LayGround();
             game.ClearEnemies();
             game.HoldWaves();
             IEntity enemy = SpawnOne(game, screen, 0, 1);
+            // From its spawn point outside the ring, it walks in through the wall.
+            Assert.True(HorizontalDistance(enemy.Position, Vector3.Zero) > 300);
+            game.Frames(120);
+            Assert.True(HorizontalDistance(enemy.Position, Vector3.Zero) < 300 - ((RigidBody)enemy).Radius);
             ((RigidBody)enemy).Position = new Vector3(200, 0, -200);
             ((RigidBody)enemy).Velocity = new Vector3(100, 0, -100);
             float farthest = 0;

@@ -583,9 +583,9 @@ namespace ZalteRo
                 for (int i = 0; i < bones.Count; i++)
                 {
                     ArticulatedBone bone = bones[i];
-                    // Uses the cached frameID, so it reflects the pose from the most recent
-                    // SetBones call.
-                    output.Add(bone.BindPose * bone.GetBone(frameID));
+                    // Uses the id of the most recent SetBones call (frameID has since moved on),
+                    // so it reflects that pose and leaves the next id uncached.
+                    output.Add(bone.BindPose * bone.GetBone(frameID - 1));
                 }
                 return output;
             }

@@ -827,7 +827,7 @@ namespace ZalteRo
 				if (line == null) break;
 				line = line.Trim();
 				//Indexes
-				if ((line.StartsWith("Indexes:") && line.Contains(",")) || (act == "Indexes" && line.StartsWith(",")))
+				if (line.StartsWith("Indexes:") || (act == "Indexes" && line.StartsWith(",")))
 				{
 					act = "Indexes";
 					string data = line.Replace(act + ":", "").Trim().TrimStart(",".ToCharArray());
@@ -842,7 +842,7 @@ namespace ZalteRo
 				}
 
 				//weights
-				if ((line.StartsWith("Weights:") && line.Contains(",")) || (act == "Weights" && line.StartsWith(",")))
+				if (line.StartsWith("Weights:") || (act == "Weights" && line.StartsWith(",")))
 				{
 					act = "Weights";
 					string data = line.Replace(act + ":", "").Trim().TrimStart(",".ToCharArray());

@@ -135,6 +135,10 @@ namespace ZalteRo
             {
                 // Get the pair objects to test
                 IRigidBodyPair objectPair = pairList[i];
+                // The narrow phase puts the simpler body first and gives normals from its side,
+                // so the pair is taken in that order too.
+                if (objectPair[0].NarrowPhaseDepth > objectPair[1].NarrowPhaseDepth)
+                    objectPair = new IRigidBodyPair(objectPair[1], objectPair[0]);
 
                 // Test collision. NOTE: Object order is important.
                 List<ContactPoint> midContactPoints = TestNarrowPhase(objectPair[0], objectPair[1], time);
@@ -199,9 +203,11 @@ namespace ZalteRo
                         }
                     }
 
-                    // Add the nearest hit to the dictionary.
+                    // Add the nearest hit to the dictionary. Its distance is to the broad volume
+                    // only, so the exact tests below start again from the sensor's range.
                     if (shortestBody != null)
                         possibleHits.Add(shortestBody, shortest);
+                    shortest = sensor.Range;
 
                     // Run through the dictionary for accurate collision-type behavior
                     foreach (IRigidBody hit in possibleHits.Keys)

@@ -54,8 +54,9 @@ namespace ZalteRo
         /// <param name="frustum">The BoundingFrustum with which to cull out tiles not in view</param>
         public void Render(GraphicsDevice device, Effect effect, BoundingFrustum frustum)
         {
-            // The grid is centred on the world origin, so with the default 16 by 16 tiles of 300
-            // units, tile (0,0) sits at (-2400, 0, -2400) and tile (15,15) at (2100, 0, 2100).
+            // The grid is centred half a tile before the world origin, so with the default 16 by
+            // 16 tiles of 300 units, tile (0,0) sits at (-2400, 0, -2400) and tile (15,15) at
+            // (2100, 0, 2100).
             for (int I = 0; I < width; I++)
                 for (int J = 0; J < height; J++)
                     if (tileMap[I, J] >= 0)
@@ -119,7 +120,7 @@ namespace ZalteRo
         private float PosX(int I)
         {
             // Returns the coordinate of the tile's index point, shifted by half the grid width so
-            // the grid is centred on zero.
+            // tile width/2 sits at zero.
             return (I - width * 0.5f) * tileSize;
         }
 
@@ -437,7 +438,9 @@ namespace ZalteRo
         {
             // The query ID is only recorded; the volume does not depend on it.
             this.lastQueryID = queryID;
-            boundingSphere.Center = position;
+            // Tiles are centred at (I - width/2) * tileSize, so the grid's centre lies half a tile
+            // before position on X and Z.
+            boundingSphere.Center = position - new Vector3(tileSize, 0, tileSize) * 0.5f;
             // The radius is half the diagonal of the whole grid, so it encloses every tile: for 16
             // by 16 tiles of 300 that is sqrt(2400² + 2400²), about 3394.1.
             boundingSphere.Radius = (float)(Math.Sqrt(Math.Pow(width * tileSize * 0.5, 2.0) + Math.Pow(height * tileSize * 0.5, 2.0)));

@@ -78,9 +78,9 @@ namespace ZalteRo
         public static float Random(float center, float range, float doublesided)
         {
             // With doublesided 1 the result is center ± range/2. With 0 it is
-            // center..center+range. Any value outside center ± range falls back to center.
+            // center..center+range. Any value outside center ± |range| falls back to center.
             float value = (float)rand.NextDouble() * range + center - (range / 2) * doublesided;
-            if (value > center + range || value < center - range)
+            if (Math.Abs(value - center) > Math.Abs(range))
                 value = center;
             return value;
         }

@@ -102,6 +102,22 @@ namespace Defense.Tests
             Assert.Same(ground, ball.Sensors[0].Who);
             Assert.Equal(0.8f, ball.Sensors[0].Distance, 4);
             Assert.Equal(Vector3.Up, ball.Sensors[0].Normal);
+
+            // Moving and added before the ball, the floor still gives the ball an upward normal;
+            // a sensor starting above the floor's box finds the floor itself, 3 below.
+            PolygonalRigidBody raft = new PolygonalRigidBody(floor) { IsStatic = false };
+            ball = new RigidBody(1) { Position = new Vector3(-1, -0.2f, 1), Velocity = new Vector3(0, -1, 0) };
+            RigidBody lookout = new RigidBody(1) { Position = new Vector3(1, 2, -1) };
+            lookout.Sensors.Add(new Sensor { Ray = new Ray(Vector3.Zero, Vector3.Down), Range = 10 });
+            simulation = new PhysicsSimulation { Gravity = Vector3.Zero };
+            simulation.Add(raft);
+            simulation.Add(ball);
+            simulation.Add(lookout);
+            simulation.Update(0.1f);
+            Assert.Equal(1, Assert.Single(ball.ContactPoints).Normal.Y, 4);
+            Assert.Equal(0, ball.Velocity.Y, 4);
+            Assert.Same(raft, lookout.Sensors[0].Who);
+            Assert.Equal(3, lookout.Sensors[0].Distance, 4);
         }
 
         [Fact]
@@ -175,6 +191,12 @@ namespace Defense.Tests
                 Assert.NotEmpty(ball.ContactPoints);
                 Assert.All(ball.ContactPoints, c => Assert.Same(world, c.Who));
                 Assert.Equal(0, ball.Velocity.Y, 4);
+                // Over the outer corner of tile (0,0), a ball is still met by the world's sphere.
+                RigidBody outer = new RigidBody(1) { Position = new Vector3(-390, 0.5f, -390) };
+                simulation.Add(outer);
+                simulation.Update(0.1f);
+                Assert.NotEmpty(outer.ContactPoints);
+                Assert.Equal(0, outer.Velocity.Y, 4);
             }
             finally
             {

@@ -427,15 +427,19 @@ namespace Defense.Tests
             Effect effect = TestGame.NewEffect(device);
 
             // Random numbers: centre +- range/2 when double-sided, centre to centre + range when
-            // not; min to max (max left out); the same seed gives the same numbers.
+            // not (back from centre for a negative range); min to max (max left out); the same
+            // seed gives the same numbers.
             XNAHelper.SeedRandom(5);
             float[] sided = Enumerable.Range(0, 200).Select(i => XNAHelper.Random(10, 4, 1)).ToArray();
             float[] onward = Enumerable.Range(0, 200).Select(i => XNAHelper.Random(10, 4, 0)).ToArray();
+            float[] back = Enumerable.Range(0, 200).Select(i => XNAHelper.Random(10, -4, 0)).ToArray();
             int[] whole = Enumerable.Range(0, 200).Select(i => XNAHelper.Random(2, 5)).ToArray();
             Assert.InRange(sided.Min(), 8f, 9f);
             Assert.InRange(sided.Max(), 11f, 12f);
             Assert.InRange(onward.Min(), 10f, 11f);
             Assert.InRange(onward.Max(), 13f, 14f);
+            Assert.InRange(back.Min(), 6f, 7f);
+            Assert.InRange(back.Max(), 9f, 10f);
             Assert.Equal(new[] { 2, 3, 4 }, whole.Distinct().OrderBy(i => i));
             Assert.Equal(7, XNAHelper.Random(7, 7));
             Assert.InRange(XNAHelper.Random(2f, 3f), 2f, 3f);

@@ -55,9 +55,10 @@ namespace Defense.Tests
             Assert.Equal(new Vector4(4, 2, -4, 1), vertices[2].p);
             Assert.Equal(new Vector3(0, 1, 0), vertices[2].n);
             Assert.Equal(new Vector2(1, -1), vertices[2].uv);
-            // Vertex 2 is shared half and half by root (0) and tail (1); vertex 3 is tail's alone.
+            // Vertex 2 is weighted 0.6 by root (0), whose cluster holds it alone, and 0.4 by tail
+            // (1); vertex 3 is tail's alone.
             Assert.Equal(new Vector4(0, 1, 0, 0), vertices[2].bones);
-            Assert.Equal(new Vector4(0.5f, 0.5f, 0, 0), vertices[2].w);
+            Assert.Equal(new Vector4(0.6f, 0.4f, 0, 0), vertices[2].w);
             Assert.Equal(new Vector4(1, 0, 0, 0), vertices[5].bones);
             Assert.Equal(new Vector4(1, 0, 0, 0), vertices[5].w);
 
@@ -75,6 +76,13 @@ namespace Defense.Tests
             // The model's own bones did not move with the copies.
             model.SetBones(effect);
             Assert.Equal(Matrix.Identity, BoneMatrix()[1]);
+            // Markers show the pose last uploaded, and the next upload still takes a new pose.
+            model.Bones[0].Set(Matrix.CreateTranslation(0, 0, 2));
+            model.SetBones(effect);
+            TestGame.AssertNear(new Vector3(0, 2, 0), model.Markers[0].Translation);
+            model.Bones[0].Set(Matrix.CreateTranslation(0, 0, 7));
+            model.SetBones(effect);
+            TestGame.AssertNear(new Vector3(0, 7, 0), BoneMatrix()[0].Translation);
         }
 
         // ---- FBX animation ----
@@ -301,7 +309,7 @@ namespace Defense.Tests
                 "\t\tLayerElementUV: 0 {\n\t\t\tUV: 0,0,1,0,1,1,0,1\n\t\t}\n\t}\n" +
                 limb("root") + limb("tail") +
                 "\tDeformer: \"Deformer::Skin body\", \"Skin\" {\n\t\tVersion: 101\n\t}\n" +
-                cluster("tail", "2,3", "0.5,1", "0,0,3") + cluster("root", "0,1,2", "1,1,0.5", "0,0,0") +
+                cluster("tail", "0,1,2,3", "1,1,0.4,1", "0,0,3") + cluster("root", "2", "0.6", "0,0,0") +
                 "}\nConnections:  {\n" +
                 "\tConnect: \"OO\", \"Model::tail\", \"Model::root\"\n" +
                 "\tConnect: \"OO\", \"Deformer::Skin body\", \"Model::body\"\n" +

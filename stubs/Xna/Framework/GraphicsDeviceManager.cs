@@ -18,7 +18,6 @@ namespace Microsoft.Xna.Framework
         public static readonly int DefaultBackBufferWidth = 800;
         public static readonly int DefaultBackBufferHeight = 600;
 
-        private readonly Game game;
         private GraphicsDevice device;
         private int deviceWidth, deviceHeight;
 
@@ -26,7 +25,6 @@ namespace Microsoft.Xna.Framework
         {
             if (game == null)
                 throw new ArgumentNullException("game");
-            this.game = game;
             PreferredBackBufferWidth = DefaultBackBufferWidth;
             PreferredBackBufferHeight = DefaultBackBufferHeight;
             PreferredBackBufferFormat = SurfaceFormat.Color;

@@ -209,7 +209,7 @@ namespace Defense.Tests
         public void CollisionModelAnswersRayClosestSweepAndProximity()
         {
             // One triangle in the z = 0 plane, facing +Z, with its v0-v1 edge low in Y and v2 high.
-            string file = WriteModel(new Vector3(-19, -19, 0), new Vector3(19, -19, 0), new Vector3(0, 19, 0), 20);
+            string file = ModelTests.WriteSkinnedModel(Path.GetTempFileName(), new Vector3(-19, -19, 0), new Vector3(19, -19, 0), new Vector3(0, 19, 0));
             try
             {
                 CollisionModel model = new CollisionModel(file, 1);
@@ -238,7 +238,7 @@ namespace Defense.Tests
         [Fact]
         public void AnimatedCollisionModelIsHitWhereThePoseMovesIt()
         {
-            string file = WriteModel(new Vector3(-19, -19, 0), new Vector3(19, -19, 0), new Vector3(0, 19, 0), 20);
+            string file = ModelTests.WriteSkinnedModel(Path.GetTempFileName(), new Vector3(-19, -19, 0), new Vector3(19, -19, 0), new Vector3(0, 19, 0));
             try
             {
                 AnimatedCollisionModel model = new AnimatedCollisionModel(file);
@@ -423,34 +423,6 @@ namespace Defense.Tests
                 "\t\t\tProperty: \"Lcl Rotation\", \"Lcl Rotation\", \"A+\",0,0,0\n" +
                 "\t\t\tProperty: \"Lcl Scaling\", \"Lcl Scaling\", \"A+\",1,1,1\n\t\t}\n" +
                 "\t\tVertices: " + vertices + "\n\t\tPolygonVertexIndex: " + indices + "\n\t\tNormals: 0,0,1\n\t}\n}\nConnections:  {\n}\n");
-        }
-
-        /// <summary>
-        /// A binary skinned model (bounds, face and vertex counts, faces, vertices) of one triangle
-        /// whose corners follow bone 0 with full weight.
-        /// </summary>
-        private static string WriteModel(Vector3 p0, Vector3 p1, Vector3 p2, float bound)
-        {
-            string file = Path.Combine(Path.GetTempPath(), "engine-" + Guid.NewGuid().ToString("N") + ".mdl");
-            using (BinaryWriter writer = new BinaryWriter(File.Create(file)))
-            {
-                Action<float, float, float> vector = (x, y, z) => { writer.Write(x); writer.Write(y); writer.Write(z); };
-                vector(-bound, -bound, -bound);
-                vector(bound, bound, bound);
-                writer.Write(1);
-                writer.Write(3);
-                writer.Write(0); writer.Write(1); writer.Write(2);
-                for (int i = 0; i < 3; i++) vector(0, 0, 0);
-                writer.Write(0);
-                foreach (Vector3 p in new[] { p0, p1, p2 })
-                {
-                    vector(p.X, p.Y, p.Z);
-                    for (int i = 0; i < 4; i++) vector(0, 0, 0);
-                    writer.Write(1f); writer.Write(0f); writer.Write(0f); writer.Write(0f);
-                    for (int i = 0; i < 4; i++) writer.Write(0);
-                }
-            }
-            return file;
         }
     }
 }

@@ -206,9 +206,9 @@ namespace Defense.Tests
             // Binary format, morphed: channel 17 wraps to 1 and holds target minus base per corner;
             // its weight goes to the shader, and every stream is let go after the draw.
             Vector3 a = new Vector3(-19, -19, 0), b = new Vector3(19, -19, 0), c = new Vector3(0, 19, 0);
-            MorphSkinnedModel morph = new MorphSkinnedModel(WriteSkinnedModel("base.mdl", a, b, c));
+            MorphSkinnedModel morph = new MorphSkinnedModel(WriteSkinnedModel(Path.Combine(folder, "base.mdl"), a, b, c));
             morph.CreateVertexBuffer(device);
-            morph.SetMorphChannel(device, new SkinnedModel(WriteSkinnedModel("morphed.mdl", a, b + new Vector3(0, 0, 2), c)), 17);
+            morph.SetMorphChannel(device, new SkinnedModel(WriteSkinnedModel(Path.Combine(folder, "morphed.mdl"), a, b + new Vector3(0, 0, 2), c)), 17);
             morph.SetMorphValue(17, 0.5f);
             morph.Render(device, effect);
             Assert.Equal(new[] { 0.5f, 0, 0, 0 }, (float[])TestGame.Parameter(effect, "Morph"));
@@ -226,7 +226,7 @@ namespace Defense.Tests
             sink.ApplytoShader(effect, time);
             Assert.Equal(24, BoneMatrix().Length);
             TestGame.AssertNear(new Vector3(0, 0, -1), BoneMatrix()[0].Translation);
-            AnimatedCollisionModel plate = new AnimatedCollisionModel(WriteSkinnedModel("plate.mdl", a, b, c));
+            AnimatedCollisionModel plate = new AnimatedCollisionModel(WriteSkinnedModel(Path.Combine(folder, "plate.mdl"), a, b, c));
             Vector3 velocity;
             Assert.True(plate.GetSphereIntersect(sink, time, new Vector3(0, 0, 5), Vector3.Forward, 1, out distance, out hit, out velocity));
             Assert.Equal(6, distance, 3);
@@ -324,9 +324,8 @@ namespace Defense.Tests
         /// A binary skinned model (bounds, face and vertex counts, faces, vertices) of one
         /// material-1 triangle whose corners follow bone 0 with full weight.
         /// </summary>
-        private string WriteSkinnedModel(string name, params Vector3[] corners)
+        internal static string WriteSkinnedModel(string file, params Vector3[] corners)
         {
-            string file = Path.Combine(folder, name);
             using (BinaryWriter writer = new BinaryWriter(File.Create(file)))
             {
                 WriteVector(writer, new Vector3(-20));

@@ -50,20 +50,13 @@ namespace Defense.Tests
             return enemy;
         }
 
-        static void Hold(TestGame game, string pad, int frames)
-        {
-            GamePad.Feed(pad);
-            game.Frames(frames);
-            GamePad.Feed(pad.Split(' ')[0]);
-        }
-
         [Fact]
         public void LeftStickTurnsTheTankTowardItAndDrivesIt()
         {
             TestGame game = new TestGame();
             Vehicle tank = Tank(Start(game));
             Vector3 start = tank.Position;
-            Hold(game, "1 LeftStick=1,0", 30);
+            game.Hold("1 LeftStick=1,0", 30);
             // Stick right is world -X, as seen from the play camera behind the arena.
             Assert.True(Vector3.Dot(tank.Orientation.Backward, Vector3.Left) > 0.99f);
             Assert.True(start.X - tank.Position.X > 30, S(tank.Position));
@@ -81,7 +74,7 @@ namespace Defense.Tests
             // The camera looks along +Z, so the stick's right is the world's -X.
             Enemy right = Place(screen, tank.Position + new Vector3(-60, 0, 0), 1.5f);
             game.Frames(2);
-            Hold(game, "1 RightStick=1,0", 30);
+            game.Hold("1 RightStick=1,0", 30);
             Assert.True(right.IsDead);
             Assert.DoesNotContain(right, Entities(screen));
             Assert.False(ahead.IsDead);
@@ -99,7 +92,7 @@ namespace Defense.Tests
             tank.Position = core.Position + new Vector3(0, 0, -120);
             game.Frame();
             core.energy = 50;
-            Hold(game, "1 LeftTrigger=1", 1);
+            game.Hold("1 LeftTrigger=1", 1);
             Assert.Single(Entities(screen).OfType<Weapon>());
             game.Frames(15);
             Assert.True(core.energy > 50.4f);
@@ -114,13 +107,13 @@ namespace Defense.Tests
             MainScreen screen = Start(game);
             Vehicle tank = Tank(screen);
             // Turned to face -Z, so the turret stands on the +Z side, where its gun looks.
-            Hold(game, "1 LeftStick=0,-1", 30);
-            Hold(game, "1 RightShoulder", 2);
+            game.Hold("1 LeftStick=0,-1", 30);
+            game.Hold("1 RightShoulder", 2);
             Turret turret = Assert.Single(Entities(screen).OfType<Turret>());
             Assert.Same(turret, Assert.Single(tank.turretList));
             Assert.Contains(turret, (List<IEntity>)TestGame.Field(screen, "goodGuys"));
             game.Frames(60);
-            Hold(game, "1 RightShoulder", 2);
+            game.Hold("1 RightShoulder", 2);
             Assert.Single(Entities(screen).OfType<Turret>());
             // One ahead of it and one to its side, each killed by its laser, which scores.
             foreach (Vector3 offset in new[] { new Vector3(0, 0, 60), new Vector3(-80, 0, 0) })
@@ -136,11 +129,11 @@ namespace Defense.Tests
             game.Frames(2);
             Assert.Empty(Entities(screen).OfType<Turret>());
             Assert.Single(tank.turretWaitList);
-            Hold(game, "1 RightShoulder", 2);
+            game.Hold("1 RightShoulder", 2);
             Assert.Empty(Entities(screen).OfType<Turret>());
             tank.turretWaitList[0] = 0.5f;
             game.Frames(20);
-            Hold(game, "1 RightShoulder", 2);
+            game.Hold("1 RightShoulder", 2);
             Assert.Single(Entities(screen).OfType<Turret>());
             game.Unload();
         }
@@ -150,8 +143,8 @@ namespace Defense.Tests
         {
             TestGame game = new TestGame();
             MainScreen screen = Start(game);
-            Hold(game, "1 RightShoulder", 2);
-            Hold(game, "1 LeftShoulder", 2);
+            game.Hold("1 RightShoulder", 2);
+            game.Hold("1 LeftShoulder", 2);
             game.Frames(30);
             Turret turret = Assert.Single(Entities(screen).OfType<Turret>());
             Decoy decoy = Assert.Single(Entities(screen).OfType<Decoy>());
@@ -166,7 +159,7 @@ namespace Defense.Tests
             game.Frames(120);
             Tank(screen).Position = core.Position + new Vector3(0, 0, 38);
             Tank(screen).Orientation = Matrix.Identity;
-            Hold(game, "1 RightShoulder", 2);
+            game.Hold("1 RightShoulder", 2);
             game.Frames(10);
             Assert.Equal(2, Entities(screen).OfType<Turret>().Count());
             Assert.Equal(coreHeight, core.Position.Y);
@@ -180,7 +173,7 @@ namespace Defense.Tests
             MainScreen screen = Start(game);
             Vehicle tank = Tank(screen);
             tank.threat = 300;
-            Hold(game, "1 LeftShoulder", 2);
+            game.Hold("1 LeftShoulder", 2);
             Decoy decoy = Assert.Single(Entities(screen).OfType<Decoy>());
             Assert.Equal(5300, decoy.baseThreat);
             Assert.Equal(0, tank.threat);
@@ -188,7 +181,7 @@ namespace Defense.Tests
             decoy.ReceiveDamage(Place(screen, Vector3.Zero, 1), 1000);
             game.Frames(65);
             Assert.Empty(Entities(screen).OfType<Decoy>());
-            Hold(game, "1 LeftShoulder", 2);
+            game.Hold("1 LeftShoulder", 2);
             Assert.Empty(Entities(screen).OfType<Decoy>());
             game.Unload();
         }
@@ -217,7 +210,7 @@ namespace Defense.Tests
             GamePad.Feed("1");
             Assert.NotNull(drop);
             float[] before = { tank.weaponStrength, tank.rateOfFire, tank.invincibilityTime, tank.turretStrength, tank.baitStrength, tank.turretCount, tank.maxEnergy };
-            Hold(game, "1 LeftStick=0,1", 20);
+            game.Hold("1 LeftStick=0,1", 20);
             Assert.True(drop.IsDead);
             float[] after = { tank.weaponStrength, tank.rateOfFire, tank.invincibilityTime, tank.turretStrength, tank.baitStrength, tank.turretCount, tank.maxEnergy };
             float[] bonus = { drop.weaponStrength, -drop.rateOfFire, drop.speed, drop.turretStrength, drop.baitStrength, drop.turretCount, drop.heal };
@@ -299,7 +292,7 @@ namespace Defense.Tests
             TestGame game = new TestGame();
             MainScreen screen = Start(game);
             Vehicle tank = Tank(screen);
-            Hold(game, "1 RightShoulder", 2);
+            game.Hold("1 RightShoulder", 2);
             Turret turret = Assert.Single(Entities(screen).OfType<Turret>());
             tank.Position = turret.Position + new Vector3(20, 0, 0);
             game.Frames(20);
@@ -317,9 +310,9 @@ namespace Defense.Tests
             // Facing +X at the west wall, so the turret stands behind the tank, outside the circle,
             // and aims at a spinner (targeted however far out it is) beside it, along a line that
             // misses the circle: the beam stops at the spinner.
-            Hold(game, "1 LeftStick=-1,0", 20);
+            game.Hold("1 LeftStick=-1,0", 20);
             tank.Position = new Vector3(-285, tank.Position.Y, 0);
-            Hold(game, "1 RightShoulder", 2);
+            game.Hold("1 RightShoulder", 2);
             Turret turret = Assert.Single(Entities(screen).OfType<Turret>());
             Assert.True(turret.Position.X < -310, S(turret.Position));
             EnemySpawn spawn = (EnemySpawn)TestGame.Field(screen, "enemySpawn");

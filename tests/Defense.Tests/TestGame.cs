@@ -56,10 +56,16 @@ namespace Defense.Tests
         /// <summary>Holds the pad state given for three frames, as a short press does, then releases the pad for one.</summary>
         public void Press(string line)
         {
-            GamePad.Feed(line);
-            Frames(3);
-            GamePad.Feed(line.Split(' ')[0]);
+            Hold(line, 3);
             Frame();
+        }
+
+        /// <summary>Holds the pad state given for the frames given, then releases the pad.</summary>
+        public void Hold(string line, int frames)
+        {
+            GamePad.Feed(line);
+            Frames(frames);
+            GamePad.Feed(line.Split(' ')[0]);
         }
 
         public void WaitForLoaders()

@@ -201,7 +201,6 @@ namespace Defense.Tests
         }
     
 
-        /// <summary>Stops the spawner: the wave in progress has nothing left to spawn.</summary>
         [Fact]
         public void ANewWaveWaitsForItsBossesItsEnemiesAndItsBudget()
         {
@@ -384,7 +383,6 @@ namespace Defense.Tests
                 screen.Draw(time);
             }
             return reach;
-            game.Unload();
         }
     
 

@@ -135,8 +135,8 @@ namespace ZalteRo
             {
                 // Get the pair objects to test
                 IRigidBodyPair objectPair = pairList[i];
-                // The narrow phase puts the simpler body first and gives normals from its side,
-                // so the pair is taken in that order too.
+                // Swap to ensure that 1 is always the simpler of the two (if not equal), as the
+                // narrow phase needs; its normals are then handed out in the same order.
                 if (objectPair[0].NarrowPhaseDepth > objectPair[1].NarrowPhaseDepth)
                     objectPair = new IRigidBodyPair(objectPair[1], objectPair[0]);
 
@@ -332,20 +332,13 @@ namespace ZalteRo
         }
 
         /// <summary>
-        /// The returned list is shared and reused by the next call.
+        /// The returned list is shared and reused by the next call. Body 1 must be the simpler of
+        /// the two (if not equal); the normals are given from its side.
         /// </summary>
         List<ContactPoint> TestNarrowPhase(IRigidBody rigidBody1, IRigidBody rigidBody2, float time)
         {
             // Run only if there exists a contact point
             contactPoints.Clear();
-
-            // Swap to ensure that 1 is always the simpler of the two (if not equal)
-            if (rigidBody1.NarrowPhaseDepth > rigidBody2.NarrowPhaseDepth)
-            {
-                IRigidBody tempBody = rigidBody2;
-                rigidBody2 = rigidBody1;
-                rigidBody1 = tempBody;
-            }
 
             CollisionDepth NPD1 = rigidBody1.NarrowPhaseDepth;
             CollisionDepth NPD2 = rigidBody2.NarrowPhaseDepth;

@@ -386,7 +386,8 @@ namespace Defense
             // the 300-unit ring and within its own radius of it. With radius 20, a centre 285 from
             // the origin gets a contact on the ring at 300 with a normal pointing toward the
             // centre. A centre outside the ring gets none, so bodies from outside walk in.
-            if (sphereCenterPlanar.Length() >= 300 - sphere.Radius && sphereCenterPlanar.Length() < 300)             
+            float planarDistance = sphereCenterPlanar.Length();
+            if (planarDistance >= 300 - sphere.Radius && planarDistance < 300)             
             {
                 collisionContactPoints.Add(new ContactPoint(Vector3.Normalize(sphereCenterPlanar) * 300, -Vector3.Normalize(sphereCenterPlanar)));
             }

@@ -31,22 +31,10 @@ namespace Microsoft.Xna.Framework
             set { M11 = value.X; M12 = value.Y; M13 = value.Z; }
         }
 
-        public Vector3 Left
-        {
-            get { return new Vector3(-M11, -M12, -M13); }
-            set { M11 = -value.X; M12 = -value.Y; M13 = -value.Z; }
-        }
-
         public Vector3 Up
         {
             get { return new Vector3(M21, M22, M23); }
             set { M21 = value.X; M22 = value.Y; M23 = value.Z; }
-        }
-
-        public Vector3 Down
-        {
-            get { return new Vector3(-M21, -M22, -M23); }
-            set { M21 = -value.X; M22 = -value.Y; M23 = -value.Z; }
         }
 
         public Vector3 Backward

@@ -384,9 +384,10 @@ namespace ZalteRo
         // Emit a block of text on the current position
         public void Add(CollisionModel collisionModel, Vector3 pos, Matrix dir, float speed, string text, DynamicParticleDescriptor desc)
         {
-            int _addNum = text.Length; ;
+            // Like a count request, text longer than the pool is clipped to Count letters.
+            int _addNum = Math.Min(text.Length, Count);
 
-            for (int j = 0; j < text.Length; j++)
+            for (int j = 0; j < _addNum; j++)
             {
                 Vector3 p = pos;
                 Vector3 v = dir.Up;

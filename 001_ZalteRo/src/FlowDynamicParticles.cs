@@ -220,6 +220,10 @@ namespace ZalteRo
             velocityTexture[0].DeInit();
             positionTexture[1].DeInit();
             velocityTexture[1].DeInit();
+            initialPos.Dispose();
+            initialV.Dispose();
+            VBO.Dispose();
+            VBODeclaration.Dispose();
         }
 
         /// <summary>

@@ -30,8 +30,9 @@ namespace ZalteRo
         public Instrument(ContentManager content, List<string> instrumentNames)
         {
             // Only the first name is used, as a directory; the list is replaced by every file in
-            // it, in the order the file system returns them.
+            // it, sorted by name so each level maps to the same sound everywhere.
             instrumentNames = Directory.GetFiles(instrumentNames[0]).ToList<string>();
+            instrumentNames.Sort(StringComparer.Ordinal);
 
             foreach (string f in instrumentNames)
             {

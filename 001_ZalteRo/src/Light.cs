@@ -307,12 +307,12 @@ namespace ZalteRo
                 for (int i = 0; i < lights.Length
                     && i < maxLights; i++)
                 {
-                    // A null entry ends the list early. nLights counts only the lights before it,
-                    // and slots at or past i keep their values from earlier calls.
+                    // A null entry keeps its slot, switched off, so the lights after it keep
+                    // theirs; nLights counts up to the last light.
                     if (lights[i] == null)
                     {
-                        nLights = i;
-                        break;
+                        actives[i] = 0;
+                        continue;
                     }
                     sources[i] = lights[i].lightSource;
 

@@ -27,6 +27,7 @@ namespace ZalteRo
             textureRowCount = rowCount;
             textureColumnCount = columnCount;
             this.texture = texture;
+            additive = desc.additive;
             // Each particle is drawn as two triangles of its own, so the buffer holds six vertices
             // per particle and nothing is shared through an index buffer.
             VBO = new VertexBuffer(device, typeof(ParticleVolumeVertex), this.Count * 6, BufferUsage.WriteOnly);

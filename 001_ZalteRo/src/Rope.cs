@@ -31,6 +31,8 @@ namespace ZalteRo
         public float flexConstant = 1000;
 
         public float maxAngle = 0.4f;
+
+        private VertexDeclaration declaration;
         #endregion
 
         #region Methods
@@ -71,13 +73,13 @@ namespace ZalteRo
                 if (i > 0)
                 {
                     float dist = Vector3.Distance(segments[i - 1].pos, segments[i].pos);
-                    // Only the backward link guards against NaN; the Normalize calls below give
-                    // NaN when two segments share one position.
                     if (float.IsNaN(dist))
                         dist = 0;
                     float desired = ((segments[i - 1].volumeSphereRadius * segmenttoSizeRatio) + (segments[i].volumeSphereRadius * segmenttoSizeRatio)) * 0.5f;
                     float diff = desired - dist;
-                    norm = Vector3.Normalize(segments[i - 1].pos - segments[i].pos);
+                    // Two segments on one position have no direction between them, so no force.
+                    if (dist > 0)
+                        norm = Vector3.Normalize(segments[i - 1].pos - segments[i].pos);
                     // Stretched links (diff below zero) pull segment i-1 toward i, and squeezed
                     // links push it away.
                     Vector3 move = -norm * diff * time * -springConstant;
@@ -88,7 +90,8 @@ namespace ZalteRo
                     float dist = Vector3.Distance(segments[i + 1].pos, segments[i].pos);
                     float desired = ((segments[i + 1].volumeSphereRadius * segmenttoSizeRatio) + (segments[i].volumeSphereRadius * segmenttoSizeRatio)) * 0.5f;
                     float diff = desired - dist;
-                    norm1 = Vector3.Normalize(segments[i + 1].pos - segments[i].pos);
+                    if (dist > 0)
+                        norm1 = Vector3.Normalize(segments[i + 1].pos - segments[i].pos);
                     Vector3 move = -norm1 * diff * time * -springConstant;
                     segments[i + 1].momentum += move;
                 }
@@ -176,7 +179,9 @@ namespace ZalteRo
                 counter++;
             }
 
-            device.VertexDeclaration = new VertexDeclaration(device, VertexPositionColor.VertexElements);
+            if (declaration == null)
+                declaration = new VertexDeclaration(device, VertexPositionColor.VertexElements);
+            device.VertexDeclaration = declaration;
             // Draws one line per entity, including the first, empty pair.
             device.DrawUserPrimitives(PrimitiveType.LineList, vert, 0, segments.Count);
         }

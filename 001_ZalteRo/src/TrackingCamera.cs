@@ -248,10 +248,8 @@ namespace ZalteRo
         {
             get
             {
-                Matrix radius = Matrix.CreateTranslation(position);
-                // Combines the view matrix with the camera translation instead of inverting the
-                // view.
-                return View * radius;
+                // The view is the inverse of the camera's world transform.
+                return Matrix.Invert(View);
             }
         }
 

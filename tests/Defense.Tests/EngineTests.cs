@@ -352,19 +352,28 @@ namespace Defense.Tests
         public void RopeBuiltFromAListPullsItsSegmentsTogether()
         {
             EntityList links = new EntityList();
-            for (int i = 0; i < 3; i++)
-                links.Add(new Entity(null, null, null, null) { pos = new Vector3(i * 4, 0, 0) });
+            for (int i = 0; i < 4; i++)
+                links.Add(new Entity(null, null, null, null) { pos = new Vector3(Math.Min(i, 2) * 4, 0, 0) });
             Rope rope = new Rope(links);
 
             rope.CalculatePhysics(0.1f);
             rope.ConstrainedForward();
 
             // Links of rest length 0.5 * 2.1 = 1.05, stretched to 4: the springs pull the ends in
-            // and the constraint brings each link back to 1.15 times its rest length.
+            // and the constraint brings each link back to 1.15 times its rest length. The last two
+            // links share a point, so no direction and no force between them.
             Assert.True(links[0].momentum.X > 0);
             Assert.True(links[2].momentum.X < 0);
+            Assert.Equal(Vector3.Zero, links[3].momentum);
             Assert.Equal(1.05f * 1.15f, links[1].pos.X, 3);
             Assert.Equal(2 * 1.05f * 1.15f, links[2].pos.X, 3);
+
+            // Drawing each frame reuses one vertex declaration.
+            GraphicsDevice device = new GraphicsDevice(1280, 720);
+            rope.Render(device);
+            VertexDeclaration drawn = device.VertexDeclaration;
+            rope.Render(device);
+            Assert.Same(drawn, device.VertexDeclaration);
         }
 
         [Fact]

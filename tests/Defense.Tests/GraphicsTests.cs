@@ -193,6 +193,11 @@ namespace Defense.Tests
                 Assert.Equal(3, slots[i].ltsr.Y);
             }
             Assert.Equal(-5000, slots[54].ltsr.Y);
+
+            // Text longer than the pool keeps its first ten letters, from slot 0.
+            pool.Add(null, Vector3.Zero, Matrix.Identity, 10, "ABCDEFGHIJKL", new DynamicParticleDescriptor(ParticleEmitter.Line));
+            device.Vertices[0].VertexBuffer.GetData(slots);
+            Assert.Equal(new Vector3('J' % 16, 'J' / 16, 3), new Vector3(slots[54].uv.Z, slots[54].uv.W, slots[54].ltsr.Y));
         }
 
         [Fact]
@@ -284,6 +289,10 @@ namespace Defense.Tests
             // A bulb shines from its source toward its target (the origin by default).
             Vector4[] directions = (Vector4[])TestGame.Parameter(effect, "vecLightDir");
             Assert.Equal(new[] { new Vector4(0, 0, -1, 0), new Vector4(-1, 0, 0, 0), new Vector4(0, 0, -1, 0) }, directions.Take(3));
+            // A null slot is switched off and the lights after it keep their own slots.
+            Light.ApplytoShader(effect, new[] { spot, null, sun });
+            Assert.Equal(3, TestGame.Parameter(effect, "usedLightCount"));
+            Assert.Equal(new[] { 1, 0, 1 }, ((int[])TestGame.Parameter(effect, "LightActive")).Take(3));
 
             // When the flash has run out the light goes off, at full range.
             bulb.Update(0.5f);
@@ -321,6 +330,8 @@ namespace Defense.Tests
             Assert.Equal(Matrix.Identity, TestGame.Parameter(effect, "matWorld"));
             Assert.Equal(new Vector3(0, 0, 50), OnScreen(new Vector3(10, 0, 5), effect), Close3);
             Assert.Equal(new Vector3(1, 0, 50), OnScreen(new Vector3(110, 0, 5), effect), Close3);
+            // Its world transform puts it at the eye, the target 50 units ahead.
+            Assert.Equal(new Vector3(10, 0, 5), Vector3.Transform(new Vector3(0, 0, -50), tracking.WorldTransformation), Close3);
 
             // First person: from the target, along its orientation's Backward axis, up its Up.
             FirstPersonCamera firstPerson = new FirstPersonCamera(new Location(new Vector3(5, 2, 0), Matrix.CreateRotationY(MathHelper.PiOver2)), settings);
@@ -473,6 +484,11 @@ namespace Defense.Tests
             XNAHelper.TextureProcessing(device, effect, square, null, source, "TBlur");
             Assert.Equal(new Vector2(1 / 1280f, 1 / 720f), TestGame.Parameter(effect, "PixelOffset"));
 
+            // An asset in the content root is asked for by its bare name.
+            NamedContent named = new NamedContent();
+            XNAHelper.LoadTexture(device, named, @"Content\logo.png");
+            Assert.Equal("logo", named.Asked);
+
             // Bones: all 24 reset to identity.
             XNAHelper.ClearBoneMatrix(effect);
             Matrix[] bones = (Matrix[])TestGame.Parameter(effect, "BoneMatrix");
@@ -542,6 +558,16 @@ namespace Defense.Tests
                 Vector3 a = positions[t], b = positions[t + 1], c = positions[t + 2];
                 Assert.True((b.X - a.X) * (c.Y - a.Y) - (b.Y - a.Y) * (c.X - a.X) > 0);
             }
+        }
+
+        /// <summary>Content that only notes the name it is asked for.</summary>
+        private class NamedContent : ContentManager
+        {
+            public string Asked;
+
+            public NamedContent() : base(new GameServiceContainer()) { }
+
+            public override T Load<T>(string assetName) { Asked = assetName; return default(T); }
         }
 
         /// <summary>A volume that notes the target, culling and colour map of each draw.</summary>

@@ -242,12 +242,12 @@ namespace ZalteRo
             {
                 Vector3 m = n * Vector3.Dot(i, n);
                 Vector3 o = i - m;
-                Vector3.Normalize(o);
+                o = Vector3.Normalize(o);
                 return o;
             }
-            Vector3.Normalize(i);
+            i = Vector3.Normalize(i);
             Vector3 r = i - n * 2 * Vector3.Dot(i, n);
-            Vector3.Normalize(r);
+            r = Vector3.Normalize(r);
             return r;
         }
 

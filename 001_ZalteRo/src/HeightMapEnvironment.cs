@@ -452,10 +452,10 @@ namespace ZalteRo
                 contactPoint = new ContactPoint();
                 return float.PositiveInfinity;
             }
-            if (height <= 0.8f)
+            if (height <= 0.8f && ray.Position.Y - 0.8f <= range)
             {
                 contactPoint = new ContactPoint(new Vector3(ray.Position.X, 0.8f, ray.Position.Z), new Vector3(0, 1, 0));
-                return ray.Position.Y;
+                return ray.Position.Y - 0.8f;
             }
             if (ray.Position.Y - height <= range)
             {

@@ -103,7 +103,7 @@ namespace ZalteRo
 
 			// Horizon half-angle seen from the observer, widened by 25%. The observer must be
 			// farther from the centre than radius, or Acos returns NaN.
-			float fov = (float)Math.Acos((radius) / ObserverLocation.Length()) * 1.25f;
+			float fov = (float)Math.Acos((radius) / (ObserverLocation - position).Length()) * 1.25f;
 			Vector2 location = VectortoUV(ObserverLocation);
 			Vector2 discretizedLocation = location;
 
@@ -225,7 +225,7 @@ namespace ZalteRo
 		{
 			// Scales a unit-radius sphere to 2.5% beyond the planet radius to form the atmosphere
 			// shell.
-			effect.Parameters["matWorld"].SetValue(WorldTransformation * Matrix.CreateScale(radius * 1.025f));
+			effect.Parameters["matWorld"].SetValue(Matrix.CreateScale(radius * 1.025f) * WorldTransformation);
 			effect.CommitChanges();
 			sphereRadius1.Render(device, effect, null);
 		}
@@ -285,11 +285,10 @@ namespace ZalteRo
 				contactPoint = new ContactPoint();
 				return float.PositiveInfinity;
 			}
-			if(val <= 0.8f)
+			if(val <= 0.8f && ray.Position.Y - 0.8f <= range)
 			{
 				contactPoint = new ContactPoint(new Vector3(ray.Position.X, 0.8f, ray.Position.Z), new Vector3(0, 1, 0));
-				// At floor level the ray's own height is returned as the distance.
-				return ray.Position.Y;
+				return ray.Position.Y - 0.8f;
 			}
 			else if(ray.Position.Y - val <= range)
 			{

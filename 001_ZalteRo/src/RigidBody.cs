@@ -490,10 +490,8 @@ namespace ZalteRo
                             return temporaryRange;
                         }
                         contactPoint.Point = ray.Position + ray.Direction * temporaryRange;
-                        // This normal points from the ray origin toward the sphere center, not
-                        // along the surface normal at the hit.
-                        contactPoint.Normal = Vector3.Normalize(boundingSphere.Center 
-                            - ray.Position);
+                        contactPoint.Normal = Vector3.Normalize(contactPoint.Point
+                            - boundingSphere.Center);
                         return temporaryRange;
                     }
                     break;

@@ -360,7 +360,7 @@ namespace ZalteRo
                 for (int I = 0; I < height; I++)
                 {
                     // Ensure that the specified tile IS a tile (in case a name is mispelled)
-                    if (stringTileMap[J, I] != string.Empty)
+                    if (!string.IsNullOrEmpty(stringTileMap[J, I]))
                         tileMap[J, I] = tiles.IndexOfKey(stringTileMap[J, I]);
                     else
                         tileMap[J, I] = -1;
@@ -504,8 +504,8 @@ namespace ZalteRo
         /// there were no intersections</returns>
         public override float GetTriangle(Ray ray, float range, out Triangle triangle)
         {
-            // Retrieve the triangles of the tiles around the ray origin
-            List<Triangle> possTriangles = GetTriangles(new BoundingSphere(ray.Position, 25.0f));
+            // Retrieve the triangles of the tiles around the ray's span within range
+            List<Triangle> possTriangles = GetTriangles(new BoundingSphere(ray.Position + ray.Direction * (range * 0.5f), range * 0.5f));
 
             // By default, we didn't intersect anything and our range is at its max
             // and the triangle is non-existent

@@ -335,7 +335,7 @@ namespace ZalteRo
                         Vector3 c = new Vector3(center.X + 0.5f * size * (i - 0.5f), center.Y + 0.5f * size * (j - 0.5f), center.Z + 0.5f * size * (k - 0.5f));
                         float s = size * 0.5f;
                         float[] cc = new float[] { c.X, c.Y, c.Z };
-                        if (triBoxOverlap(cc, s, v))
+                        if (triBoxOverlap(cc, s * 0.5f, v))
                         {
                             if (subNodes[i, j, k] == null)
                             {

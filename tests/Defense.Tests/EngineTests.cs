@@ -48,6 +48,10 @@ namespace Defense.Tests
             Assert.True(sensor.Hit);
             Assert.Same(post, sensor.Who);
             Assert.Equal(0.5f, sensor.Distance, 4);
+            // A ray off the centre line gets the post's surface normal where it enters.
+            ContactPoint rayContact;
+            Assert.Equal(0.7f, post.Collide(new Ray(new Vector3(0, 0.6f, 0), Vector3.Right), 10, out rayContact), 4);
+            TestGame.AssertNear(new Vector3(-0.8f, 0.6f, 0), rayContact.Normal);
 
             simulation.Remove(post);
             simulation.Update(1);
@@ -137,8 +141,9 @@ namespace Defense.Tests
                 texels[i] = new Color(128, 128, 255, 51);
             normalMap[0].GetTexture().SetData(texels);
             planet.ObserverLocation = new Vector3(0, 0, 20);
+            Effect effect = TestGame.NewEffect(device);
 
-            planet.UpdateRenderBuffers(device, TestGame.NewEffect(device));
+            planet.UpdateRenderBuffers(device, effect);
 
             ContactPoint hit;
             Assert.Equal(3, planet.Collide(new Ray(new Vector3(0, 8, 0), Vector3.Down), 10, out hit), 1);
@@ -152,6 +157,25 @@ namespace Defense.Tests
             ContactPoint contact = Assert.Single(ball.ContactPoints);
             Assert.Same(planet, contact.Who);
             Assert.True(contact.Normal.Y > 0.99f);
+
+            // Moved to 2 below the observer, the planet fills more of the view, so the arc drawn
+            // halves; its atmosphere is drawn around it.
+            planet.Position = new Vector3(0, 0, 18);
+            planet.UpdateRenderBuffers(device, effect);
+            Assert.Equal(MathHelper.PiOver2, (float)TestGame.Parameter(effect, "PlanetArcDistance"), 4);
+            planet.RenderAtmosphere(device, effect, null);
+            TestGame.AssertNear(planet.Position, ((Matrix)TestGame.Parameter(effect, "matWorld")).Translation);
+
+            // Low ground (height 0.5) on a height map environment is a floor at 0.8, met within range.
+            HeightMapEnvironment field = new HeightMapEnvironment(device, model, model, null, null, null);
+            RenderTarget2D fieldMap = (RenderTarget2D)TestGame.Field(field, "normalMap");
+            texels = new Color[fieldMap.Width * fieldMap.Height];
+            for (int i = 0; i < texels.Length; i++)
+                texels[i] = new Color(128, 128, 255, 5);
+            fieldMap.GetTexture().SetData(texels);
+            field.UpdateRenderBuffers(device, effect);
+            Assert.Equal(7.2f, field.Collide(new Ray(new Vector3(0, 8, 0), Vector3.Down), 10, out hit), 4);
+            Assert.Equal(float.PositiveInfinity, field.Collide(new Ray(new Vector3(0, 30, 0), Vector3.Down), 10, out hit));
         }
 
         // ---- Worlds and triangle queries ----
@@ -182,6 +206,8 @@ namespace Defense.Tests
                 Triangle hitTriangle;
                 Assert.Equal(5, world.GetTriangle(new Ray(new Vector3(20, 5, 20), Vector3.Down), 100, out hitTriangle), 3);
                 Assert.Equal(1, hitTriangle.n.Y, 3);
+                // From high above, with a range to reach it.
+                Assert.Equal(300, world.GetTriangle(new Ray(new Vector3(20, 300, 20), Vector3.Down), 400, out hitTriangle), 3);
 
                 PhysicsSimulation simulation = new PhysicsSimulation();
                 RigidBody ball = new RigidBody(1) { Position = new Vector3(-280, 0.5f, -290) };
@@ -228,6 +254,8 @@ namespace Defense.Tests
                 Assert.Single(model.Proximity(new Vector3(0, 15, 0), 1));
                 Assert.Single(model.Proximity(new Vector3(0, -15, 0), 1));
                 Assert.Empty(model.Proximity(new Vector3(0, 0, 100), 1));
+                // One level deeper, the corner octant beside v2 that the triangle misses stays empty.
+                Assert.Empty(new CollisionModel(file, 2).Proximity(new Vector3(15, 15, 0), 1));
             }
             finally
             {

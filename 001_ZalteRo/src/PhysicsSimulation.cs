@@ -19,8 +19,9 @@ namespace ZalteRo
         Vector3 gravity = new Vector3(0, -9.8f * XNAHelper.UnittoMeter, 0);
 
         /// <summary>
-        /// The order is kept: slot 0 is the outer (non-static) body and slot 1 the candidate.
-        /// Contact normals are stored from slot 0's point of view.
+        /// Built with the outer (non-static) body in slot 0 and the candidate in slot 1; Update
+        /// swaps them when slot 0's narrow phase is the more complex. Contact normals are stored
+        /// from slot 0's point of view.
         /// </summary>
         struct IRigidBodyPair{
             private IRigidBody body1;

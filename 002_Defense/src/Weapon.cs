@@ -129,7 +129,10 @@ namespace Defense
 				if (hit == this.parent)
 					continue;
 
-				removeBullet = true;
+				// Terrain contact does not end the projectile, nor undo a hit before it in this
+				// step; it bounces along the snow and keeps damaging until it hits something else
+				// or expires.
+				removeBullet |= !(collision.Who is HeightMapEnvironment);
 
 				if (collision.Who is HeightMapEnvironment)
 				{
@@ -150,10 +153,6 @@ namespace Defense
 							this.position, this.orientation, dpd.speed,
 							100, dpd);
 					}
-
-					// Terrain contact does not end the projectile; it bounces along the snow and
-					// keeps damaging until it hits something else or expires.
-					removeBullet = false;
 
 					// Lifting by one radius moves it off the surface so the same terrain contact
 					// is not found again next step.

@@ -97,6 +97,15 @@ namespace Defense.Tests
             game.Frames(15);
             Assert.True(core.energy > 50.4f);
             Assert.Empty(Entities(screen).OfType<Weapon>());
+            // A strong shot fired beside the core touches the snow as it hits the core: it heals once.
+            tank.weaponStrength = 16;
+            tank.Position = core.Position + new Vector3(0, 0, -50);
+            game.Frames(5);
+            core.energy = 50;
+            game.Hold("1 LeftTrigger=1", 1);
+            game.Frames(2);
+            Assert.Equal(58, core.energy, 1);
+            Assert.Empty(Entities(screen).OfType<Weapon>());
             game.Unload();
         }
 

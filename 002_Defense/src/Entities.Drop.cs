@@ -114,8 +114,7 @@ namespace Defense
 			{
 				ContactPoint cp = contactPoints[c];
 
-				// Every vehicle contact in one frame applies the bonuses, since isDead does not
-				// stop the loop.
+				// Only the first vehicle contact in a frame takes the bonuses; the loop ends there.
 				Vehicle vehicle = cp.Who as Vehicle;
 				if (vehicle != null)
 				{
@@ -202,6 +201,7 @@ namespace Defense
 					MainScreen.dynamicParticles.Add(null, position, orientation, desc.speed, 100, desc);
 					isDead = true;
 					DravaDorAudio.Play("heal");
+					break;
 				}
 			}
 			// The swirl grows larger as the lifetime runs out: 90 at 6 seconds, 60 at 0.

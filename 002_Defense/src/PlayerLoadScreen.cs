@@ -120,9 +120,7 @@ namespace Defense
         {
             base.Update(gameTime);
 
-            // Uses only the Milliseconds part of the elapsed time, so a frame longer than a second
-            // loses its whole seconds here.
-            float elapsedTime = gameTime.ElapsedGameTime.Milliseconds / 1000.0f;
+            float elapsedTime = (float)gameTime.ElapsedGameTime.TotalSeconds;
 
             tipTimer -= elapsedTime;
             if (tipTimer <= 0)

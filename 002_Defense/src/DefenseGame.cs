@@ -30,6 +30,8 @@ namespace Defense
         // Loading thread
         protected Thread loadThread;
         protected Thread loadThread2;
+        // A loader's failure, thrown on once both loaders are joined.
+        protected Exception loadError;
 
 
         public DefenseGame(){
@@ -100,8 +102,8 @@ namespace Defense
         /// only a model.
         /// </summary>
         private void LoadModels(){
-            // Any exception here ends loading silently. Every type from the failed step onward is
-            // left unregistered, and the Join in MonitorScreenChange still returns normally.
+            // Any exception here ends loading. Every type from the failed step onward is left
+            // unregistered, so MonitorScreenChange throws it on after the Join.
             try
             {
                 int id1 = Thread.CurrentThread.ManagedThreadId;
@@ -244,7 +246,7 @@ namespace Defense
                 // Add Skull
                 EntityFactory.Instance.AddType("Skull", EnemySkull.Create, amEnemySkull);
             }
-            catch (Exception ex) { }
+            catch (Exception ex) { loadError = ex; }
         }
 
         /// <summary>
@@ -365,7 +367,7 @@ namespace Defense
             EntityFactory.Instance.AddType("Drop", Drop.Create, null);
 
             }
-            catch (Exception ex) { }
+            catch (Exception ex) { loadError = ex; }
         }
         /// <summary>
         /// Aborting the loaders covers an exit before they finish. Without it they would keep
@@ -486,6 +488,11 @@ namespace Defense
                     if (loadThread2 != null)
                     {
                         loadThread2.Join();
+                    }
+
+                    if (loadError != null)
+                    {
+                        throw new InvalidOperationException("Loading the models failed", loadError);
                     }
 
                     mainScreen.Init(players);

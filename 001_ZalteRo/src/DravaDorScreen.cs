@@ -74,9 +74,7 @@ namespace ZalteRo
 
             if (!paused)
             {
-                // The elapsed Milliseconds value is a whole number, so sub-millisecond parts of
-                // each frame are lost.
-                totalTime += (float)gameTime.ElapsedGameTime.Milliseconds / 1000.0f;
+                totalTime += (float)gameTime.ElapsedGameTime.TotalSeconds;
             }
 
             if (players != null)

@@ -42,9 +42,7 @@ namespace Defense
         {
             base.Update(gameTime);
 
-            // Only the millisecond part of the elapsed time is read, so a frame that takes a
-            // second or longer loses its whole seconds.
-            float elapsedTime = (float)gameTime.ElapsedGameTime.Milliseconds / 1000f;
+            float elapsedTime = (float)gameTime.ElapsedGameTime.TotalSeconds;
 
             displayTimer += elapsedTime;
 

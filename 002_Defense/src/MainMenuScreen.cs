@@ -79,9 +79,7 @@ namespace Defense
 		{
 			base.Update(gameTime);
 
-			// Milliseconds is only the millisecond component of the elapsed span, so a frame
-			// longer than one second loses its whole seconds here.
-			float elapsedTime = gameTime.ElapsedGameTime.Milliseconds/1000.0f;
+			float elapsedTime = (float)gameTime.ElapsedGameTime.TotalSeconds;
 
 			int result = -1;
 			PlayerIndex player = PlayerIndex.One;

@@ -690,9 +690,7 @@ namespace Defense
 		{
 			base.Update(gameTime);
 
-			// Milliseconds is the millisecond part of the elapsed span, from 0 to 999, so a frame
-			// longer than a second counts only its leftover part. For example, 16 ms gives 0.016.
-			float elapsedTime = (float)gameTime.ElapsedGameTime.Milliseconds / 1000.0f;
+			float elapsedTime = (float)gameTime.ElapsedGameTime.TotalSeconds;
 
 			totalPausedTime += elapsedTime;
 

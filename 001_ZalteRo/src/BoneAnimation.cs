@@ -243,6 +243,13 @@ namespace ZalteRo
 		/// <returns></returns>
 		public Matrix[] GetPose(float time)
 		{
+			// Negative time is wrapped into one cycle, as in ApplytoShader.
+			if (time < 0)
+			{
+				float maxtime = frameCount * 1.0f / fps;
+				time = maxtime - (-time % maxtime);
+			}
+
 			// At 30 fps, time 1.25 gives 37.5 frames, so amount is 0.5 and, with 10 frames, f is
 			// 7. A frameCount of zero would divide by zero here.
 			float amount = (time * fps) % 1.0f;
@@ -306,7 +313,12 @@ namespace ZalteRo
 		/// <returns>A triangle that represents the AnimatedTriangle's velocity.</returns>
 		public Triangle GetTriangleVelocity(AnimatedTriangle triangle, float time)
 		{
-			// Time is not wrapped here, so negative times give negative frame indices.
+			// Negative time is wrapped into one cycle, as in ApplytoShader.
+			if (time < 0)
+			{
+				float maxtime = frameCount * 1.0f / fps;
+				time = maxtime - (-time % maxtime);
+			}
 			int frame = ((int)(time * fps)) % frameCount;
 
 			// Create an empty set of bone matrices; then fill them

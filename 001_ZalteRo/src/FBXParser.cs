@@ -22,9 +22,9 @@ namespace ZalteRo
 					Matrix R = Matrix.CreateRotationX(MathHelper.ToRadians(LclRotation.X)) * Matrix.CreateRotationY(MathHelper.ToRadians(LclRotation.Y)) * Matrix.CreateRotationZ(MathHelper.ToRadians(LclRotation.Z));
 					Matrix S = Matrix.CreateScale(LclScale);
 
-					// XNA uses row vectors, so R * S * T applies rotation first, then scale, then
-					// translation. Rotation applies X, then Y, then Z, in degrees.
-					return R * S * T;
+					// XNA uses row vectors, so S * R * T applies scale first, then rotation, then
+					// translation, as the bones do. Rotation applies X, then Y, then Z, in degrees.
+					return S * R * T;
 				}
 			}
 
@@ -223,34 +223,40 @@ namespace ZalteRo
 
 			reader = new StreamReader(filename);
 			line = "";
-			do
+			try
 			{
-				line = reader.ReadLine();
-				if (line == null) break;
-				line = line.Trim();
-
-				if (!line.StartsWith(";"))
+				do
 				{
-					// HEADER
-					if (line.StartsWith("FBXHeaderExtension:"))
-					{
-						ParseHeader(reader, ref version);
-					}
+					line = reader.ReadLine();
+					if (line == null) break;
+					line = line.Trim();
 
-					// OBJECTS
-					if (line.StartsWith("Objects:"))
+					if (!line.StartsWith(";"))
 					{
-						ParseObjects(reader, meshes, bones, boneIndexList, transform);
-					}
+						// HEADER
+						if (line.StartsWith("FBXHeaderExtension:"))
+						{
+							ParseHeader(reader, ref version);
+						}
 
-					// TAKE, ANIMATION
-					if (line.StartsWith("Takes:"))
-					{
-						animations = ParseAnimation(reader);
+						// OBJECTS
+						if (line.StartsWith("Objects:"))
+						{
+							ParseObjects(reader, meshes, bones, boneIndexList, transform);
+						}
+
+						// TAKE, ANIMATION
+						if (line.StartsWith("Takes:"))
+						{
+							animations = ParseAnimation(reader);
+						}
 					}
-				}
-			} while (!reader.EndOfStream);
-			reader.Close();
+				} while (!reader.EndOfStream);
+			}
+			finally
+			{
+				reader.Close();
+			}
 
 			List<Triangle> triangles = new List<Triangle>();
 			foreach (FBXMesh mesh in meshes.Values)

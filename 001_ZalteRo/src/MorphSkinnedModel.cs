@@ -142,7 +142,7 @@ namespace ZalteRo
                 if (materialPolyCount[i] != 0)
                 {
                     SetTextures(effect, i);
-                    device.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, 0, VertexNumber, materialIndices[i] * 3, materialPolyCount[i]);
+                    device.DrawIndexedPrimitives(PrimitiveType.TriangleList, 0, materialIndices[i] * 3, materialPolyCount[i] * 3, materialIndices[i] * 3, materialPolyCount[i]);
                 }
             // Unbinding every stream, 0 and the four morph streams, before returning keeps these
             // buffers from leaking into the next draw call's stream state.

@@ -264,7 +264,7 @@ namespace ZalteRo
                 }
                 else if (l.StartsWith("f "))
                 {
-                    string[] parse = l.Split(" ".ToCharArray());
+                    string[] parse = l.Split(" ".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                     if (parse != null)
                     {
                         // Triangles add one face; quads are split into the two triangles 1-2-3 and
@@ -285,6 +285,9 @@ namespace ZalteRo
                 }
             }
             tr.Close();
+            // A file without texture coordinates gets one at 0, 0 for the faces' empty fields.
+            if (textures.Count == 0)
+                textures.Add(default(OBJTexture));
 
             FaceNumber = faces.Count;
             // Vertices are sized at three per face but indexed by the OBJ position index, so a
@@ -354,7 +357,7 @@ namespace ZalteRo
             aux.v2 = int.Parse(parse3[0], CultureInfo.InvariantCulture.NumberFormat) - 1;
             aux.v3 = int.Parse(parse4[0], CultureInfo.InvariantCulture.NumberFormat) - 1;
             // An empty texture or normal field leaves that index at 0, which then points at the
-            // first entry of that list.
+            // first entry of that list (LoadObj adds a texture coordinate when the file has none).
             if (parse2[1] != "")
             {
                 aux.t1 = int.Parse(parse2[1], CultureInfo.InvariantCulture.NumberFormat) - 1;
@@ -445,10 +448,17 @@ namespace ZalteRo
             int i;
             for (i = 0; i < FaceNumber; i++)
             {
-                // Normals are cleared because they are rebuilt below as a sum of face normals.
+                // Normals, tangents and binormals are cleared because they are rebuilt below as
+                // sums over the faces.
                 Vertices[Faces[i].v1].n = new vector(0, 0, 0);
                 Vertices[Faces[i].v2].n = new vector(0, 0, 0);
                 Vertices[Faces[i].v3].n = new vector(0, 0, 0);
+                Vertices[Faces[i].v1].t = new vector(0, 0, 0);
+                Vertices[Faces[i].v2].t = new vector(0, 0, 0);
+                Vertices[Faces[i].v3].t = new vector(0, 0, 0);
+                Vertices[Faces[i].v1].b = new vector(0, 0, 0);
+                Vertices[Faces[i].v2].b = new vector(0, 0, 0);
+                Vertices[Faces[i].v3].b = new vector(0, 0, 0);
             }
             SkinnedModelVertex t1, t2, t3;
             vector e1, e2;
@@ -541,10 +551,10 @@ namespace ZalteRo
                 for (int i = 0; i < maxTextureChannels; i++) {
                     if (materialPolyCount[i] != 0) {
                         SetTextures(effect,i);
-                        // Start index and vertex count are the face counts times 3, relying on the
-                        // material-sorted, unrolled vertex layout.
+                        // First vertex, start index and vertex count are the face counts times 3,
+                        // relying on the material-sorted, unrolled vertex layout.
                         device.DrawIndexedPrimitives(Microsoft.Xna.Framework.Graphics.PrimitiveType.TriangleList,
-                                                        0, 0, materialPolyCount[i] * 3, materialIndices[i] * 3, materialPolyCount[i]);
+                                                        0, materialIndices[i] * 3, materialPolyCount[i] * 3, materialIndices[i] * 3, materialPolyCount[i]);
                     }
                 }
             }

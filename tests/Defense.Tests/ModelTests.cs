@@ -83,6 +83,12 @@ namespace Defense.Tests
             model.Bones[0].Set(Matrix.CreateTranslation(0, 0, 7));
             model.SetBones(effect);
             TestGame.AssertNear(new Vector3(0, 7, 0), BoneMatrix()[0].Translation);
+
+            // A mesh scaled and turned in its own frame is scaled first, as bones are: corner
+            // (4, 0, 0), doubled along X and turned a quarter about Z, is at (0, 8, 2), then Y-up.
+            ArticulatedModel turned = FBXParser.Parse(WriteSkinnedFbx("",
+                "\t\t\tProperty: \"Lcl Rotation\", \"Lcl Rotation\", \"A+\",0,0,90\n\t\t\tProperty: \"Lcl Scaling\", \"Lcl Scaling\", \"A+\",2,1,1\n"), true);
+            TestGame.AssertNear(new Vector3(0, 2, -8), turned.Triangles[0].p[1]);
         }
 
         // ---- FBX animation ----
@@ -202,12 +208,21 @@ namespace Defense.Tests
             Assert.Equal(3, distance, 4);
             Assert.Equal(3, other, 4);
             Assert.NotSame(hit, otherHit);
+            // Without texture coordinates, a triangle line that ends in a space is one triangle.
+            File.WriteAllText(obj, "v -5 -5 -3\nv 5 -5 -3\nv 5 5 -3\nvn 0 0 -1\nf 1//1 2//1 3//1 \n");
+            Assert.True(new CollisionModel(obj, 1).GetIntersect(new Vector3(2, 0, -2), Vector3.Up, out distance, out hit));
+            Assert.Equal(3, distance, 4);
 
             // Binary format, morphed: channel 17 wraps to 1 and holds target minus base per corner;
             // its weight goes to the shader, and every stream is let go after the draw.
             Vector3 a = new Vector3(-19, -19, 0), b = new Vector3(19, -19, 0), c = new Vector3(0, 19, 0);
             MorphSkinnedModel morph = new MorphSkinnedModel(WriteSkinnedModel(Path.Combine(folder, "base.mdl"), a, b, c));
             morph.CreateVertexBuffer(device);
+            // The file's tangent and binormal (+Z) are rebuilt from the uv, as normals are.
+            Vertex[] corners = new Vertex[3];
+            morph.VertexBuffer.GetData(corners);
+            TestGame.AssertNear(Vector3.Right, corners[0].t);
+            TestGame.AssertNear(Vector3.Up, corners[0].b);
             morph.SetMorphChannel(device, new SkinnedModel(WriteSkinnedModel(Path.Combine(folder, "morphed.mdl"), a, b + new Vector3(0, 0, 2), c)), 17);
             morph.SetMorphValue(17, 0.5f);
             morph.Render(device, effect);
@@ -229,6 +244,11 @@ namespace Defense.Tests
             AnimatedCollisionModel plate = new AnimatedCollisionModel(WriteSkinnedModel(Path.Combine(folder, "plate.mdl"), a, b, c));
             Vector3 velocity;
             Assert.True(plate.GetSphereIntersect(sink, time, new Vector3(0, 0, 5), Vector3.Forward, 1, out distance, out hit, out velocity));
+            Assert.Equal(6, distance, 3);
+            TestGame.AssertNear(new Vector3(0, 0, -2 * sink.fps), velocity);
+            // A time before the start wraps into the cycle as the shader's does: two frames
+            // earlier is the same pose.
+            Assert.True(plate.GetSphereIntersect(sink, time - 2 / sink.fps, new Vector3(0, 0, 5), Vector3.Forward, 1, out distance, out hit, out velocity));
             Assert.Equal(6, distance, 3);
             TestGame.AssertNear(new Vector3(0, 0, -2 * sink.fps), velocity);
         }
@@ -287,11 +307,12 @@ namespace Defense.Tests
         }
 
         /// <summary>
-        /// An FBX 6.1 text file: a 4 x 4 quad mesh "body" (Lcl Translation 0,0,2) skinned by two
-        /// clusters listed out of name order, "tail" (child of "root", bound at 0,0,3) on vertices
-        /// 2 and 3, and "root" on vertices 0 to 2; then the takes given.
+        /// An FBX 6.1 text file: a 4 x 4 quad mesh "body" (Lcl Translation 0,0,2, then the mesh
+        /// properties given) skinned by two clusters listed out of name order, "tail" (child of
+        /// "root", bound at 0,0,3) on vertices 2 and 3, and "root" on vertices 0 to 2; then the
+        /// takes given.
         /// </summary>
-        private string WriteSkinnedFbx(string takes)
+        private string WriteSkinnedFbx(string takes, string meshProperties = "")
         {
             Func<string, string> limb = name =>
                 "\tModel: \"Model::" + name + "\", \"LimbNode\" {\n\t\tProperties60:  {\n\t\t}\n\t}\n";
@@ -303,7 +324,7 @@ namespace Defense.Tests
             File.WriteAllText(file,
                 "; FBX 6.1.0 project file\nFBXHeaderExtension:  {\n\tFBXHeaderVersion: 1003\n\tFBXVersion: 6100\n}\n" +
                 "Objects:  {\n\tModel: \"Model::body\", \"Mesh\" {\n\t\tProperties60:  {\n" +
-                "\t\t\tProperty: \"Lcl Translation\", \"Lcl Translation\", \"A+\",0,0,2\n\t\t}\n" +
+                "\t\t\tProperty: \"Lcl Translation\", \"Lcl Translation\", \"A+\",0,0,2\n" + meshProperties + "\t\t}\n" +
                 "\t\tVertices: 0,0,0,4,0,0,4,4,0,0,4,0\n\t\tPolygonVertexIndex: 0,1,-3,0,2,-4\n" +
                 "\t\tLayerElementNormal: 0 {\n\t\t\tNormals: 0,0,1,0,0,1,0,0,1,0,0,1\n\t\t}\n" +
                 "\t\tLayerElementUV: 0 {\n\t\t\tUV: 0,0,1,0,1,1,0,1\n\t\t}\n\t}\n" +
@@ -322,7 +343,8 @@ namespace Defense.Tests
 
         /// <summary>
         /// A binary skinned model (bounds, face and vertex counts, faces, vertices) of one
-        /// material-1 triangle whose corners follow bone 0 with full weight.
+        /// material-1 triangle whose corners follow bone 0 with full weight, with u and v along x
+        /// and y and a stored tangent and binormal of +Z.
         /// </summary>
         internal static string WriteSkinnedModel(string file, params Vector3[] corners)
         {
@@ -338,7 +360,8 @@ namespace Defense.Tests
                 foreach (Vector3 corner in corners)
                 {
                     WriteVector(writer, corner);
-                    for (int i = 0; i < 4; i++) WriteVector(writer, Vector3.Zero);
+                    foreach (Vector3 v in new[] { Vector3.Zero, corner, Vector3.Backward, Vector3.Backward })
+                        WriteVector(writer, v);
                     writer.Write(1f); writer.Write(0f); writer.Write(0f); writer.Write(0f);
                     for (int i = 0; i < 4; i++) writer.Write(0);
                 }

@@ -35,7 +35,7 @@ namespace ZalteRo
 
             // The rolling visual uses only the XY part of the velocity.
             Vector3 v = new Vector3(this.Velocity.X, this.Velocity.Y, 0);
-            if (this.Velocity.LengthSquared() >= 0.1f)
+            if (v.LengthSquared() >= 0.1f)
             {
                 // The rolling axis is perpendicular to both the motion and -Z, and the angle is
                 // pi/100 rad per unit moved; for example, 100 units in a frame gives about 180
@@ -87,10 +87,11 @@ namespace ZalteRo
 
             moving = move;
 
-            // The loop includes entities[0] and may include this entity itself.
+            // The loop includes entities[0] and skips this entity itself.
             foreach (Entity entity in entities)
             {
-                this.Attack(entity, time);
+                if (entity != this)
+                    this.Attack(entity, time);
             }
 
         }

@@ -414,15 +414,15 @@ namespace ZalteRo
         }
 
         /// <summary>
-        /// Frees the entity at its latched world position and folds the host's rotation into its
-        /// own so it keeps facing the same way.
+        /// Frees the entity at its latched world position and folds the host's turn since latching
+        /// into its own rotation so it keeps facing the same way.
         /// </summary>
         private void UnLatch(Matrix transformedPos)
         {
             Vector4 newpos = new Vector4(0, 0, 0, 1);
             newpos = Vector4.Transform(newpos, transformedPos);
             pos = new Vector3(newpos.X, newpos.Y, newpos.Z);
-            rotation *= latchedTo.rotation;
+            rotation *= latchedRot * latchedTo.rotation;
 
             isLatched = false;
             latchedTo = null;
@@ -634,8 +634,8 @@ namespace ZalteRo
             }
             set
             {
-                // Collapses a vector to its length, so (1,1,1) gives a size of about 1.732, not 1.
-                size = value.Length();
+                // Collapses a vector to its length over that of (1,1,1), so (s,s,s) gives a size of s.
+                size = value.Length() / (float)Math.Sqrt(3);
             }
         }
 

@@ -85,7 +85,9 @@ namespace ZalteRo
 
         public bool Remove(Entity entity)
         {
-            // The result is always true, even when the entity was not in the list.
+            if (!entityArray.Contains(entity))
+                return false;
+
             entityArray.Remove(entity);
             return true;
         }
@@ -154,8 +156,7 @@ namespace ZalteRo
             if (Count < MaxBlobCount)
                 MaxBlobCount = Count;
 
-            // For example, 100 vertices per mesh and 32 copies give 3200 vertices. 16-bit indices
-            // limit this to 32767.
+            // For example, 100 vertices per mesh and 32 copies give 3200 vertices.
             vertexNumber = ((Entity)entityArray[0]).graphicAvatar.VertexCount * MaxBlobCount;
 
             VBO = new VertexBuffer(device, typeof(Vertex), vertexNumber, BufferUsage.WriteOnly);
@@ -194,14 +195,14 @@ namespace ZalteRo
             VBO.SetData<Vertex>(vertex);
             IDBO.SetData<BlobId>(blobId);
 
-            IBO = new IndexBuffer(device, typeof(Int16), vertexNumber, BufferUsage.WriteOnly);
+            IBO = new IndexBuffer(device, typeof(Int32), vertexNumber, BufferUsage.WriteOnly);
 
             // Vertices are drawn unindexed in order, so each run of three makes one triangle.
-            Int16[] ind = new Int16[vertexNumber];
+            Int32[] ind = new Int32[vertexNumber];
             for (int i = 0; i < vertexNumber; i++)
-                ind[i] = (Int16)(i);
+                ind[i] = i;
 
-            IBO.SetData<Int16>(ind);
+            IBO.SetData<Int32>(ind);
         }
 
         private void RenderBlob(GraphicsDevice device, Effect effect)

@@ -118,7 +118,8 @@ namespace ZalteRo
             if (root == null)
                 return;
 
-            root.Render(device, effect);
+            queryID++;
+            root.Render(device, effect, queryID);
         }
     }
 }

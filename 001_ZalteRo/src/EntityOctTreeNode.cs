@@ -164,20 +164,19 @@ namespace ZalteRo {
                 for (int rowIt = 0; rowIt < 2; rowIt++)
                     for (int columnIt = 0; columnIt < 2; columnIt++)
                         for (int heightIt = 0; heightIt < 2; heightIt++) {
-                            // In this method s is the full child size (size / 2), not a
-                            // half-extent, and the test below compares against c ± s. The box
-                            // tested is therefore twice the child's edge, so an entity reaches
-                            // neighbouring children too and can be stored in several leaves.
+                            // In this method s is the full child size (size / 2), so the test below
+                            // compares against c ± s / 2, the child's own box.
                             Vector3 c = new Vector3(center.X + 0.5f * size * (rowIt - 0.5f),
                                                      center.Y + 0.5f * size * (columnIt - 0.5f), 
                                                      center.Z + 0.5f * size * (heightIt - 0.5f));
                             float s = size * .5f;
+                            float h = s * .5f;
 
                             //if the entity touches the new subnode, then create the subnode if it doesn't already exist
                             //and call the Add() method on the subnode
-                            if (pos.X - radius <= c.X + s && pos.X + radius > c.X - s && 
-                                pos.Y - radius <= c.Y + s && pos.Y + radius > c.Y - s &&
-                                pos.Z - radius <= c.Z + s && pos.Z + radius > c.Z - s) 
+                            if (pos.X - radius <= c.X + h && pos.X + radius > c.X - h && 
+                                pos.Y - radius <= c.Y + h && pos.Y + radius > c.Y - h &&
+                                pos.Z - radius <= c.Z + h && pos.Z + radius > c.Z - h) 
                             {
                                 // Children are created lazily and never removed here. An entity
                                 // whose radius covers several children is added to each one.
@@ -239,17 +238,21 @@ namespace ZalteRo {
         /// <summary>
         /// Renders all entities in the node
         /// </summary>
-        public void Render(GraphicsDevice device, Effect effect)
+        public void Render(GraphicsDevice device, Effect effect, int queryID)
         {
-            // An entity stored in several leaves is drawn once for each leaf.
+            // An entity stored in several leaves is stamped with the query id and drawn once.
             foreach (Entity entity in entityList)
-                entity.Render(device, effect);
+                if (entity.lastQueryID != queryID)
+                {
+                    entity.lastQueryID = queryID;
+                    entity.Render(device, effect);
+                }
 
             for (int rowIt = 0; rowIt < 2; rowIt++)
                 for (int columnIt = 0; columnIt < 2; columnIt++)
                     for (int heightIt = 0; heightIt < 2; heightIt++)
                         if (subNodes[rowIt, columnIt, heightIt] != null)
-                            subNodes[rowIt, columnIt, heightIt].Render(device, effect);
+                            subNodes[rowIt, columnIt, heightIt].Render(device, effect, queryID);
         }
     }
 }

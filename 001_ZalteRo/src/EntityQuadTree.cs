@@ -145,11 +145,12 @@ namespace ZalteRo
                     {
                         Vector2 nc = new Vector2(center.X + .5f * this.size * (r - 0.5f), center.Y + .5f * this.size * (c - 0.5f));
                         float sz = this.size * 0.5f;
+                        float hz = sz * 0.5f;
 
-                        if (point.X - radius <= nc.X + sz &&
-                            point.X + radius > nc.X - sz &&
-                            point.Y - radius <= nc.Y + sz &&
-                            point.Y + radius > nc.Y - sz)
+                        if (point.X - radius <= nc.X + hz &&
+                            point.X + radius > nc.X - hz &&
+                            point.Y - radius <= nc.Y + hz &&
+                            point.Y + radius > nc.Y - hz)
                         {
                             if (this.subNodes[r, c] == null)
                             {

@@ -294,16 +294,33 @@ namespace Defense.Tests
             Assert.Equal(Vector3.Zero, a.momentum);
             Assert.Equal(new Vector3(5, 0, 0), b.momentum);
 
-            // Chasing: heads for the first entity and hits one within reach.
+            // Chasing: heads for the first entity and hits one within reach, not itself; moving
+            // only along Z, it does not roll.
             Entity target = new Entity(null, null, null, null) { pos = new Vector3(100, 0, 0) };
             Entity victim = new Entity(null, null, null, null) { pos = new Vector3(0.8f, 0, 0) };
             ChasingEntity chaser = new ChasingEntity(null, null, null, null);
             Entity gunner = new Entity(null, null, null, null);
-            EntityList near = new EntityList { target, victim };
+            EntityList near = new EntityList { target, chaser, victim };
             chaser.AI(near, 0.1f);
             chaser.Move(0.1f, Vector3.Zero);
             Assert.True(chaser.pos.X > 0);
             Assert.Equal(5, victim.energy);
+            Assert.Equal(10, chaser.energy);
+            Matrix rolled = chaser.rotation;
+            chaser.momentum = new Vector3(0, 0, -5);
+            chaser.Move(0.1f, Vector3.Zero);
+            Assert.Equal(rolled, chaser.rotation);
+
+            // Latching: freed when its host dies, a rider keeps the facing it was drawn with.
+            Entity host = new Entity(null, null, null, null) { rotation = Matrix.CreateRotationZ(0.5f) };
+            Entity rider = new Entity(null, null, null, null) { pos = new Vector3(2, 0, 0) };
+            rider.LatchOn(host);
+            host.rotation = Matrix.CreateRotationZ(1.5f);
+            host.IsDead = true;
+            Matrix drawn = rider.GetLatchedTransform();
+            drawn.Translation = Vector3.Zero;
+            Assert.False(rider.isLatched);
+            Assert.Equal(drawn, rider.rotation);
 
             // Firing a homing missile: one shot per reload, then it turns toward its target.
             EntityList shots = new EntityList();
@@ -346,6 +363,9 @@ namespace Defense.Tests
             Assert.Single(quadTree.Proximity(inQuadTree));
             Assert.Empty(octTree.Proximity(new Vector3(100, 100, 100), 1));
             Assert.Empty(quadTree.Proximity(new Vector2(100, 100), 1));
+            // Nor is it stored in the next leaf (62.5 wide), which it does not touch.
+            Assert.Empty(octTree.Proximity(new Vector3(-200, -200, -140), 1));
+            Assert.Empty(quadTree.Proximity(new Vector2(-200, -140), 1));
         }
 
         [Fact]
@@ -392,6 +412,17 @@ namespace Defense.Tests
             Assert.NotNull(device.Indices);
             Assert.NotNull(device.Vertices[0].VertexBuffer);
             Assert.NotNull(device.Vertices[1].VertexBuffer);
+
+            // 32 copies of a 1200-vertex mesh index past 32767.
+            CountingAvatar mesh = new CountingAvatar { Vertices = 1200 };
+            EntityList crowd = new EntityList();
+            for (int i = 0; i < 32; i++)
+                crowd.Add(new Entity(mesh, null, null, null));
+            crowd.CreateBlobVertexBuffer(device);
+            crowd.Render(device, effect, EntityListRenderMode.Blob);
+            int[] indices = new int[32 * 1200];
+            device.Indices.GetData(indices);
+            Assert.Equal(indices.Length - 1, indices[indices.Length - 1]);
         }
 
         // ---- Helpers ----
@@ -399,10 +430,21 @@ namespace Defense.Tests
         private class CountingAvatar : GraphicAvatar
         {
             public int Renders;
+            public int Vertices;
 
             public override void Render(GraphicsDevice device, Effect effect)
             {
                 Renders++;
+            }
+
+            public override int VertexCount
+            {
+                get { return Vertices; }
+            }
+
+            public override void GetVertices(ref Vertex[] vertices, ref int index)
+            {
+                index += Vertices;
             }
         }
 

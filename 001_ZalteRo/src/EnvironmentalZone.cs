@@ -140,12 +140,13 @@ namespace ZalteRo
             // World X in [-w/2, w/2] maps left to right across the texture, and world Y is flipped
             // so +Y is the top row. Example: a 100x100 world on a 64x64 map puts pos (0,0) at
             // column 32, row 32. Each axis term is cast to int before the row is multiplied.
-            int index = (int)((flowMapTextureSize.X) * ((pos.X + flowMapWorldSize.X * 0.5f) / flowMapWorldSize.X)) +
+            int column = (int)((flowMapTextureSize.X) * ((pos.X + flowMapWorldSize.X * 0.5f) / flowMapWorldSize.X));
+            int index = column +
                         (int)((flowMapTextureSize.Y) * ((flowMapWorldSize.Y - (pos.Y + flowMapWorldSize.Y * 0.5f)) / flowMapWorldSize.Y)) * (int)flowMapTextureSize.X;
 
-            // A point off the map can still give an in-range index, because the row wraps into the
-            // next one when X overflows.
-            if (index >= 0 && index < flowMapData.Length)
+            // The column is checked on its own, so a point beyond the left or right edge does not
+            // wrap into the neighbouring row.
+            if (column >= 0 && column < flowMapTextureSize.X && index >= 0 && index < flowMapData.Length)
             {
                 Color color = flowMapData[index];
                 // A color channel from 0 to 1 becomes -1 to 1, so mid-grey 0.5 means no flow.
@@ -231,7 +232,9 @@ namespace ZalteRo
 
         public bool Remove(EnvironmentalZone zone)
         {
-            // This reports true even if the zone was not in the list.
+            if (!zoneArray.Contains(zone))
+                return false;
+
             zoneArray.Remove(zone);
 
             return true;

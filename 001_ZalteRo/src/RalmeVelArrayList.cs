@@ -72,7 +72,9 @@ namespace ZalteRo
 
         public bool Remove(RalmeVel input)
         {
-            // Always returns true, whether or not the input was in the list.
+            if (!inputArray.Contains(input))
+                return false;
+
             inputArray.Remove(input);
             return true;
         }

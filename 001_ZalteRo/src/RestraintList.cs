@@ -98,8 +98,10 @@ namespace ZalteRo
         /// <param name="restraint">The restraint to remove.</param>
         public bool Remove(Restraint restraint)
         {
-            // Only the first equal entry is removed. The method returns true even when nothing
-            // matched, so callers cannot use the result to tell.
+            // Only the first equal entry is removed.
+            if (!restraintArray.Contains(restraint))
+                return false;
+
             restraintArray.Remove(restraint);
             return true;
         }

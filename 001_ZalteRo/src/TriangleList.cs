@@ -33,10 +33,7 @@ namespace ZalteRo
 
         public bool IsReadOnly { get { return triangleArray.IsReadOnly; } }
 
-        /// <summary>
-        /// Always returns true, even when the triangle was not in the list.
-        /// </summary>
-        public bool Remove(Triangle triangle) { triangleArray.Remove(triangle); return true; }
+        public bool Remove(Triangle triangle) { if (!triangleArray.Contains(triangle)) return false; triangleArray.Remove(triangle); return true; }
 
         public IEnumerator<Triangle> GetEnumerator()
         {

@@ -82,14 +82,16 @@ namespace ZalteRo
 		}
 
         /// <summary>
-        /// This scales the argument v1 in place before copying it, so the caller's v1 is changed; a
-        /// zero-length v1 divides by zero.
+        /// Projects this vector onto v1, leaving v1 unchanged; a zero-length v1 gives the zero
+        /// vector, as normalize does.
         /// </summary>
         public vector project(vector v1)
         {
-            vector v = new vector(x, y, z);
-            v1.scale(v.dot(v1) / v1.magnitude2());
-            return new vector(v1);
+            vector v = new vector(v1);
+            if (v1.magnitude2() == 0)
+                return new vector();
+            v.scale(dot(v1) / v1.magnitude2());
+            return v;
         }
         public static vector operator +(vector v, vector v1)
         {

@@ -73,7 +73,7 @@ namespace Defense
             energy -= amount;
             flash = 1;
 
-            if (energy <= 0)
+            if (energy <= 0 && !isDead)
             {
                 // Cleared before adding the drop so a second lethal hit cannot queue a second
                 // drop.
@@ -194,13 +194,12 @@ namespace Defense
                 flash = 0;
             }
 
-            // Target heading on the ground plane; stays identity when there is no target.
+            // Target heading on the ground plane; stays identity when there is no target or it is
+            // directly above or below.
             Matrix internalOrientation = Matrix.Identity;
 
-            if (target != null)
+            if (target != null && (target.Position.X != position.X || target.Position.Z != position.Z))
             {
-                // If the target is directly above or below, the flattened vector is zero and
-                // normalizing it gives NaN.
                 internalOrientation.Backward = Vector3.Normalize(
                     new Vector3(target.Position.X - position.X, 0, target.Position.Z - position.Z));
                 internalOrientation.Up = Vector3.Up;

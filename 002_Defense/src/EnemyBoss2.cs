@@ -68,7 +68,7 @@ namespace Defense {
       // ground contact, since opening grows by a quarter per second and is clamped at 1.
       energy -= amount;
       flash = 1;
-      if (energy <= 0) {
+      if (energy <= 0 && !isDead) {
         // Death.
         toSpawn.Clear();
         for (int c = 0; c < 3; c++) {
@@ -166,10 +166,9 @@ p.speed, 250, p);
 
       /// STEER
       Matrix desiredOrient = Matrix.Identity;
-      // When there is no target, the desired heading stays the identity's Backward, so the boss
-      // turns toward that fixed direction.
-      if (target != null) {
-        // If the target is directly above or below, this normalizes a zero vector.
+      // When there is no target, or it is directly above or below, the desired heading stays the
+      // identity's Backward, so the boss turns toward that fixed direction.
+      if (target != null && (target.Position.X != position.X || target.Position.Z != position.Z)) {
         desiredOrient.Backward = Vector3.Normalize(new Vector3(target.Position.X - position.X, 0, target.Position.Z - position.Z));
         desiredOrient.Up = Vector3.Up;
         desiredOrient.Right = Vector3.Cross(desiredOrient.Backward, desiredOrient.Up);

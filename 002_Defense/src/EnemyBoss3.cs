@@ -111,7 +111,7 @@ namespace Defense
             flash = 1.0f;
 
             //Spawn
-            if (energy <= 0.0f )
+            if (energy <= 0.0f && !isDead)
             {
                 // The list is reused for both drops and mortars; clearing it keeps this frame's
                 // mortars from being spawned along with the drops.
@@ -224,18 +224,17 @@ namespace Defense
             //Orient
             Matrix frame = Matrix.Identity;
 
-            if (target != null)
+            if (target != null && (target.Position.X != position.X || target.Position.Z != position.Z))
             {
                 // Only the horizontal direction to the target counts, so the boss never pitches up
-                // or down; if the target is directly above or below, the vector is zero and
-                // Normalize gives NaN.
+                // or down; a target directly above or below gives none.
                 frame.Backward = Vector3.Normalize(new Vector3(target.Position.X - position.X, 0, target.Position.Z - position.Z));
                 frame.Up = Vector3.Up;
                 frame.Right = Vector3.Cross(frame.Backward, frame.Up);
 
-                // Adds a small sway of up to 0.11 rad that swings back and forth over time, on top
-                // of the turn-toward-target blend below.
-                orientation = Matrix.CreateRotationY(0.11f * (float)Math.Cos(totalTime * 0.5f)) * orientation;
+                // Adds a small sway of up to 0.11 rad a second that swings back and forth over
+                // time, on top of the turn-toward-target blend below.
+                orientation = Matrix.CreateRotationY(0.11f * (float)Math.Cos(totalTime * 0.5f) * time) * orientation;
             }
 
             spin -= time;

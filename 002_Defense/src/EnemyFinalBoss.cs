@@ -95,7 +95,7 @@ namespace Defense
             // Unlike the spinner, the boss takes damage at any time.
             energy -= amount;
             flash = 1;
-            if (energy <= 0)
+            if (energy <= 0 && !isDead)
             {
                 toSpawn.Clear();
                 // Five drops are always made. Random(0, 2r, 1) offsets each one inside a 60 by 60
@@ -220,14 +220,14 @@ namespace Defense
             }
 
             Matrix desiredTransform = Matrix.Identity;
-            if (target != null)
+            if (target != null && (target.Position.X != position.X || target.Position.Z != position.Z))
             {
                 desiredTransform.Backward = Vector3.Normalize(new Vector3(target.Position.X - position.X, 0, target.Position.Z - position.Z));
                 desiredTransform.Up = Vector3.Up;
                 desiredTransform.Right = Vector3.Cross(desiredTransform.Backward, desiredTransform.Up);
-                // A ±0.11 rad wobble with a period of about 12.6 seconds, on top of the turn
-                // toward the target.
-                orientation = Matrix.CreateRotationY((float)(0.11f * Math.Cos(totalTime * 0.5f))) * orientation;
+                // A wobble turning at up to 0.11 rad a second with a period of about 12.6
+                // seconds, on top of the turn toward the target.
+                orientation = Matrix.CreateRotationY((float)(0.11f * Math.Cos(totalTime * 0.5f)) * time) * orientation;
             }
             // Here spin is a countdown of 2 to 6 seconds that flips the strafe direction each time
             // it expires, not a rotation angle.

@@ -114,9 +114,7 @@ namespace Defense
             energy -= amount;
             flash = 1f;
 
-            // Damage taken after death runs this block again, spawning another drop and reporting
-            // the kill once more.
-            if (energy <= 0)
+            if (energy <= 0 && !isDead)
             {
                 // make drop
                 toSpawn.Clear();
@@ -248,10 +246,10 @@ namespace Defense
             // Stays identity when there is no target, so the blend below steers toward the world
             // Backward axis.
             Matrix targetOrientation = Matrix.Identity;
-            if (target != null)
+            if (target != null && (target.Position.X != position.X || target.Position.Z != position.Z))
             {
-                // The target direction is flattened to the ground plane so the unit only yaws; if
-                // the target sits at the same X and Z the normalize divides by zero.
+                // The target direction is flattened to the ground plane so the unit only yaws; a
+                // target at the same X and Z gives none.
                 targetOrientation.Backward = Vector3.Normalize(new Vector3(target.Position.X - this.position.X, 0, target.Position.Z - this.position.Z));
                 targetOrientation.Up = Vector3.Up;
                 targetOrientation.Right = Vector3.Cross(targetOrientation.Backward, targetOrientation.Up);
@@ -555,8 +553,7 @@ namespace Defense
         }
 
         /// <summary>
-        /// Returns the internal list itself; it only holds the drop after death and is cleared
-        /// again only on a later lethal hit.
+        /// Returns the internal list itself; it only holds the drop after death.
         /// </summary>
         public List<IEntity> Spawn()
         {

@@ -60,9 +60,7 @@ namespace Defense {
             this.energy -= amount;
             this.flash = 1;
 
-            // Every hit at or below zero energy runs this block again, so repeated hits can
-            // re-roll drops, replay effects and report the score more than once.
-            if (this.energy <= 0) {
+            if (this.energy <= 0 && !isDead) {
                 toSpawn.Clear();
 
                 // 50% chance of a drop. Random(0, 7) gives cases 0 to 6, with healing in case 6;
@@ -148,7 +146,7 @@ namespace Defense {
             }
 
             Matrix o = Matrix.Identity;
-            if (target != null) {
+            if (target != null && (target.Position.X != position.X || target.Position.Z != position.Z)) {
                 o.Backward = Vector3.Normalize(new Vector3(target.Position.X - position.X, 0, target.Position.Z - position.Z));
                 o.Up = Vector3.Up;
                 o.Right = Vector3.Cross(o.Backward, o.Up);

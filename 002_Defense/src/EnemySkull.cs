@@ -83,7 +83,7 @@ namespace Defense
             flash = 1.0f;
 
             //Spawn
-            if (energy <= 0 )
+            if (energy <= 0 && !isDead)
             {
                 toSpawn.Clear();
 
@@ -183,10 +183,10 @@ namespace Defense
             //Orient
             Matrix frame = Matrix.Identity;
 
-            if (target != null)
+            if (target != null && (target.Position.X != position.X || target.Position.Z != position.Z))
             {
-                // Only the horizontal direction to the target counts; if the target is directly
-                // above, Normalize gives NaN.
+                // Only the horizontal direction to the target counts; a target directly above
+                // gives none.
                 frame.Backward = Vector3.Normalize(new Vector3(target.Position.X - position.X, 0, target.Position.Z - position.Z));
                 frame.Up = Vector3.Up;
                 frame.Right = Vector3.Cross(frame.Backward, frame.Up);
@@ -411,9 +411,7 @@ namespace Defense
 
                 if (dist < 50.0)
                 {
-                    // Uses currentTarget, which is null when the target was only just replaced
-                    // this call, so the first frame after a switch deals no damage.
-                    CauseDamage(currentTarget);
+                    CauseDamage(target as IEntity);
                 }
             }
         }

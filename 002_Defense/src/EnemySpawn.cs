@@ -207,7 +207,7 @@ namespace Defense
             {
 
                 // spawn while the wave still has units left
-                if (waveSpawnCount >= 0)
+                if (waveSpawnCount > 0)
                 {
                     float radius = 0;
                     float random = 0;

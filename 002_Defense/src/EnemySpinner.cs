@@ -96,7 +96,7 @@ namespace Defense
 
             energy -= amount;
             flash = 1;
-            if (energy <= 0)
+            if (energy <= 0 && !isDead)
             {
                 // Clear first so that only this death's drop is handed out through Spawn.
                 toSpawn.Clear();
@@ -207,10 +207,10 @@ namespace Defense
             }
 
             Matrix desiredTransform = Matrix.Identity;
-            if (target != null)
+            if (target != null && (target.Position.X != position.X || target.Position.Z != position.Z))
             {
                 // The wanted heading is flattened to the ground plane. A target straight above or
-                // at the same spot gives a zero vector, and normalizing it yields NaN.
+                // at the same spot gives none.
                 desiredTransform.Backward = Vector3.Normalize(new Vector3(target.Position.X - position.X, 0, target.Position.Z - position.Z));
                 desiredTransform.Up = Vector3.Up;
                 desiredTransform.Right = Vector3.Cross(desiredTransform.Backward, desiredTransform.Up);

@@ -72,7 +72,7 @@ namespace Defense
 			}
 			energy -= amount;
 			flash = 1;
-			if (energy <= 0)
+			if (energy <= 0 && !isDead)
 			{
 				// Cleared first so one death queues exactly one set of drops, even if damage
 				// arrives again in the same frame.
@@ -200,7 +200,7 @@ namespace Defense
 			// smaller hit sphere.
 			radius = 35 * scale.X;
 			Matrix targetOrientation = Matrix.Identity;
-			if (target != null)
+			if (target != null && (target.Position.X != position.X || target.Position.Z != position.Z))
 			{
 				// The aim direction is flattened to the XZ plane, so the boss only turns about the
 				// vertical axis.
@@ -395,7 +395,7 @@ namespace Defense
 				MainScreen.snowfield.AddModifier(new HeightModifier(position + orientation.Backward * 60, -0.05f, 50f));
 				if (distance < 75)
 				{
-					CauseDamage(entity);
+					CauseDamage(target as IEntity);
 				}
 			}
 		}

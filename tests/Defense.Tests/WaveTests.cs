@@ -40,7 +40,7 @@ namespace Defense.Tests
             TestGame.SetField(spawn, "waveTimer", 1000f);
             TestGame.SetField(spawn, "spawnTimer", 0f);
             TestGame.SetField(spawn, "spawnType", spawnType);
-            TestGame.SetField(spawn, "waveSpawnCount", 0);
+            TestGame.SetField(spawn, "waveSpawnCount", 1);
             game.Frames(2);
             Assert.Equal(count + 1, badGuys.Count);
             return badGuys[count];
@@ -141,6 +141,11 @@ namespace Defense.Tests
                 IEntity enemy = SpawnOne(game, screen, (int)type[0], (int)type[1]);
                 Assert.IsType((Type)type[2], enemy);
                 RigidBody body = (RigidBody)enemy;
+                // straight above its target it keeps a heading
+                body.Position = core.Position + Vector3.Up * 100;
+                TestGame.SetField(enemy, "target", core);
+                game.Frame();
+                Assert.False(float.IsNaN(enemy.Orientation.M11), name + " lost its heading");
                 body.Position = new Vector3(0, 0, -(float)type[3]);
                 body.Orientation = Matrix.Identity;
                 body.Velocity = Vector3.Zero;
@@ -159,6 +164,24 @@ namespace Defense.Tests
                 if ((bool)type[4])
                 {
                     Assert.True(closest < (float)type[3] - 40, name + " did not close in: " + closest);
+                }
+                for (int i = 0; (int)type[0] >= 7 && i < 300; i++)
+                {
+                    // a boss's sway stays small as it backs off and strafes
+                    core.energy = 100;
+                    game.Frame();
+                    toCore = Vector3.Normalize(new Vector3(-enemy.Position.X, 0, -enemy.Position.Z));
+                    Assert.True(Vector3.Dot(enemy.Orientation.Backward, toCore) > 0.98f, name + " sways off the core");
+                }
+                if (enemy is EnemySkull)
+                {
+                    // turning from the far tank to the core beside it, the skull burns the core
+                    vehicle.Position = new Vector3(0, 0, 280);
+                    vehicle.threat = 0;
+                    TestGame.SetField(enemy, "target", vehicle);
+                    core.energy = 100;
+                    game.Frame();
+                    Assert.True(core.energy < 100, name + " did not burn the core");
                 }
 
                 if (enemy.IsDead)
@@ -183,6 +206,9 @@ namespace Defense.Tests
                         game.Frame();
                     }
                 }
+                // a second hit in the same frame scores the hit, not the kill again
+                vehicle.CauseDamage(enemy);
+                hits++;
                 Assert.True(enemy.IsDead, name + " did not die");
                 Assert.Equal(score + hits * 10 * vehicle.weaponStrength, vehicle.score - startScore, 1);
                 Assert.True((int)TestGame.Field(MainScreen.dynamicParticles, "requestParticleCount") > 0, name + " left no particles");
@@ -247,6 +273,13 @@ namespace Defense.Tests
             TestGame.SetField(spawn, "waveSpawnCount", 0);
             game.Frame();
             Assert.Equal(33, spawn.waveNumber);
+
+            // and spawns its budget, wave 33's ten, one at a time
+            int spawned = Get<int>(spawn, "totalSpawnedCount");
+            TestGame.SetField(spawn, "waveTimer", 1000f);
+            TestGame.SetField(spawn, "spawnTimer", 0f);
+            game.Frames(330);
+            Assert.Equal(spawned + 10, Get<int>(spawn, "totalSpawnedCount"));
             game.Unload();
         }
 

@@ -130,7 +130,7 @@ namespace Defense.Tests
                 new object[] { 3, 10, typeof(EnemyFlammer), 150f, true },
                 new object[] { 4, 80, typeof(EnemySkull), 150f, true },
                 new object[] { 5, 25, typeof(EnemyBoss1), 150f, true },
-                new object[] { 6, 50, typeof(EnemyBoss2), 150f, true },
+                new object[] { 6, 50, typeof(EnemyBoss2), 280f, true },
                 new object[] { 7, 75, typeof(EnemyBoss3), 280f, true },
                 new object[] { 8, 100, typeof(EnemyFinalBoss), 280f, true },
             };

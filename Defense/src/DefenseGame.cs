@@ -287,14 +287,14 @@ namespace Defense
 
             // Final Boss
 
-            ArticulatedModel amEnemySkull = FBXParser.Parse(@"Content\models\finalboss.FBX", true);
-            amEnemySkull.Init(GraphicsDevice, XNAHelper.LoadTexture(GraphicsDevice, Content, @"Content\textures\skullUVMap.png"),
+            ArticulatedModel amEnemyFinalBoss = FBXParser.Parse(@"Content\models\finalboss.FBX", true);
+            amEnemyFinalBoss.Init(GraphicsDevice, XNAHelper.LoadTexture(GraphicsDevice, Content, @"Content\textures\skullUVMap.png"),
                                               XNAHelper.LoadTexture(GraphicsDevice, Content, @"Content\textures\snow_normal.png"),
                                               XNAHelper.LoadTexture(GraphicsDevice, Content, @"Content\textures\graymetal.png"),
                                                                                                             null);
 
             // Add Enemy
-            EntityFactory.Instance.AddType("FinalBoss", EnemyFinalBoss.Create, amEnemySkull);
+            EntityFactory.Instance.AddType("FinalBoss", EnemyFinalBoss.Create, amEnemyFinalBoss);
 
             // Turret
 

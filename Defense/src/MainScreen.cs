@@ -835,7 +835,7 @@ namespace Defense
 					badGuys[i].AI(goodGuys);
 				}
 
-				physicsSimulation.Update((float)elapsedTime);
+				physicsSimulation.Update(elapsedTime);
 
 				// goodGuys holds the core, the vehicles and their friendly spawns, so the game
 				// ends only when all of them are gone.
@@ -1244,12 +1244,12 @@ namespace Defense
 			// The health fraction is clamped at 0 from below but not from above. The bar is scaled
 			// along X and moved left by half of the width it lost, so its left edge stays fixed.
 			// For a 200-wide meter at 25%, it is scaled to 0.25 and moved 75 to the left.
-			float onScreen = vehicles[playerIndex].energy / vehicles[playerIndex].maxEnergy;
-			if (onScreen <= 0)
+			float healthFraction = vehicles[playerIndex].energy / vehicles[playerIndex].maxEnergy;
+			if (healthFraction <= 0)
 			{
-				onScreen = 0;
+				healthFraction = 0;
 			}
-			normalMappingEffects.Parameters["matWorld"].SetValue(Matrix.CreateScale(onScreen, 1, 1) * Matrix.CreateTranslation(position - new Vector3(HUDHealthMeter.Size.X * (1 - onScreen) * .5f, 0, 0)));
+			normalMappingEffects.Parameters["matWorld"].SetValue(Matrix.CreateScale(healthFraction, 1, 1) * Matrix.CreateTranslation(position - new Vector3(HUDHealthMeter.Size.X * (1 - healthFraction) * .5f, 0, 0)));
 			XNAHelper.SetTechnique(normalMappingEffects, "TSprite");
 				HUDHealth.Render(graphicDevice, normalMappingEffects);
 			XNAHelper.EndTechnique(normalMappingEffects);
@@ -1325,14 +1325,14 @@ namespace Defense
 
 			for (int i = 0; i < vehicles[playerIndex].baitList.Count; i++)
 			{
-				Decoy currentTurret = vehicles[playerIndex].baitList[i];
+				Decoy currentDecoy = vehicles[playerIndex].baitList[i];
 
 				normalMappingEffects.Parameters["matWorld"].SetValue(Matrix.CreateTranslation(position + turretPosition));
 				XNAHelper.SetTechnique(normalMappingEffects, "TSprite");
 				HUDDecoy.Render(graphicDevice, normalMappingEffects);
 				XNAHelper.EndTechnique(normalMappingEffects);
 
-				float percent = currentTurret.energy / currentTurret.maxEnergy;
+				float percent = currentDecoy.energy / currentDecoy.maxEnergy;
 				if (percent <= 0)
 				{
 					percent = 0;

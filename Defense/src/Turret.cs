@@ -250,7 +250,7 @@ namespace Defense {
             if (laserShowTimer > 0) {
                 // Alpha stays at 1 for the first three quarters of the 0.2 s display and fades
                 // only in the final quarter, e.g. 0.05 s left gives 0.05/0.2*4 = 1.
-                effect.Parameters["Alpha"].SetValue((float)Math.Min(laserShowTimer / laserShowDuration * 4.0f, 1));
+                effect.Parameters["Alpha"].SetValue(Math.Min(laserShowTimer / laserShowDuration * 4.0f, 1));
                 // Beam width grows with strength, e.g. strength 4 gives 4 units; Z scale stretches
                 // the unit laser model to laserShowLength.
                 effect.Parameters["matWorld"].SetValue(Matrix.CreateScale((3 + strength * 0.25f), (3 + strength * 0.25f), laserShowLength) * laserShowSource);

@@ -430,7 +430,7 @@ namespace Defense
             if (position.Y < -radius && invincibilityTime <= 0)
             {
                 MainScreen.snowfield.AddModifier(new HeightModifier(position, -0.1f, radius));
-                DynamicParticleDescriptor healthParticleDescriptor = new DynamicParticleDescriptor((ParticleEmitter)ParticleEmitter.Explosion, Vector3.One * 0.5f, 0, 2, 8, true, 45, 1);
+                DynamicParticleDescriptor healthParticleDescriptor = new DynamicParticleDescriptor(ParticleEmitter.Explosion, Vector3.One * 0.5f, 0, 2, 8, true, 45, 1);
                 MainScreen.dynamicParticlesAdditive.Add(null, position, orientation, healthParticleDescriptor.speed, 250, healthParticleDescriptor);
                 energy = 0;
             }
@@ -447,7 +447,7 @@ namespace Defense
                     // the arena centre, so a recovered vehicle drifts back onto the field.
                     position.X -= 0.25f * position.X * time;
                     position.Z -= 0.25f * position.Z * time;
-                    DynamicParticleDescriptor healthParticleDescriptor = new DynamicParticleDescriptor((ParticleEmitter)ParticleEmitter.SphereGrow, Vector3.One * 0.5f, 0, 2, 8, true, -30, 0.75f);
+                    DynamicParticleDescriptor healthParticleDescriptor = new DynamicParticleDescriptor(ParticleEmitter.SphereGrow, Vector3.One * 0.5f, 0, 2, 8, true, -30, 0.75f);
                     MainScreen.dynamicParticlesAdditive.Add(null, position - Vector3.Up * radius * 0.2f, orientation, healthParticleDescriptor.speed, 25, healthParticleDescriptor);
                 }
             }
@@ -457,9 +457,9 @@ namespace Defense
             {
                 lives--;
                 vib2 = 0.6f;
-                DynamicParticleDescriptor healthParticleDescriptor = new DynamicParticleDescriptor((ParticleEmitter)ParticleEmitter.SphereGrow, new Vector3(0.6f, 0.5f, 0.5f), 0, 0, 12, true, 60, 0.75f);
+                DynamicParticleDescriptor healthParticleDescriptor = new DynamicParticleDescriptor(ParticleEmitter.SphereGrow, new Vector3(0.6f, 0.5f, 0.5f), 0, 0, 12, true, 60, 0.75f);
                 MainScreen.dynamicParticles.Add(null, position, orientation, healthParticleDescriptor.speed, 250, healthParticleDescriptor);
-                healthParticleDescriptor = new DynamicParticleDescriptor((ParticleEmitter)ParticleEmitter.Explosion, new Vector3(0.6f, 0.5f, 0.5f), 0, 0, 12, true, 60, 0.5f);
+                healthParticleDescriptor = new DynamicParticleDescriptor(ParticleEmitter.Explosion, new Vector3(0.6f, 0.5f, 0.5f), 0, 0, 12, true, 60, 0.5f);
                 MainScreen.dynamicParticles.Add(null, position, orientation, healthParticleDescriptor.speed, 250, healthParticleDescriptor);
                 Velocity = Vector3.Zero;
                 // lives >= 0 still allows a respawn: full energy, a random X and Z in -200..200,
@@ -470,7 +470,7 @@ namespace Defense
                     position = XNAHelper.RandomVector3() * 400 - Vector3.One * 200;
                     invincibilityTime = 10;
                     position.Y = 50;
-                    healthParticleDescriptor = new DynamicParticleDescriptor((ParticleEmitter)ParticleEmitter.Explosion, Vector3.One, 0, 0, 16, true, 60, 0.75f);
+                    healthParticleDescriptor = new DynamicParticleDescriptor(ParticleEmitter.Explosion, Vector3.One, 0, 0, 16, true, 60, 0.75f);
                     MainScreen.dynamicParticles.Add(null, position, orientation, healthParticleDescriptor.speed, 250, healthParticleDescriptor);
                     threat = 0;
                 }
@@ -553,7 +553,7 @@ namespace Defense
                         {
                             energy = maxEnergy;
                         }
-                        DynamicParticleDescriptor healthParticleDescriptor = new DynamicParticleDescriptor((ParticleEmitter)ParticleEmitter.SphereGrow, Vector3.Up, 3, 1, 16, false, 25, 3);
+                        DynamicParticleDescriptor healthParticleDescriptor = new DynamicParticleDescriptor(ParticleEmitter.SphereGrow, Vector3.Up, 3, 1, 16, false, 25, 3);
                         MainScreen.dynamicParticles.Add(null, Position, Orientation, healthParticleDescriptor.speed, 1, healthParticleDescriptor);
                     }
                     // Only the components of force and velocity that push into the contact are
@@ -584,7 +584,7 @@ namespace Defense
             {
                 MainScreen.snowfield.AddModifier(new HeightModifier(position + orientation.Right * 7, -0.002f*length*time, 15));
                 MainScreen.snowfield.AddModifier(new HeightModifier(position - orientation.Right * 7, -0.002f * length * time, 15));
-                DynamicParticleDescriptor healthParticleDescriptor = new DynamicParticleDescriptor((ParticleEmitter)ParticleEmitter.SphereGrow, Vector3.One * 0.95f, 0, 1, 8, true, 45, 1);
+                DynamicParticleDescriptor healthParticleDescriptor = new DynamicParticleDescriptor(ParticleEmitter.SphereGrow, Vector3.One * 0.95f, 0, 1, 8, true, 45, 1);
                 if (MainScreen.dynamicParticles != null)
                 {
                     MainScreen.dynamicParticles.Add(null, position + orientation.Right * 7 + orientation.Forward * 10, orientation, healthParticleDescriptor.speed, 3, healthParticleDescriptor);
@@ -594,14 +594,14 @@ namespace Defense
             // The error is 1 - cos of the angle to the target heading. Above 0.01 (about 8°) the
             // turn runs at full rate; below that it scales down linearly so it does not overshoot.
             // Full rate is 1.5π radians per second.
-            float speed = 1-Vector3.Dot(orientation.Backward, orientationTarget.Backward);
-            if (speed > 0.01f)
+            float turnSpeed = 1-Vector3.Dot(orientation.Backward, orientationTarget.Backward);
+            if (turnSpeed > 0.01f)
             {
-                speed = 1;
+                turnSpeed = 1;
             }
             else
             {
-                speed /= 0.01f;
+                turnSpeed /= 0.01f;
             }
             float direction = 1;
             // A negative dot product against the target's Right axis means the shorter turn is the
@@ -610,7 +610,7 @@ namespace Defense
             {
                 direction = -1;
             }
-            orientation*=Matrix.CreateFromAxisAngle(orientation.Up, (float)Math.PI * speed * direction*time*1.5f);
+            orientation*=Matrix.CreateFromAxisAngle(orientation.Up, (float)Math.PI * turnSpeed * direction*time*1.5f);
             for (int i = 0; i < bones.Count;i++)
             {
                 ArticulatedBone bone = bones[i];
@@ -619,14 +619,14 @@ namespace Defense
                     Vector3 turretFacing = (bone.GetBone(-1)* orientation).Backward;
                     // The turret speed and direction worked out here are not used afterwards:
                     // bone.Set snaps the turret straight to turretTarget.
-                    speed = (1 - Vector3.Dot(turretFacing, turretTarget.Backward))*0.5f;
-                    if (speed > 0.01f)
+                    turnSpeed = (1 - Vector3.Dot(turretFacing, turretTarget.Backward))*0.5f;
+                    if (turnSpeed > 0.01f)
                     {
-                        speed = 1;
+                        turnSpeed = 1;
                     }
                     else
                     {
-                        speed /= 0.01f;
+                        turnSpeed /= 0.01f;
                     }
                     if (Vector3.Dot(turretFacing, turretTarget.Right) < 0)
                     {
@@ -650,12 +650,12 @@ namespace Defense
             Vector3 rayDirection = Vector3.Normalize((turretBone.GetBone(-1) * WorldTransformation).Backward);
             // This is a ray–sphere intersection against a sphere of radius 300 around the world
             // origin, taken from the vehicle position. The laser is cut off where it leaves the
-            // arena. sphereRadius holds the squared radius, 90000.
+            // arena. sphereRadiusSquared holds the squared radius, 90000.
             Vector3 ray = position;
             float centerDistance = ray.Length();
             float projection = Vector3.Dot(ray, rayDirection);
-            float sphereRadius = 300 * 300;
-            float term = sphereRadius - (centerDistance * centerDistance - projection * projection);
+            float sphereRadiusSquared = 300 * 300;
+            float term = sphereRadiusSquared - (centerDistance * centerDistance - projection * projection);
             if (term < 0)//the ray missed the sphere
             {
                 laserShowLength = gunSensor.Range;
@@ -692,7 +692,7 @@ namespace Defense
                     // radius 295, just within the 300 arena sphere.
                     if ((MainScreen.dynamicParticles != null) && (impact.Length() < 295))
                     {
-                        DynamicParticleDescriptor healthParticleDescriptor = new DynamicParticleDescriptor((ParticleEmitter)ParticleEmitter.SphereGrow, Vector3.One * 0.85f, 0, 1, 8, true, 100+5*weaponStrength, 1);
+                        DynamicParticleDescriptor healthParticleDescriptor = new DynamicParticleDescriptor(ParticleEmitter.SphereGrow, Vector3.One * 0.85f, 0, 1, 8, true, 100+5*weaponStrength, 1);
                         MainScreen.dynamicParticles.Add(null, impact, orientation, healthParticleDescriptor.speed, 25, healthParticleDescriptor);
                     }
                 }
@@ -700,7 +700,7 @@ namespace Defense
 
             if (isShooting)
             {
-                DynamicParticleDescriptor healthParticleDescriptor = new DynamicParticleDescriptor((ParticleEmitter)ParticleEmitter.SphereGrow, Vector3.One * 0.95f, 0, 2, 12, true, 150, 0.25f);
+                DynamicParticleDescriptor healthParticleDescriptor = new DynamicParticleDescriptor(ParticleEmitter.SphereGrow, Vector3.One * 0.95f, 0, 2, 12, true, 150, 0.25f);
                 MainScreen.dynamicParticlesAdditive.Add(null, Vector3.Transform(Vector3.Zero, laserShowSource) + rayDirection * laserShowLength, Matrix.Identity, healthParticleDescriptor.speed, 15, healthParticleDescriptor);
                 // Damage lands on whatever the gun sensor reports for this frame. isShooting is a
                 // one-frame flag set in ProcessInput, so one trigger gives one hit per rateOfFire
@@ -784,7 +784,7 @@ namespace Defense
             {
                 // Alpha stays 1 for the first three quarters of the 0.2-second flash, then fades
                 // linearly to 0.
-                effect.Parameters["Alpha"].SetValue((float)Math.Min(4*laserShowTimer / laserShowDuration, 1));
+                effect.Parameters["Alpha"].SetValue(Math.Min(4*laserShowTimer / laserShowDuration, 1));
                 // The laser mesh is stretched along its local Z to the beam length and widened
                 // with weapon strength.
                 effect.Parameters["matWorld"].SetValue(Matrix.CreateScale(4 + weaponStrength * 0.25f, 4 + weaponStrength * 0.25f, laserShowLength) * laserShowSource);

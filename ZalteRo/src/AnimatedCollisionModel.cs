@@ -32,18 +32,18 @@ namespace ZalteRo
             triangles = new AnimatedTriangle[triangleCount];
 
             // Largest absolute bound over all axes; the value is not used later in this method.
-            float min = Math.Abs(mdModel.UpperBound.x);
+            float maxRange = Math.Abs(mdModel.UpperBound.x);
 
-            if (Math.Abs(mdModel.UpperBound.y) > min)
-                min = Math.Abs(mdModel.UpperBound.y);
-            if (Math.Abs(mdModel.UpperBound.z) > min)
-                min = Math.Abs(mdModel.UpperBound.z);
-            if (Math.Abs(mdModel.LowerBound.x) > min)
-                min = Math.Abs(mdModel.LowerBound.x);
-            if (Math.Abs(mdModel.LowerBound.y) > min)
-                min = Math.Abs(mdModel.LowerBound.y);
-            if (Math.Abs(mdModel.LowerBound.z) > min)
-                min = Math.Abs(mdModel.LowerBound.z);
+            if (Math.Abs(mdModel.UpperBound.y) > maxRange)
+                maxRange = Math.Abs(mdModel.UpperBound.y);
+            if (Math.Abs(mdModel.UpperBound.z) > maxRange)
+                maxRange = Math.Abs(mdModel.UpperBound.z);
+            if (Math.Abs(mdModel.LowerBound.x) > maxRange)
+                maxRange = Math.Abs(mdModel.LowerBound.x);
+            if (Math.Abs(mdModel.LowerBound.y) > maxRange)
+                maxRange = Math.Abs(mdModel.LowerBound.y);
+            if (Math.Abs(mdModel.LowerBound.z) > maxRange)
+                maxRange = Math.Abs(mdModel.LowerBound.z);
 
             for (int i = 0; i < triangleCount; ++i)
             {

@@ -261,8 +261,7 @@ namespace ZalteRo
 
 			for (int b = 0; b < boneCount; b++)
 			{
-				Matrix m = Matrix.Lerp(GetBone(f, b), GetBone(f + 1, b), amount);
-				ret[b] = m;
+				ret[b] = Matrix.Lerp(GetBone(f, b), GetBone(f + 1, b), amount);
 			}
 
 			return ret;
@@ -295,8 +294,7 @@ namespace ZalteRo
 
 			for (int b = 0; b < boneCount; b++)
 			{
-				Matrix m = Matrix.Lerp(GetBone(f, b), GetBone(f + 1, b), amount);
-				data[b] = m;
+				data[b] = Matrix.Lerp(GetBone(f, b), GetBone(f + 1, b), amount);
 			}
 
 			// The shader's "BoneMatrix" array must hold at least maxBoneCount matrices.

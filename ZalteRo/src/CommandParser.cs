@@ -35,9 +35,8 @@ namespace ZalteRo
             // parsing.
             doc.XmlResolver = null;
             doc.LoadXml(command);
-            XmlNode node = doc.FirstChild;
 
-            return node;
+            return doc.FirstChild;
         }
 
         private static bool FindAttribute(XmlNode node, string name)
@@ -116,8 +115,7 @@ namespace ZalteRo
 
             try
             {
-                int res = int.Parse(command.Attributes[attrib].Value, CultureInfo.InvariantCulture.NumberFormat);
-                return res;
+                return int.Parse(command.Attributes[attrib].Value, CultureInfo.InvariantCulture.NumberFormat);
             }
             catch (Exception e)
             {

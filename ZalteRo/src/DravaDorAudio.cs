@@ -50,9 +50,7 @@ namespace ZalteRo
             if (soundBank == null)
                 return null;
             
-            Cue cue = soundBank.GetCue(name);            
-
-            return cue;
+            return soundBank.GetCue(name);
         }
         /// <summary>
         /// Stop the cue

@@ -38,7 +38,7 @@ namespace ZalteRo
         /// </summary>
         public RalmeVel this[PlayerIndex playerIndex]
         {
-            get { return (RalmeVel)playerInputs[(int)playerIndex]; }
+            get { return playerInputs[(int)playerIndex]; }
         }
  
         /// <summary>

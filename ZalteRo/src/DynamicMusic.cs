@@ -67,27 +67,27 @@ namespace ZalteRo
 
             // The loop reads the measures while writing only to beatTimers, so changing values in
             // another dictionary here does not break the enumeration.
-            foreach (var measure in measures.Keys)
+            foreach (var channel in measures.Keys)
             {
                 bool playSound = false;
-                if (beatTimers.ContainsKey(measure))
+                if (beatTimers.ContainsKey(channel))
                 {
-                    beatTimers[measure] -= time;
-                    if (beatTimers[measure] <= 0)
+                    beatTimers[channel] -= time;
+                    if (beatTimers[channel] <= 0)
                     {
                         // A frame longer than a beat still produces only one note, because any
                         // leftover time is dropped.
-                        beatTimers[measure] = beatDurations[measure];
+                        beatTimers[channel] = beatDurations[channel];
                         playSound = true;
                     }
                 }
-                if (playSound && instruments.ContainsKey(measure))
+                if (playSound && instruments.ContainsKey(channel))
                 {
-                    float valeur = measures[measure].Get();
+                    float valeur = measures[channel].Get();
                     // A negative value from the measure means a rest, and nothing plays.
                     if (valeur >= 0)
                     {
-                        PlayChannel(measure, valeur);
+                        PlayChannel(channel, valeur);
                     }
                 }
             }

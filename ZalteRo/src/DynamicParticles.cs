@@ -402,7 +402,7 @@ namespace ZalteRo
                 Vector3 p2 = p1;
                 Vector3 p3 = p1;
 
-                int c = (int)text[j];
+                int c = text[j];
                 // Example: character code 65 gives cell column 1, row 4.
                 desc.imageX = c % 16;
                 desc.imageY = c / 16;
@@ -508,7 +508,7 @@ namespace ZalteRo
                 return;
             }
 
-            effect.Parameters["Time"].SetValue((float)currentTime);
+            effect.Parameters["Time"].SetValue(currentTime);
 
             effect.Parameters["TextureRowCount"].SetValue(textureRowCount);
 

@@ -420,20 +420,20 @@ namespace ZalteRo
         }
 
         // Convert requests to vertexes
-        private void Build_Square(DynamicParticleVertex[] currentindex, int index, float time, float speed, Vector3 p1, Vector3 p2, Vector3 p3, Vector3 p4, DynamicParticleDescriptor desc)
+        private void Build_Square(DynamicParticleVertex[] vertices, int index, float time, float speed, Vector3 p1, Vector3 p2, Vector3 p3, Vector3 p4, DynamicParticleDescriptor desc)
         {
             float particleSize = desc.Size;
 
             if (desc.Size_Random)
                 particleSize = XNAHelper.Random(0, desc.Size, 0);
 
-            currentindex[index].uv.X = 0;
-            currentindex[index + 1].uv.X = 1;
+            vertices[index].uv.X = 0;
+            vertices[index + 1].uv.X = 1;
             // The corner ids 0,1,3 and 0,3,2 make the two triangles of the quad.
-            currentindex[index + 2].uv.X = 3;
-            currentindex[index + 3].uv.X = 0;
-            currentindex[index + 4].uv.X = 3;
-            currentindex[index + 5].uv.X = 2;
+            vertices[index + 2].uv.X = 3;
+            vertices[index + 3].uv.X = 0;
+            vertices[index + 4].uv.X = 3;
+            vertices[index + 5].uv.X = 2;
 
             float emitteDeltaTime = 0;
 
@@ -455,39 +455,39 @@ namespace ZalteRo
 
             for (int j = 0; j < 6; j++)
             {
-                currentindex[index + j].uv.Y = particleSize;
-                currentindex[index + j].uv.Z = desc.imageX;
-                currentindex[index + j].uv.W = desc.imageY;
-                currentindex[index + j].p.X = p1.X;
-                currentindex[index + j].p.Y = p1.Y;
-                currentindex[index + j].p.Z = p1.Z;
+                vertices[index + j].uv.Y = particleSize;
+                vertices[index + j].uv.Z = desc.imageX;
+                vertices[index + j].uv.W = desc.imageY;
+                vertices[index + j].p.X = p1.X;
+                vertices[index + j].p.Y = p1.Y;
+                vertices[index + j].p.Z = p1.Z;
                 // The W parts hold the time spent on each segment, distance divided by speed, with
                 // each bounce slowed by Momentum_Loss. A speed of zero gives NaN or infinity here.
-                currentindex[index + j].p.W = Vector3.Distance(p2, p1) / speed;
+                vertices[index + j].p.W = Vector3.Distance(p2, p1) / speed;
 
-                currentindex[index + j].p1.X = p2.X;
-                currentindex[index + j].p1.Y = p2.Y;
-                currentindex[index + j].p1.Z = p2.Z;
-                currentindex[index + j].p1.W = Vector3.Distance(p3, p2) / (speed * desc.Momentum_Loss);
-                currentindex[index + j].p2.X = p3.X;
-                currentindex[index + j].p2.Y = p3.Y;
-                currentindex[index + j].p2.Z = p3.Z;
-                currentindex[index + j].p2.W = Vector3.Distance(p4, p3) / (speed * desc.Momentum_Loss * desc.Momentum_Loss);
-                currentindex[index + j].p3.X = p4.X;
-                currentindex[index + j].p3.Y = p4.Y;
-                currentindex[index + j].p3.Z = p4.Z;
-                currentindex[index + j].p3.W = emitteDeltaTime;
+                vertices[index + j].p1.X = p2.X;
+                vertices[index + j].p1.Y = p2.Y;
+                vertices[index + j].p1.Z = p2.Z;
+                vertices[index + j].p1.W = Vector3.Distance(p3, p2) / (speed * desc.Momentum_Loss);
+                vertices[index + j].p2.X = p3.X;
+                vertices[index + j].p2.Y = p3.Y;
+                vertices[index + j].p2.Z = p3.Z;
+                vertices[index + j].p2.W = Vector3.Distance(p4, p3) / (speed * desc.Momentum_Loss * desc.Momentum_Loss);
+                vertices[index + j].p3.X = p4.X;
+                vertices[index + j].p3.Y = p4.Y;
+                vertices[index + j].p3.Z = p4.Z;
+                vertices[index + j].p3.W = emitteDeltaTime;
 
                 // ltsr packs lifespan, spawn time, scaling and rotation into X, Y, Z, W.
-                currentindex[index + j].ltsr.W = rotation;
-                currentindex[index + j].color.X = particlecol.X;
-                currentindex[index + j].color.Y = particlecol.Y;
-                currentindex[index + j].color.Z = particlecol.Z;
-                currentindex[index + j].color.W = desc.Alpha;
+                vertices[index + j].ltsr.W = rotation;
+                vertices[index + j].color.X = particlecol.X;
+                vertices[index + j].color.Y = particlecol.Y;
+                vertices[index + j].color.Z = particlecol.Z;
+                vertices[index + j].color.W = desc.Alpha;
 
-                currentindex[index + j].ltsr.X = desc.Lifespan;
-                currentindex[index + j].ltsr.Y = time;
-                currentindex[index + j].ltsr.Z = desc.Scaling;
+                vertices[index + j].ltsr.X = desc.Lifespan;
+                vertices[index + j].ltsr.Y = time;
+                vertices[index + j].ltsr.Z = desc.Scaling;
 
             }
         }

@@ -187,9 +187,9 @@ namespace ZalteRo
             Vector3 pvec = Vector3.Cross(dir, edge2);
             float det = Vector3.Dot(edge1, pvec);
 
-            // Treats a determinant in (-1e-45, float.Epsilon) as parallel; both bounds are tiny,
-            // so only near-zero determinants are rejected.
-            if (det > -1e-45f && det < float.Epsilon)
+            // Treats a determinant in (-float.Epsilon, float.Epsilon) as parallel; both bounds
+            // are tiny, so only near-zero determinants are rejected.
+            if (det > -float.Epsilon && det < float.Epsilon)
             {
                 dist = float.PositiveInfinity;
                 u = float.PositiveInfinity;
@@ -200,7 +200,7 @@ namespace ZalteRo
             float inv_det = 1f / det;
             Vector3 tvec = orig - p[0];
             u = Vector3.Dot(tvec, pvec) * inv_det;
-            if (u < -1e-45f || u > 1)
+            if (u < -float.Epsilon || u > 1)
             {
                 dist = float.PositiveInfinity;
                 v = float.PositiveInfinity;
@@ -208,7 +208,7 @@ namespace ZalteRo
             }
             Vector3 qvec = Vector3.Cross(tvec, edge1);
             v = Vector3.Dot(dir, qvec) * inv_det;
-            if (v < -1e-45f || (u + v) > 1)
+            if (v < -float.Epsilon || (u + v) > 1)
             {
                 dist = float.PositiveInfinity;
                 return false;

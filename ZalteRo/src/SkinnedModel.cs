@@ -88,12 +88,12 @@ namespace ZalteRo
 		/// material.
 		/// </summary>
 		public int CompareTo(SkinnedModelFace other) {
-            int retluvalue = this.matID.CompareTo(other.matID);
-            if (retluvalue == 0 && this.center !=null && other.center != null)
+            int result = this.matID.CompareTo(other.matID);
+            if (result == 0 && this.center !=null && other.center != null)
             {
-              retluvalue =  (-this.center.z).CompareTo(-other.center.z) ;
+              result =  (-this.center.z).CompareTo(-other.center.z) ;
               }
-            return retluvalue;
+            return result;
 		}
 	}
 	public class SkinnedModel : GraphicAvatar

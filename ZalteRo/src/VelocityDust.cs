@@ -46,7 +46,7 @@ namespace ZalteRo
             VBO.SetData<VelocityDustVertex>(volume_buffer);
         }
 
-        private void Build_Line(VelocityDustVertex[] currentindex, int index, float volume, Vector3 color)
+        private void Build_Line(VelocityDustVertex[] vertices, int index, float volume, Vector3 color)
         {
             // One random point inside the volume cube is shared by both ends of the line.
             Vector4 p = new Vector4(
@@ -57,22 +57,22 @@ namespace ZalteRo
 
             for (int i = 0; i < 2; i++)
             {
-                currentindex[index + i].p = p;
+                vertices[index + i].p = p;
                 // W tells the shader which end this is: 0 for the first vertex, 1 for the second.
                 // The vertex shader is expected to use it to stretch the streak.
-                currentindex[index + i].p.W = i;
-                currentindex[index + i].color.X = color.X;
-                currentindex[index + i].color.Y = color.Y;
-                currentindex[index + i].color.Z = color.Z;
+                vertices[index + i].p.W = i;
+                vertices[index + i].color.X = color.X;
+                vertices[index + i].color.Y = color.Y;
+                vertices[index + i].color.Z = color.Z;
                 // The first end is half opaque and the second fully transparent, so the streak
                 // fades along its length.
                 if (i == 0)
                 {
-                    currentindex[index + i].color.W = 0.5f;
+                    vertices[index + i].color.W = 0.5f;
                 }
                 else
                 {
-                    currentindex[index + i].color.W = 0f;
+                    vertices[index + i].color.W = 0f;
                 }
             }
         }

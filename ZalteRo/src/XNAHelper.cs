@@ -167,36 +167,31 @@ namespace ZalteRo
             // The content-relative name needs the leading Content folder and the file extension
             // removed, because ContentManager.Load takes asset names without an extension.
             texture = texture.Replace("Content\\", "");
-            Texture2D tex = content.Load<Texture2D>(Path.Combine(Path.GetDirectoryName(texture), Path.GetFileNameWithoutExtension(texture)));
-            return tex;
+            return content.Load<Texture2D>(Path.Combine(Path.GetDirectoryName(texture), Path.GetFileNameWithoutExtension(texture)));
         }
 
         public static TextureCube LoadCubeTexture(GraphicsDevice device, ContentManager content, string texture)
         {
             texture = texture.Replace("Content\\", "");
-            TextureCube tex = content.Load<TextureCube>(Path.Combine(Path.GetDirectoryName(texture), Path.GetFileNameWithoutExtension(texture)));
-            return tex;
+            return content.Load<TextureCube>(Path.Combine(Path.GetDirectoryName(texture), Path.GetFileNameWithoutExtension(texture)));
         }
 
         public static Texture3D LoadVolumeTexture(GraphicsDevice device, ContentManager content, string texture)
         {
             texture = texture.Replace("Content\\", "");
-            Texture3D tex = content.Load<Texture3D>(Path.Combine(Path.GetDirectoryName(texture), Path.GetFileNameWithoutExtension(texture)));
-            return tex;
+            return content.Load<Texture3D>(Path.Combine(Path.GetDirectoryName(texture), Path.GetFileNameWithoutExtension(texture)));
         }
 
         public static SoundEffect LoadSoundEffect(ContentManager content, string soundeffect)
         {
             soundeffect = soundeffect.Replace("Content\\", "");
-            var snd = content.Load<SoundEffect>(Path.Combine(Path.GetDirectoryName(soundeffect), Path.GetFileNameWithoutExtension(soundeffect)));
-            return snd;
+            return content.Load<SoundEffect>(Path.Combine(Path.GetDirectoryName(soundeffect), Path.GetFileNameWithoutExtension(soundeffect)));
         }
 
         public static Song LoadSong(ContentManager content, string song)
         {
             song = song.Replace("Content\\", "");
-            Song songing = content.Load<Song>(Path.Combine(Path.GetDirectoryName(song), Path.GetFileNameWithoutExtension(song)));
-            return songing;
+            return content.Load<Song>(Path.Combine(Path.GetDirectoryName(song), Path.GetFileNameWithoutExtension(song)));
         }
 
         public static List<Triangle> TriangleListFromModel(SkinnedModel model)

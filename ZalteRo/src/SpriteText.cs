@@ -189,7 +189,7 @@ namespace ZalteRo
             // a size of 1 gives 512.
             get { return (float)maxLineLength * size * 0.5f; }
             // Truncates toward zero, and a size of zero divides by zero.
-            set { maxLineLength = (int)(2.0f * (float)value / (float)size); }
+            set { maxLineLength = (int)(2.0f * value / size); }
         }
 
         protected VertexDeclaration VBODeclaration;

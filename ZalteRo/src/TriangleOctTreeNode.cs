@@ -197,8 +197,8 @@ namespace ZalteRo
             float max = 0;
 
             float p0, p1;
-            p0 = (float)(invert * a * v0[index1] - invert * b * v0[index2]);
-            p1 = (float)(invert * a * v1[index1] - invert * b * v1[index2]);
+            p0 = invert * a * v0[index1] - invert * b * v0[index2];
+            p1 = invert * a * v1[index1] - invert * b * v1[index2];
             if (p0 < p1)
             {
                 min = p0;
@@ -212,7 +212,7 @@ namespace ZalteRo
             float rad;
             // The box projects onto this axis with radius |a|·h + |b|·h. For example, edge
             // components 2 and 3 with half size 1 give a radius of 5.
-            rad = (float)(fa * boxhalfsize + fb * boxhalfsize);
+            rad = fa * boxhalfsize + fb * boxhalfsize;
             // The projections are disjoint, so this axis separates the triangle from the box.
             if (min > rad || max < -rad) return false;
             return true;
@@ -258,22 +258,22 @@ namespace ZalteRo
             Sub(ref triedge2, v0, v2);
 
             /* test the 9 tests first (this was faster) */
-            fex = (float)Math.Abs(triedge0[0]);
-            fey = (float)Math.Abs(triedge0[1]);
-            fez = (float)Math.Abs(triedge0[2]);
+            fex = Math.Abs(triedge0[0]);
+            fey = Math.Abs(triedge0[1]);
+            fez = Math.Abs(triedge0[2]);
             // Each group of three tests the current edge crossed with the X, Y and Z axes.
             if (!AxisTest(boxhalfsize, v0, v2, triedge0[2], triedge0[1], fez, fey, 1, 2, 1)) return false;
             if (!AxisTest(boxhalfsize, v0, v2, triedge0[2], triedge0[0], fez, fex, 0, 2, -1)) return false;
             if (!AxisTest(boxhalfsize, v1, v2, triedge0[1], triedge0[0], fey, fex, 0, 1, 1)) return false;
-            fex = (float)Math.Abs(triedge1[0]);
-            fey = (float)Math.Abs(triedge1[1]);
-            fez = (float)Math.Abs(triedge1[2]);
+            fex = Math.Abs(triedge1[0]);
+            fey = Math.Abs(triedge1[1]);
+            fez = Math.Abs(triedge1[2]);
             if (!AxisTest(boxhalfsize, v0, v2, triedge1[2], triedge1[1], fez, fey, 1, 2, 1)) return false;
             if (!AxisTest(boxhalfsize, v0, v2, triedge1[2], triedge1[0], fez, fex, 0, 2, -1)) return false;
             if (!AxisTest(boxhalfsize, v0, v1, triedge1[1], triedge1[0], fey, fex, 0, 1, 1)) return false;
-            fex = (float)Math.Abs(triedge2[0]);
-            fey = (float)Math.Abs(triedge2[1]);
-            fez = (float)Math.Abs(triedge2[2]);
+            fex = Math.Abs(triedge2[0]);
+            fey = Math.Abs(triedge2[1]);
+            fez = Math.Abs(triedge2[2]);
             if (!AxisTest(boxhalfsize, v0, v1, triedge2[2], triedge2[1], fez, fey, 1, 2, 1)) return false;
             if (!AxisTest(boxhalfsize, v0, v1, triedge2[2], triedge2[0], fez, fex, 0, 2, -1)) return false;
             if (!AxisTest(boxhalfsize, v1, v2, triedge2[1], triedge2[0], fey, fex, 0, 1, 1)) return false;

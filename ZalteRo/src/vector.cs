@@ -49,7 +49,7 @@ namespace ZalteRo
 			return (float)Math.Sqrt(x*x+y*y+z*z);
 		}
 		public float magnitude2() {
-            return (float)(x * x + y * y + z * z);
+            return x * x + y * y + z * z;
 		}
 		/// <summary>
 		/// A zero-length vector stays zero instead of dividing by zero into NaN.

@@ -309,10 +309,10 @@ namespace ZalteRo
             {
                 List<int> modelIDs = new List<int>();
                 List<int> collisionModelIDs = new List<int>();
-                foreach (string productFileName in stringTile.ModelIDs)
-                    modelIDs.Add(models.IndexOfKey(productFileName));
-                foreach (string productFileName in stringTile.ColisionModelIDs)
-                    collisionModelIDs.Add(collisionModels.IndexOfKey(productFileName));
+                foreach (string fileName in stringTile.ModelIDs)
+                    modelIDs.Add(models.IndexOfKey(fileName));
+                foreach (string fileName in stringTile.ColisionModelIDs)
+                    collisionModelIDs.Add(collisionModels.IndexOfKey(fileName));
 
                 // Add the StringTile as a Tile
                 tiles.Add(stringTile.Name, new Tile(stringTile.Name, modelIDs, collisionModelIDs));
@@ -476,9 +476,9 @@ namespace ZalteRo
                         // Each tile is tested by its enclosing sphere, so triangles from a corner
                         // tile may be returned even when the query sphere does not reach its
                         // geometry.
-                        ContainmentType inFrustum = sphere.Contains(new BoundingSphere(tilePos, tileRadius));
+                        ContainmentType inSphere = sphere.Contains(new BoundingSphere(tilePos, tileRadius));
                         // Make sure it intersects our parameter sphere
-                        if ((inFrustum == ContainmentType.Contains) || (inFrustum == ContainmentType.Intersects))
+                        if ((inSphere == ContainmentType.Contains) || (inSphere == ContainmentType.Intersects))
                         {
                             Tile tile = tiles.Values[tileMap[X, Y]];
                             if (tile.CollisionSurface != null)

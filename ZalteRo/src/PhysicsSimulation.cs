@@ -121,8 +121,7 @@ namespace ZalteRo
                                 // Is collusion possible between the two items
                                 if (TestBroadPhase(rba1, rba2)) {
                                     // They are close, so add them to the list of possible collision interactions
-                                    IRigidBodyPair pair = new IRigidBodyPair(rba1, rba2);
-                                    pairList.Add(pair);
+                                    pairList.Add(new IRigidBodyPair(rba1, rba2));
                                 }
                             }
                         }
@@ -152,9 +151,9 @@ namespace ZalteRo
 
                     // Collision was with something Static, so it needs a contact point.
                     if (!objectPair[0].IsStatic && !objectPair[1].IsImmaterial)
-                        objectPair[0].ContactPoints.Add(new ContactPoint(midContactPoint, (ICollidable)objectPair[1]));
+                        objectPair[0].ContactPoints.Add(new ContactPoint(midContactPoint, objectPair[1]));
                     if (!objectPair[1].IsStatic && !objectPair[0].IsImmaterial)
-                        objectPair[1].ContactPoints.Add(new ContactPoint(midContactPoint.Point, -midContactPoint.Normal, (ICollidable)objectPair[0]));
+                        objectPair[1].ContactPoints.Add(new ContactPoint(midContactPoint.Point, -midContactPoint.Normal, objectPair[0]));
                 }
             }
 
@@ -251,7 +250,7 @@ namespace ZalteRo
                         {
                             // Run ray->object collision detection
                             ContactPoint cp;
-                            float del = ((ICollidable)hit).Collide(ray, sensor.Range, out cp);
+                            float del = hit.Collide(ray, sensor.Range, out cp);
                             if (del < shortest)
                             {
                                 shortest = del;
@@ -292,20 +291,19 @@ namespace ZalteRo
             CollisionDepth BPD1 = rigidBody1.BroadPhaseDepth;
             CollisionDepth BPD2 = rigidBody2.BroadPhaseDepth;
 
-            if ((int)BPD1 == (int)CollisionDepth.None &&
-                    (int)BPD2 == (int)CollisionDepth.None)
+            if (BPD1 == CollisionDepth.None &&
+                    BPD2 == CollisionDepth.None)
             {
                 // Sphere - Sphere broad phase detection
-                BoundingSphere b1 = rigidBody1.BoundingSphere;
-                return b1.Intersects(rigidBody2.BoundingSphere);
+                return rigidBody1.BoundingSphere.Intersects(rigidBody2.BoundingSphere);
             }
-            else if ((int)BPD1 == (int)CollisionDepth.None &&
+            else if (BPD1 == CollisionDepth.None &&
                         BPD2 == CollisionDepth.Box)
             {
                 // Sphere - Box broad phase detection
                 return rigidBody1.BoundingSphere.Intersects(rigidBody2.BoundingBox);
             }
-            else if ((int)BPD1 == (int)CollisionDepth.None &&
+            else if (BPD1 == CollisionDepth.None &&
                         BPD2 == CollisionDepth.Triangles)
             {
                 // Sphere - Bunch of Triangles broad phase detection
@@ -344,8 +342,8 @@ namespace ZalteRo
             CollisionDepth NPD1 = rigidBody1.NarrowPhaseDepth;
             CollisionDepth NPD2 = rigidBody2.NarrowPhaseDepth;
 
-            if ((int)NPD1 == (int)CollisionDepth.None &&
-                    (int)NPD2 == (int)CollisionDepth.None)
+            if (NPD1 == CollisionDepth.None &&
+                    NPD2 == CollisionDepth.None)
             {
                 // Sphere - Sphere distance comparison and contact point calculation
                 float distance = Vector3.Distance(rigidBody1.Position, rigidBody2.Position);
@@ -362,17 +360,17 @@ namespace ZalteRo
                     contactPoints.Add(cp);
                 }
             }
-            else if ((int)NPD1 == (int)CollisionDepth.None &&
+            else if (NPD1 == CollisionDepth.None &&
                         NPD2 == CollisionDepth.Box)
             {
                 // Sphere - Box distance comparison and contact point calculation
             }
-            else if ((int)NPD1 == (int)CollisionDepth.None &&
+            else if (NPD1 == CollisionDepth.None &&
                         NPD2 == CollisionDepth.Triangles)
             {
                 // Sphere - Bunch of Triangles distance comparison and contact point calculation
                 BoundingSphere sphere = rigidBody1.BoundingSphere;
-                List<Triangle> triangles = ((ICollidable)rigidBody2).GetTriangles(sphere);
+                List<Triangle> triangles = rigidBody2.GetTriangles(sphere);
 
                 for (int i = 0; i < triangles.Count; i++)
                 {
@@ -422,10 +420,10 @@ namespace ZalteRo
             {
                 // Bunch of Triangles - Bunch of Triangles distance comparison and contact point calculation
             }
-            else if ((int)NPD1 == (int)CollisionDepth.None && NPD2 == CollisionDepth.Custom)
+            else if (NPD1 == CollisionDepth.None && NPD2 == CollisionDepth.Custom)
             {
                 // Sphere - Custom test
-                contactPoints.AddRange(((ICollidable)rigidBody2).Collide(rigidBody1.BoundingSphere));
+                contactPoints.AddRange(rigidBody2.Collide(rigidBody1.BoundingSphere));
             }
             return contactPoints;
         }
@@ -450,8 +448,7 @@ namespace ZalteRo
         {
             for (int i = 0; i < bodies.Count; i++)
             {
-                IRigidBody body = bodies[i];
-                Remove(body);
+                Remove(bodies[i]);
             }
         }
 

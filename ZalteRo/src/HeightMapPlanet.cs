@@ -112,7 +112,7 @@ namespace ZalteRo
 			// angle near zero except close to the poles. For example, at Y = 0.4 the term is about
 			// 0.309^32, which is negligible, while at a pole the full Pi is added and the result
 			// is clamped to Pi.
-			fov = (float)Math.Min((fov + MathHelper.Pi * (float)Math.Pow((float)Math.Abs(Math.Cos(location.Y * MathHelper.Pi)), 32.0f)), MathHelper.Pi);
+			fov = Math.Min((fov + MathHelper.Pi * (float)Math.Pow((float)Math.Abs(Math.Cos(location.Y * MathHelper.Pi)), 32.0f)), MathHelper.Pi);
 
 			// cellSize changes by only a factor of two per call, so it follows the needed detail
 			// over several frames rather than jumping.
@@ -307,7 +307,7 @@ namespace ZalteRo
 			float SizeY = model.Max.Z - model.Min.Z;
 			// Maps X/Z across the model bounds to a row-major texel index. Both axes are mirrored,
 			// so +X and +Z go toward lower indices.
-			int index = (int)(((-pos.X + SizeX * 0.5f) / SizeX) * CountX) - 1 + (int)(((-pos.Y + SizeY * 0.5f) / SizeY) * CountY - 1) * (int)CountX;
+			int index = (int)(((-pos.X + SizeX * 0.5f) / SizeX) * CountX) - 1 + (int)(((-pos.Y + SizeY * 0.5f) / SizeY) * CountY - 1) * CountX;
 			// Positions outside the map fall back to index 0 instead of throwing.
 			if(index < 0 || index >= CountX * CountY)
 				return 0;

@@ -114,7 +114,7 @@ namespace ZalteRo
             device.Vertices[0].SetSource(VBO, 0, VBODeclaration.GetVertexStrideSize(0));
 
             // prepare and set morph channels
-            float[] mvals = new float[4];
+            float[] mvals = new float[maxVertexChannels];
             int cnt = 0;
             for (int i = 0; i < maxMorphChannels; i++)
                 if (MorphValues[i] != 0 && cnt < maxVertexChannels)
@@ -138,7 +138,7 @@ namespace ZalteRo
 
             device.Indices = IBO;
             // Ten material slots. A slot with no polygons is skipped.
-            for (int i = 0; i < 10; i++)
+            for (int i = 0; i < maxTextureChannels; i++)
                 if (materialPolyCount[i] != 0)
                 {
                     SetTextures(effect, i);

@@ -104,10 +104,10 @@ namespace ZalteRo
         /// <summary>
         /// Create one square particle
         /// </summary>
-        /// <param name="currentindex">Vertex Array</param>
+        /// <param name="vertices">Vertex Array</param>
         /// <param name="index">index</param>
         /// <param name="desc"></param>
-        private void Build_Square(ParticleVertex[] currentindex,
+        private void Build_Square(ParticleVertex[] vertices,
             int index, ParticleDescriptor desc)
         {
             float sizeOfParticle = desc.Size;
@@ -115,14 +115,14 @@ namespace ZalteRo
                 sizeOfParticle = XNAHelper.Random(0, desc.Size, 0);
 
             // set uv coordinate for quad
-            currentindex[index + 0].uv.X = 0;
+            vertices[index + 0].uv.X = 0;
             // These values tag each vertex with a corner of the quad, so the shader can tell the
             // six vertices apart; they repeat as two triangles.
-            currentindex[index + 1].uv.X = 1;
-            currentindex[index + 2].uv.X = 3;
-            currentindex[index + 3].uv.X = 0;
-            currentindex[index + 4].uv.X = 3;
-            currentindex[index + 5].uv.X = 2;
+            vertices[index + 1].uv.X = 1;
+            vertices[index + 2].uv.X = 3;
+            vertices[index + 3].uv.X = 0;
+            vertices[index + 4].uv.X = 3;
+            vertices[index + 5].uv.X = 2;
 
             // Circle and Square write velVec4 but leave Velocity at zero; Point and Sphere fill
             // Velocity and leave velVec4 at zero.
@@ -139,28 +139,28 @@ namespace ZalteRo
                 case ParticleEmitter.Sphere:
                     // Two random angles on a sphere; the distribution is not uniform over the
                     // surface.
-                    float cs = XNAHelper.Random(0, (float)Math.PI * 2.0f , 1);
+                    float theta = XNAHelper.Random(0, (float)Math.PI * 2.0f , 1);
                     float phi = XNAHelper.Random(0, (float)Math.PI * 2.0f, 1);
                     float dist = desc.Spread_Speed;
                     if(desc.Spread_Speed_Random)
                         dist = XNAHelper.Random(0, desc.Spread_Speed, 0);
 
                     Velocity = new Vector3(
-                        dist * (float)Math.Cos(cs) * (float)Math.Sin(phi),
-                        dist * (float)Math.Sin(cs) * (float)Math.Sin(phi),
+                        dist * (float)Math.Cos(theta) * (float)Math.Sin(phi),
+                        dist * (float)Math.Sin(theta) * (float)Math.Sin(phi),
                         dist * (float)Math.Cos(phi));
                     break;
                 case ParticleEmitter.Circle:
-                    cs = XNAHelper.Random(0, (float)Math.PI * 2.0f, 1);
+                    theta = XNAHelper.Random(0, (float)Math.PI * 2.0f, 1);
                     // When Spread_Speed_Random is set, this value is replaced on the next line.
                     dist = desc.Spread_Speed + XNAHelper.Random(0, desc.Momentum_Loss, 1) * 1.5f;
                     if (desc.Spread_Speed_Random)
                         dist = XNAHelper.Random(0, desc.Spread_Speed, 0);
 
                     velVec4 = new Vector4(
-                        dist * (float)Math.Cos(cs),
+                        dist * (float)Math.Cos(theta),
                         0,
-                        dist * (float)Math.Sin(cs),
+                        dist * (float)Math.Sin(theta),
                         1);
                     break;
                 case ParticleEmitter.Square:
@@ -201,28 +201,28 @@ namespace ZalteRo
             {
                 // vertex
 
-                currentindex[index + f].uv.Y = sizeOfParticle;
+                vertices[index + f].uv.Y = sizeOfParticle;
                 // The W component is then overwritten with the rotation, so the 1 set by Circle
                 // and Square never reaches the GPU.
-                currentindex[index + f].p = velVec4;
-                currentindex[index + f].p.W = rotation;
+                vertices[index + f].p = velVec4;
+                vertices[index + f].p.W = rotation;
                 // momentum (speed in all 3 dimensions @ start)
-                currentindex[index + f].momentum.X = Velocity.X;
-                currentindex[index + f].momentum.Y = Velocity.Y;
-                currentindex[index + f].momentum.Z = Velocity.Z;
+                vertices[index + f].momentum.X = Velocity.X;
+                vertices[index + f].momentum.Y = Velocity.Y;
+                vertices[index + f].momentum.Z = Velocity.Z;
                 // Accelleration
-                currentindex[index + f].acceleration.X = accel.X + Velocity.X * desc.Accel_Velocity_Dependent.X;
-                currentindex[index + f].acceleration.Y = accel.Y + Velocity.Y * desc.Accel_Velocity_Dependent.Y;
-                currentindex[index + f].acceleration.Z = accel.Z + Velocity.Z * desc.Accel_Velocity_Dependent.Z;
+                vertices[index + f].acceleration.X = accel.X + Velocity.X * desc.Accel_Velocity_Dependent.X;
+                vertices[index + f].acceleration.Y = accel.Y + Velocity.Y * desc.Accel_Velocity_Dependent.Y;
+                vertices[index + f].acceleration.Z = accel.Z + Velocity.Z * desc.Accel_Velocity_Dependent.Z;
                 // color
-                currentindex[index + f].color.X = color.X;
-                currentindex[index + f].color.Y = color.Y;
-                currentindex[index + f].color.Z = color.Z;
-                currentindex[index + f].color.W = desc.Alpha;
+                vertices[index + f].color.X = color.X;
+                vertices[index + f].color.Y = color.Y;
+                vertices[index + f].color.Z = color.Z;
+                vertices[index + f].color.W = desc.Alpha;
                 // lifespan
-                currentindex[index + f].lts.X = desc.Lifespan;
-                currentindex[index + f].lts.Y = delta_time;
-                currentindex[index + f].lts.Z = desc.Scaling;
+                vertices[index + f].lts.X = desc.Lifespan;
+                vertices[index + f].lts.Y = delta_time;
+                vertices[index + f].lts.Z = desc.Scaling;
             }
         }
 

@@ -63,7 +63,7 @@ namespace ZalteRo
         /// same position, size, tile, spin and colour, and only uv.X differs, so the shader tells
         /// the corners apart by that value alone.
         /// </summary>
-        private void Build_Square(ParticleVolumeVertex[] currentindex, int index, ParticleVolumeDescriptor desc)
+        private void Build_Square(ParticleVolumeVertex[] vertices, int index, ParticleVolumeDescriptor desc)
 
         {
 
@@ -74,12 +74,12 @@ namespace ZalteRo
             }
             // Corner ids for the two triangles are 0,1,3 and 0,3,2. The shader depends on these
             // values, so changing them changes how the quad is built.
-            currentindex[index].uv.X = 0;
-            currentindex[index + 1].uv.X = 1;
-            currentindex[index + 2].uv.X = 3;
-            currentindex[index + 3].uv.X = 0;
-            currentindex[index + 4].uv.X = 3;
-            currentindex[index + 5].uv.X = 2;
+            vertices[index].uv.X = 0;
+            vertices[index + 1].uv.X = 1;
+            vertices[index + 2].uv.X = 3;
+            vertices[index + 3].uv.X = 0;
+            vertices[index + 4].uv.X = 3;
+            vertices[index + 5].uv.X = 2;
 
             float alpha = desc.Alpha;
 
@@ -161,17 +161,17 @@ namespace ZalteRo
 
             for (int i = 0; i < 6; i++)
             {
-                currentindex[index + i].uv.Y = size;
-                currentindex[index + i].uv.Z = imageColumn;
-                currentindex[index + i].uv.W = imageRow;
-                currentindex[index + i].p = position;
+                vertices[index + i].uv.Y = size;
+                vertices[index + i].uv.Z = imageColumn;
+                vertices[index + i].uv.W = imageRow;
+                vertices[index + i].p = position;
                 // W of the position carries the spin speed, so the vertex shader has to rebuild w
                 // itself rather than use the 1 set above.
-                currentindex[index + i].p.W = rSpeed;
-                currentindex[index + i].color.X = color.X;
-                currentindex[index + i].color.Y = color.Y;
-                currentindex[index + i].color.Z = color.Z;
-                currentindex[index + i].color.W = alpha;
+                vertices[index + i].p.W = rSpeed;
+                vertices[index + i].color.X = color.X;
+                vertices[index + i].color.Y = color.Y;
+                vertices[index + i].color.Z = color.Z;
+                vertices[index + i].color.W = alpha;
             }
         }
 

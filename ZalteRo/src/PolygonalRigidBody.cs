@@ -179,7 +179,7 @@ namespace ZalteRo
                 max = Vector3.Max(max, Vector3.Transform(corner[i], worldTransformation));
             }
 
-            aa = new BoundingBox(min, max);
+            aabb = new BoundingBox(min, max);
         }
         #endregion
 

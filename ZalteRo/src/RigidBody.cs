@@ -37,7 +37,7 @@ namespace ZalteRo
         // This class
         protected List<IRigidBody> bodies;
         protected List<Sensor> sensors;
-        protected BoundingBox aa;
+        protected BoundingBox aabb;
         #endregion
 
         #region Initialization
@@ -390,8 +390,8 @@ namespace ZalteRo
             boundingSphere.Radius = radius;
 
             // The box is a cube that encloses the sphere; it ignores orientation and scale.
-            aa.Min = position - Vector3.One * radius;
-            aa.Max = position + Vector3.One * radius;
+            aabb.Min = position - Vector3.One * radius;
+            aabb.Max = position + Vector3.One * radius;
         }
 
         public virtual bool TestRay(Ray ray, float range, out float distance)
@@ -408,7 +408,7 @@ namespace ZalteRo
                     IntersectionHelper.IntersectRaySphere( boundingSphere, ray, out distToRigidBody);
                     break;
                 case CollisionDepth.Box:
-                    IntersectionHelper.IntersectRayAABB(aa, ray, out distToRigidBody);
+                    IntersectionHelper.IntersectRayAABB(aabb, ray, out distToRigidBody);
                     break;
             }
 
@@ -439,7 +439,7 @@ namespace ZalteRo
 
         public virtual BoundingBox BoundingBox
         {
-            get { return aa; }
+            get { return aabb; }
         }
 
         public virtual CollisionDepth NarrowPhaseDepth
@@ -496,7 +496,7 @@ namespace ZalteRo
                     }
                     break;
                 case CollisionDepth.Box:
-                    if (IntersectionHelper.IntersectRayAABB(aa, ray, out temporaryRange))
+                    if (IntersectionHelper.IntersectRayAABB(aabb, ray, out temporaryRange))
                     {
                         if (temporaryRange > range)
                         {

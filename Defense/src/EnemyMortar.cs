@@ -153,7 +153,7 @@ namespace Defense {
             }
 
             for (int i = 0; i < contactPoints.Count; i++) {
-                ContactPoint contact = (ContactPoint)contactPoints[i];
+                ContactPoint contact = contactPoints[i];
 
                 if (contact.Who is HeightMapEnvironment) {
                     continue;
@@ -235,7 +235,7 @@ namespace Defense {
                     position.Y = 0;
 
                     for (int i = 0; i < sensors.Count; i++) {
-                        Sensor sensor = (Sensor)sensors[i];
+                        Sensor sensor = sensors[i];
 
                         if (sensor.Hit) {
                             position.Y += sensor.Result.Y;
@@ -304,7 +304,7 @@ namespace Defense {
                 List<Matrix> ret = new List<Matrix>();
 
                 for (int i = 0; i < sensors.Count; i++) {
-                    Sensor sensor = (Sensor)sensors[i];
+                    Sensor sensor = sensors[i];
 
                     if (sensor.Hit) {
                         ret.Add(Matrix.CreateTranslation(sensor.Result));

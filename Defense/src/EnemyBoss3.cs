@@ -19,7 +19,7 @@ namespace Defense
 
         ILocatable target = new Location();
 
-        float spin;
+        float slideTimer;
 
         float totalTime = 0;
         Sensor groundSensor = new Sensor();
@@ -237,10 +237,10 @@ namespace Defense
                 orientation = Matrix.CreateRotationY(0.11f * (float)Math.Cos(totalTime * 0.5f) * time) * orientation;
             }
 
-            spin -= time;
-            if (spin < 0.0f)
+            slideTimer -= time;
+            if (slideTimer < 0.0f)
             {
-                spin = XNAHelper.Random(2.0f, 6.0f);
+                slideTimer = XNAHelper.Random(2.0f, 6.0f);
                 // Every 2 to 6 seconds the strafe direction flips, so the boss does not orbit in
                 // one direction only.
                 slideDir *= -1;

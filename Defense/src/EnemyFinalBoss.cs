@@ -30,7 +30,7 @@ namespace Defense
         private ILocatable target = new Location();
         private Sensor groundSensor = new Sensor();
 
-        private float spin = 0;
+        private float slideTimer = 0;
         private float totalTime = 0;
         private Mode currentMode = Mode.Charging;
         private float throwTimer = 0;
@@ -229,12 +229,12 @@ namespace Defense
                 // seconds, on top of the turn toward the target.
                 orientation = Matrix.CreateRotationY((float)(0.11f * Math.Cos(totalTime * 0.5f)) * time) * orientation;
             }
-            // Here spin is a countdown of 2 to 6 seconds that flips the strafe direction each time
-            // it expires, not a rotation angle.
-            spin -= time;
-            if (spin < 0)
+            // slideTimer is a countdown of 2 to 6 seconds that flips the strafe direction each time
+            // it expires.
+            slideTimer -= time;
+            if (slideTimer < 0)
             {
-                spin = XNAHelper.Random(2f, 6f);
+                slideTimer = XNAHelper.Random(2f, 6f);
                 slideDir *= -1;
             }
             if (target != null)
@@ -537,13 +537,13 @@ namespace Defense
                     {
                         Mortar m = EntityFactory.Instance.Get("MortarShot", this) as Mortar;
                         Vector3 offset = XNAHelper.RandomVector3();
-                        float time = 250;
+                        float elevSpeed = 250;
                         if (target != null)
                         {
                             Vector3 diff = target.Position - position;
                             // Higher launch speed for farther targets gives a longer arc. A target
                             // 200 away gets 275 to 400 upward.
-                            time = XNAHelper.Random(125f, 250f) + diff.Length() * 0.75f;
+                            elevSpeed = XNAHelper.Random(125f, 250f) + diff.Length() * 0.75f;
                             // Each shell is aimed toward the target and fanned out by a random
                             // direction weighted by its index, so shell 0 goes straight and later
                             // ones spread wider.
@@ -555,7 +555,7 @@ namespace Defense
                         offset.Y = 0;
                         m.Position = Position + Vector3.Up * 46 + Orientation.Backward * 36;
                         m.Orientation = Orientation;
-                        m.Velocity = Vector3.Up * time + Vector3.Normalize(offset) * 200;
+                        m.Velocity = Vector3.Up * elevSpeed + Vector3.Normalize(offset) * 200;
                         // Shell strength and size scale with the charge that produced it. A
                         // 3-second charge gives 24.
                         m.energy = 8 * chargeRate;

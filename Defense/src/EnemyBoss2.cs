@@ -421,11 +421,11 @@ p.speed, 250, p);
         currentTarget = null;
       }
       int i = XNAHelper.Random(0, entities.Count);
-      IEntity receiver = entities[i];
+      IEntity newTarget = entities[i];
       // One random candidate is tried per call, and it replaces the current target only when it
       // reports more threat at this position; a dead or missing target is always replaced.
-      if (currentTarget == null || receiver.GetThreat(position) > currentTarget.GetThreat(position)) {
-        target = receiver;
+      if (currentTarget == null || newTarget.GetThreat(position) > currentTarget.GetThreat(position)) {
+        target = newTarget;
       }
     }
 

@@ -581,10 +581,10 @@ namespace Defense
             // Samples one random candidate per call and switches only if it is the greater threat,
             // so the choice improves gradually over many frames.
             int index = XNAHelper.Random(0, entities.Count);
-            IEntity step = entities[index];
-            if (t == null || step.GetThreat(position) > t.GetThreat(position))
+            IEntity newTarget = entities[index];
+            if (t == null || newTarget.GetThreat(position) > t.GetThreat(position))
             {
-                target = step;
+                target = newTarget;
             }
         }
 

@@ -210,7 +210,7 @@ namespace Defense
                 if (waveSpawnCount > 0)
                 {
                     float radius = 0;
-                    float random = 0;
+                    float angle = 0;
 
                     switch (spawnType)
                     {
@@ -233,8 +233,8 @@ namespace Defense
                             // The spawn is placed at a random angle on a ring 75 to 300 from the
                             // centre, raised to height 200.
                             radius = 75f + XNAHelper.Random() * 225f;
-                            random = XNAHelper.Random() * MathHelper.TwoPi;
-                            s.Position = new Vector3(radius * (float)Math.Cos(random), 200, radius * (float)Math.Sin(random));
+                            angle = XNAHelper.Random() * MathHelper.TwoPi;
+                            s.Position = new Vector3(radius * (float)Math.Cos(angle), 200, radius * (float)Math.Sin(angle));
                             s.Velocity = Vector3.Zero;
                             s.energy = 10f + waveNumber/4f;
                             s.score = 500 + (10 * waveNumber/4f);
@@ -246,8 +246,8 @@ namespace Defense
                         case 2:
                             EnemyMortar m = EntityFactory.Instance.Get("Mortar", this) as EnemyMortar;
                             radius = 100f + XNAHelper.Random() * 50f;
-                            random = XNAHelper.Random() * MathHelper.TwoPi;
-                            m.Position = new Vector3(radius * (float)Math.Cos(random), 200, radius * (float)Math.Sin(random));
+                            angle = XNAHelper.Random() * MathHelper.TwoPi;
+                            m.Position = new Vector3(radius * (float)Math.Cos(angle), 200, radius * (float)Math.Sin(angle));
                             m.Velocity = Vector3.Zero;
                             m.energy = 30f + waveNumber/.9f;
                             m.score = 1000 + (25 * waveNumber/.9f);
@@ -257,8 +257,8 @@ namespace Defense
                         case 3:
                             EnemyFlammer fe = EntityFactory.Instance.Get("Flammer", this) as EnemyFlammer;
                             radius = 175f + XNAHelper.Random() * 100f;
-                            random = XNAHelper.Random() * MathHelper.TwoPi;
-                            fe.Position = new Vector3(radius * (float)Math.Cos(random), 400, radius * (float)Math.Sin(random));
+                            angle = XNAHelper.Random() * MathHelper.TwoPi;
+                            fe.Position = new Vector3(radius * (float)Math.Cos(angle), 400, radius * (float)Math.Sin(angle));
                             fe.Velocity = Vector3.Zero;
                             fe.energy = 40f + waveNumber*1f;
                             fe.score = 2500 + (100 * waveNumber / 3f);
@@ -290,8 +290,8 @@ namespace Defense
                             EnemyBoss2 be2 = EntityFactory.Instance.Get("Boss2", this) as EnemyBoss2;
                             bossEntity.Add(be2);
                             radius = 175f + XNAHelper.Random() * 100f;
-                            random = XNAHelper.Random() * MathHelper.TwoPi;
-                            be2.Position = new Vector3(radius * (float)Math.Cos(random), 400, radius * (float)Math.Sin(random));
+                            angle = XNAHelper.Random() * MathHelper.TwoPi;
+                            be2.Position = new Vector3(radius * (float)Math.Cos(angle), 400, radius * (float)Math.Sin(angle));
                             be2.Velocity = Vector3.Zero;
                             be2.energy = 1000f;
                             be2.score = 30000;
@@ -302,8 +302,8 @@ namespace Defense
                             EnemyBoss3 be3 = EntityFactory.Instance.Get("Boss3", this) as EnemyBoss3;
                             bossEntity.Add(be3);
                             radius = 175f + XNAHelper.Random() * 100f;
-                            random = XNAHelper.Random() * MathHelper.TwoPi;
-                            be3.Position = new Vector3(radius * (float)Math.Cos(random), 400, radius * (float)Math.Sin(random));
+                            angle = XNAHelper.Random() * MathHelper.TwoPi;
+                            be3.Position = new Vector3(radius * (float)Math.Cos(angle), 400, radius * (float)Math.Sin(angle));
                             be3.Velocity = Vector3.Zero;
                             be3.energy = 1500f;
                             be3.score = 75000;
@@ -314,8 +314,8 @@ namespace Defense
                             EnemyFinalBoss bef = EntityFactory.Instance.Get("FinalBoss", this) as EnemyFinalBoss;
                             bossEntity.Add(bef);
                             radius = 175f + XNAHelper.Random() * 100f;
-                            random = XNAHelper.Random() * MathHelper.TwoPi;
-                            bef.Position = new Vector3(radius * (float)Math.Cos(random), 400, radius * (float)Math.Sin(random));
+                            angle = XNAHelper.Random() * MathHelper.TwoPi;
+                            bef.Position = new Vector3(radius * (float)Math.Cos(angle), 400, radius * (float)Math.Sin(angle));
                             bef.Velocity = Vector3.Zero;
                             bef.energy = 3000f;
                             bef.score = 250000;

@@ -288,25 +288,25 @@ namespace Defense
             {
                 // Panels unfold up to 90 degrees as opening grows. A bone whose name holds several
                 // of these words gets only the last matching set.
-                float s = opening * MathHelper.PiOver2;
+                float angle = opening * MathHelper.PiOver2;
                 for (int i = 0; i < bones.Count; i++)
                 {
                     ArticulatedBone bone = bones[i];
                     if (bone.Name.Contains("Left"))
                     {
-                        bone.Set(Matrix.CreateFromYawPitchRoll(0, 0, s));
+                        bone.Set(Matrix.CreateFromYawPitchRoll(0, 0, angle));
                     }
                     if (bone.Name.Contains("Right"))
                     {
-                        bone.Set(Matrix.CreateFromYawPitchRoll(0, 0, -s));
+                        bone.Set(Matrix.CreateFromYawPitchRoll(0, 0, -angle));
                     }
                     if (bone.Name.Contains("Up"))
                     {
-                        bone.Set(Matrix.CreateRotationY(-s));
+                        bone.Set(Matrix.CreateRotationY(-angle));
                     }
                     if (bone.Name.Contains("Down"))
                     {
-                        bone.Set(Matrix.CreateRotationY(s));
+                        bone.Set(Matrix.CreateRotationY(angle));
                     }
                 }
             }

@@ -307,7 +307,7 @@ namespace ZalteRo
 
                 if (isFollowingGround && collisionModel != null)
                 {
-                    float dist = (float)float.PositiveInfinity;
+                    float dist = float.PositiveInfinity;
                     float u = 0;
                     float v = 0;
 
@@ -376,11 +376,11 @@ namespace ZalteRo
             if (isLatched == true && latchedTo != null)
             {
                 Vector3 pos = latchedPos;
-                Matrix R01 = Matrix.CreateTranslation(pos.X, pos.Y, pos.Z);
-                Matrix R02 = Matrix.CreateTranslation(latchedTo.pos.X, latchedTo.pos.Y, latchedTo.pos.Z);
+                Matrix offsetTranslation = Matrix.CreateTranslation(pos.X, pos.Y, pos.Z);
+                Matrix hostTranslation = Matrix.CreateTranslation(latchedTo.pos.X, latchedTo.pos.Y, latchedTo.pos.Z);
                 Matrix scale = Matrix.CreateScale(size, size, size);
 
-                Matrix transformedPos = rotation * R01 * latchedRot * latchedTo.rotation * R02;
+                Matrix transformedPos = rotation * offsetTranslation * latchedRot * latchedTo.rotation * hostTranslation;
 
                 // Detaches when the host dies or is flagged for deletion, while still returning
                 // this frame's transform.
@@ -469,13 +469,13 @@ namespace ZalteRo
 
             if (isLatched == false)
             {
-                Matrix radius = Matrix.CreateTranslation(pos);
-                effect.Parameters["matWorld"].SetValue(s * rotation * radius);
+                Matrix translation = Matrix.CreateTranslation(pos);
+                effect.Parameters["matWorld"].SetValue(s * rotation * translation);
             }
             else
             {
-                Matrix radius = GetLatchedTransform();
-                effect.Parameters["matWorld"].SetValue(s * radius);
+                Matrix latchTransform = GetLatchedTransform();
+                effect.Parameters["matWorld"].SetValue(s * latchTransform);
             }
 
             effect.CommitChanges();
@@ -556,10 +556,10 @@ namespace ZalteRo
         {
             get
             {
-                Matrix r1 = Matrix.CreateTranslation(pos);
+                Matrix translation = Matrix.CreateTranslation(pos);
                 Matrix s = Matrix.CreateScale(size);
 
-                return s * rotation * r1;
+                return s * rotation * translation;
             }
         }
 

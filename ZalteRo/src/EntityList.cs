@@ -228,8 +228,7 @@ namespace ZalteRo
 
                 for (int entityID = 0; entityID < currentBound; entityID++)
                 {
-                    Matrix wM = ((Entity)entityArray[offset + entityID]).WorldTransformation;
-                    matrix[entityID] = wM;
+                    matrix[entityID] = ((Entity)entityArray[offset + entityID]).WorldTransformation;
                 }
 
                 // The matrix array must not be longer than the shader's BlobMatrix array.

@@ -150,8 +150,7 @@ namespace ZalteRo
             {
                 Color color = flowMapData[index];
                 // A color channel from 0 to 1 becomes -1 to 1, so mid-grey 0.5 means no flow.
-                Vector3 result = 2f*(color.ToVector3() - new Vector3(0.5f, 0.5f, 0.5f));
-                return result;
+                return 2f*(color.ToVector3() - new Vector3(0.5f, 0.5f, 0.5f));
             }
             else
                 return new Vector3(0f, 0f, 1f);

@@ -180,8 +180,8 @@ namespace ZalteRo
             respawnIndex %= Count;
 
             // spawnList must hold at least one point or this indexing throws.
-            Vector4 dim = new Vector4(spawnList[spawnIndex], 0);
-            effect.Parameters["flowSpawn"].SetValue(dim);
+            Vector4 spawnPoint = new Vector4(spawnList[spawnIndex], 0);
+            effect.Parameters["flowSpawn"].SetValue(spawnPoint);
             // Cycles through the spawn points, one per frame.
             spawnIndex = (spawnIndex + 1) % spawnList.Count;
 

@@ -59,13 +59,11 @@ namespace ZalteRo
                     offset = Vector3.Zero;
                     if (this.Is3D && this.EyeSelection == EyeSelection3D.Left)
                     {
-                        Matrix o = this.Orientation;
-                        offset = -o.Right * this.EyeHalfDistance / this.FocusDistance;
+                        offset = -this.Orientation.Right * this.EyeHalfDistance / this.FocusDistance;
                     }
                     else if (this.Is3D && this.EyeSelection == EyeSelection3D.Right)
                     {
-                        Matrix o = this.Orientation;
-                        offset = o.Right * this.EyeHalfDistance / this.FocusDistance;
+                        offset = this.Orientation.Right * this.EyeHalfDistance / this.FocusDistance;
                     }
 
                     this.view = Matrix.CreateLookAt(this.Position * this.skyBoxScaleFactor, this.Position * this.skyBoxScaleFactor + this.Orientation.Backward + offset, this.Orientation.Up);
@@ -76,13 +74,11 @@ namespace ZalteRo
                 offset = Vector3.Zero;
                 if (this.Is3D && this.EyeSelection == EyeSelection3D.Left)
                 {
-                    Matrix o = this.Orientation;
-                    offset = o.Right * this.EyeHalfDistance;
+                    offset = this.Orientation.Right * this.EyeHalfDistance;
                 }
                 else if (this.Is3D && this.EyeSelection == EyeSelection3D.Right)
                 {
-                    Matrix o = this.Orientation;
-                    offset = o.Right * -this.EyeHalfDistance;
+                    offset = this.Orientation.Right * -this.EyeHalfDistance;
                 }
 
                 this.view = Matrix.CreateLookAt(this.Position + offset, this.Position + this.Orientation.Backward * this.FocusDistance, this.Orientation.Up);

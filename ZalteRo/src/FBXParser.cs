@@ -62,47 +62,47 @@ namespace ZalteRo
 
 		private class FBXConnections
 		{
-			public List<string> arg1 = new List<string>();
-			public List<string> arg2 = new List<string>();
+			public List<string> children = new List<string>();
+			public List<string> parents = new List<string>();
 
-			public void Add(string a1, string a2)
+			public void Add(string child, string parent)
 			{
-				arg1.Add(a1);
-				arg2.Add(a2);
+				children.Add(child);
+				parents.Add(parent);
 			}
 
-			public List<string> GetArg1(string a2)
+			public List<string> GetChildren(string parent)
 			{
-				List<string> args1 = new List<string>();
-				for (int i = 0; i < arg1.Count; i++)
+				List<string> found = new List<string>();
+				for (int i = 0; i < children.Count; i++)
 				{
-					if (arg2[i] == a2)
+					if (parents[i] == parent)
 					{
-						args1.Add(arg1[i]);
+						found.Add(children[i]);
 					}
 				}
-				if (args1.Count == 0)
+				if (found.Count == 0)
 				{
-					args1.Add(a2);
+					found.Add(parent);
 				}
-				return args1;
+				return found;
 			}
 
-			public List<string> GetArg2(string a1)
+			public List<string> GetParents(string child)
 			{
-				List<string> args2 = new List<string>();
-				for (int i = 0; i < arg1.Count; i++)
+				List<string> found = new List<string>();
+				for (int i = 0; i < children.Count; i++)
 				{
-					if (arg1[i] == a1)
+					if (children[i] == child)
 					{
-						args2.Add(arg2[i]);
+						found.Add(parents[i]);
 					}
 				}
-				if (args2.Count == 0)
+				if (found.Count == 0)
 				{
-					args2.Add(a1);
+					found.Add(child);
 				}
-				return args2;
+				return found;
 			}
 		}
 
@@ -186,15 +186,15 @@ namespace ZalteRo
 			{
 				FBXBone bone = bones[boneUID];
 				// The connection whose second argument is the cluster's id names the bone. If
-				// there is none, GetArg1 returns the id itself, so the bone name becomes the id.
-				bone.boneName = connections.GetArg1(boneUID)[0];
+				// there is none, GetChildren returns the id itself, so the bone name becomes the id.
+				bone.boneName = connections.GetChildren(boneUID)[0];
 				if (!boneIndexList.Contains(bone.boneName))
 				{
 					boneIndexList.Add(bone.boneName);
 				}
 				// Two hops up the connections from the cluster give the mesh it deforms: cluster,
 				// then the skin deformer, then the mesh.
-				bone.meshName = connections.GetArg2(connections.GetArg2(boneUID)[0])[0];
+				bone.meshName = connections.GetParents(connections.GetParents(boneUID)[0])[0];
 			}
 			// Sorting by name fixes the bone indices. Skin weights, Bones and animation channels
 			// all use this same order.
@@ -205,8 +205,8 @@ namespace ZalteRo
 
 				// Every object connected under this bone's name becomes a child. Objects that are
 				// not clusters match no bone and are skipped.
-				List<string> boneParents = connections.GetArg1(boneName);
-				foreach (string s in boneParents)
+				List<string> boneChildren = connections.GetChildren(boneName);
+				foreach (string s in boneChildren)
 				{
 					if (s != boneName && s != string.Empty)
 					{

@@ -355,18 +355,18 @@ namespace ZalteRo
 								break;
 							}
 						}
-						Matrix newtmp = Matrix.Identity;
-						newtmp *= Matrix.CreateScale(tempBone.InitialScale.X, tempBone.InitialScale.Y, tempBone.InitialScale.Z);
-						newtmp *= Matrix.CreateRotationX(MathHelper.ToRadians(tempBone.InitialRotation.X)) * Matrix.CreateRotationY(MathHelper.ToRadians(tempBone.InitialRotation.Y)) * Matrix.CreateRotationZ(MathHelper.ToRadians(tempBone.InitialRotation.Z));
-						newtmp *= Matrix.CreateTranslation(tempBone.InitialTranslations.X, tempBone.InitialTranslations.Y, tempBone.InitialTranslations.Z);
+						Matrix startPose = Matrix.Identity;
+						startPose *= Matrix.CreateScale(tempBone.InitialScale.X, tempBone.InitialScale.Y, tempBone.InitialScale.Z);
+						startPose *= Matrix.CreateRotationX(MathHelper.ToRadians(tempBone.InitialRotation.X)) * Matrix.CreateRotationY(MathHelper.ToRadians(tempBone.InitialRotation.Y)) * Matrix.CreateRotationZ(MathHelper.ToRadians(tempBone.InitialRotation.Z));
+						startPose *= Matrix.CreateTranslation(tempBone.InitialTranslations.X, tempBone.InitialTranslations.Y, tempBone.InitialTranslations.Z);
 						// The channel's start pose is the bone's Lcl scale, rotation and
 						// translation (S * R * T), multiplied by the inverse of the matching
 						// channel start pose from animationZero. This makes the animation relative
 						// to the base pose. animationZero must have a channel at every index in
 						// boneIndexList.
-						newtmp = newtmp * Matrix.Invert(animationZero.Channels[index].StartPose);
+						startPose = startPose * Matrix.Invert(animationZero.Channels[index].StartPose);
 
-						animation.AddChannel(animations[i].name, index, newtmp, KeyFrames);
+						animation.AddChannel(animations[i].name, index, startPose, KeyFrames);
 					}
 				}
 
@@ -392,13 +392,13 @@ namespace ZalteRo
 								break;
 							}
 						}
-						Matrix newtmp = Matrix.Identity;
-						newtmp *= Matrix.CreateScale(tempBone.InitialScale.X, tempBone.InitialScale.Y, tempBone.InitialScale.Z);
-						newtmp *= Matrix.CreateRotationX(MathHelper.ToRadians(tempBone.InitialRotation.X)) * Matrix.CreateRotationY(MathHelper.ToRadians(tempBone.InitialRotation.Y)) * Matrix.CreateRotationZ(MathHelper.ToRadians(tempBone.InitialRotation.Z));
-						newtmp *= Matrix.CreateTranslation(tempBone.InitialTranslations.X, tempBone.InitialTranslations.Y, tempBone.InitialTranslations.Z);
-						newtmp = newtmp * Matrix.Invert(animationZero.Channels[i].StartPose);
+						Matrix startPose = Matrix.Identity;
+						startPose *= Matrix.CreateScale(tempBone.InitialScale.X, tempBone.InitialScale.Y, tempBone.InitialScale.Z);
+						startPose *= Matrix.CreateRotationX(MathHelper.ToRadians(tempBone.InitialRotation.X)) * Matrix.CreateRotationY(MathHelper.ToRadians(tempBone.InitialRotation.Y)) * Matrix.CreateRotationZ(MathHelper.ToRadians(tempBone.InitialRotation.Z));
+						startPose *= Matrix.CreateTranslation(tempBone.InitialTranslations.X, tempBone.InitialTranslations.Y, tempBone.InitialTranslations.Z);
+						startPose = startPose * Matrix.Invert(animationZero.Channels[i].StartPose);
 
-						animation.AddChannel(tb, i, newtmp, KeyFrames);
+						animation.AddChannel(tb, i, startPose, KeyFrames);
 					}
 				}
 
@@ -423,11 +423,11 @@ namespace ZalteRo
 						}
 					}
 
-					Matrix newtmp = Matrix.Identity;
-					newtmp *= Matrix.CreateScale(tempBone.InitialScale.X, tempBone.InitialScale.Y, tempBone.InitialScale.Z);
-					newtmp *= Matrix.CreateRotationX(MathHelper.ToRadians(tempBone.InitialRotation.X)) * Matrix.CreateRotationY(MathHelper.ToRadians(tempBone.InitialRotation.Y)) * Matrix.CreateRotationZ(MathHelper.ToRadians(tempBone.InitialRotation.Z));
-					newtmp *= Matrix.CreateTranslation(tempBone.InitialTranslations.X, tempBone.InitialTranslations.Y, tempBone.InitialTranslations.Z);
-					animation.AddChannel(tb, i, newtmp, null);
+					Matrix startPose = Matrix.Identity;
+					startPose *= Matrix.CreateScale(tempBone.InitialScale.X, tempBone.InitialScale.Y, tempBone.InitialScale.Z);
+					startPose *= Matrix.CreateRotationX(MathHelper.ToRadians(tempBone.InitialRotation.X)) * Matrix.CreateRotationY(MathHelper.ToRadians(tempBone.InitialRotation.Y)) * Matrix.CreateRotationZ(MathHelper.ToRadians(tempBone.InitialRotation.Z));
+					startPose *= Matrix.CreateTranslation(tempBone.InitialTranslations.X, tempBone.InitialTranslations.Y, tempBone.InitialTranslations.Z);
+					animation.AddChannel(tb, i, startPose, null);
 				}
 				model.AddAnimation("zero", animation);
 			}

@@ -229,22 +229,22 @@ namespace ZalteRo
         /// <summary>
         /// Buffer the points into a billboard.
         /// </summary>
-        /// <param name="currentindex"></param>
+        /// <param name="vertices"></param>
         /// <param name="index"></param>
-        private void Build_Square(FlowDynamicParticleVertex[] currentindex, int index, int textureIndex, int textureSize, DynamicParticleDescriptor desc)
+        private void Build_Square(FlowDynamicParticleVertex[] vertices, int index, int textureIndex, int textureSize, DynamicParticleDescriptor desc)
         {
             float size = desc.Size;
             if (desc.Size_Random)
                 size = XNAHelper.Random(0, desc.Size, 0);
 
             //have to add some addiotional information. enough to procedurally create the billboards.
-            currentindex[index + 0].uv.X = 0;
-            currentindex[index + 1].uv.X = 1;
+            vertices[index + 0].uv.X = 0;
+            vertices[index + 1].uv.X = 1;
             // Corners 0,1,3 and 0,3,2 form the quad's two triangles.
-            currentindex[index + 2].uv.X = 3;
-            currentindex[index + 3].uv.X = 0;
-            currentindex[index + 4].uv.X = 3;
-            currentindex[index + 5].uv.X = 2;
+            vertices[index + 2].uv.X = 3;
+            vertices[index + 3].uv.X = 0;
+            vertices[index + 4].uv.X = 3;
+            vertices[index + 5].uv.X = 2;
 
             float rot = 0;
             if (desc.Rotation_Random)
@@ -262,19 +262,19 @@ namespace ZalteRo
 
             for (int i = 0; i < 6; i++)
             {
-                currentindex[index + i].uv.Y = size;
-                currentindex[index + i].uv.Z = desc.imageX;
-                currentindex[index + i].uv.W = desc.imageY;
+                vertices[index + i].uv.Y = size;
+                vertices[index + i].uv.Z = desc.imageX;
+                vertices[index + i].uv.W = desc.imageY;
                 // Maps the particle index to its texel, e.g. index 10 in a 4x4 texture gives (2/4,
                 // 2/4); Count must not exceed textureSize squared.
-                currentindex[index + i].p.X = (textureIndex % textureSize) / (float)textureSize;
-                currentindex[index + i].p.Y = (textureIndex / textureSize) / (float)textureSize;
-                currentindex[index + i].sr.Y = rot;
-                currentindex[index + i].color.X = color.X;
-                currentindex[index + i].color.Y = color.Y;
-                currentindex[index + i].color.Z = color.Z;
-                currentindex[index + i].color.W = desc.Alpha;
-                currentindex[index + i].sr.X = desc.Scaling;
+                vertices[index + i].p.X = (textureIndex % textureSize) / (float)textureSize;
+                vertices[index + i].p.Y = (textureIndex / textureSize) / (float)textureSize;
+                vertices[index + i].sr.Y = rot;
+                vertices[index + i].color.X = color.X;
+                vertices[index + i].color.Y = color.Y;
+                vertices[index + i].color.Z = color.Z;
+                vertices[index + i].color.W = desc.Alpha;
+                vertices[index + i].sr.X = desc.Scaling;
             }
         }
 

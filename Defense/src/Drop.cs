@@ -16,7 +16,7 @@ namespace Defense
 
 		public float weaponStrength;
 		public float rateOfFire;
-		public float speed;
+		public float invincibilityTime;
 		public float turretStrength;
 		public float baitStrength;
 		public float turretCount;
@@ -90,7 +90,7 @@ namespace Defense
 			{
 				effectcolor = Vector3.Backward + Vector3.Up;
 			}
-			if (speed > 0)
+			if (invincibilityTime > 0)
 			{
 				effectcolor = Vector3.One;
 			}
@@ -143,10 +143,9 @@ namespace Defense
 						vehicle.baseThreat += 100;
 						MainScreen.dynamicTextParticles.Add(null, position, orientation, 25, "PULSE RATE+", descriptor);
 					}
-					if (speed > 0)
+					if (invincibilityTime > 0)
 					{
-						// The speed field adds seconds of invincibility, not movement speed.
-						vehicle.invincibilityTime += speed;
+						vehicle.invincibilityTime += invincibilityTime;
 						MainScreen.dynamicTextParticles.Add(null, position, orientation, 25, "INVINCIBILITY", descriptor);
 					}
 					if (turretStrength > 0)

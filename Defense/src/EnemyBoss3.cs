@@ -136,7 +136,7 @@ namespace Defense
                             d.rateOfFire = 0.05f;
                             break;
                         case 2:
-                            d.speed = 30.0f;
+                            d.invincibilityTime = 30.0f;
                             break;
                         case 3:
                             d.turretStrength = 0.5f;

@@ -77,7 +77,7 @@ namespace Defense {
                             drop.rateOfFire = 0.05f;
                         break;
                         case 2:
-                            drop.speed = 30;
+                            drop.invincibilityTime = 30;
                         break;
                         case 3:
                             drop.turretStrength = 0.5f;

@@ -117,7 +117,7 @@ namespace Defense
                             d.rateOfFire = 0.05f;
                             break;
                         case 2:
-                            d.speed = 30;
+                            d.invincibilityTime = 30;
                             break;
                         case 3:
                             d.turretStrength = 0.5f;

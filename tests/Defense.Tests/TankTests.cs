@@ -222,7 +222,7 @@ namespace Defense.Tests
             game.Hold("1 LeftStick=0,1", 20);
             Assert.True(drop.IsDead);
             float[] after = { tank.weaponStrength, tank.rateOfFire, tank.invincibilityTime, tank.turretStrength, tank.baitStrength, tank.turretCount, tank.maxEnergy };
-            float[] bonus = { drop.weaponStrength, -drop.rateOfFire, drop.speed, drop.turretStrength, drop.baitStrength, drop.turretCount, drop.heal };
+            float[] bonus = { drop.weaponStrength, -drop.rateOfFire, drop.invincibilityTime, drop.turretStrength, drop.baitStrength, drop.turretCount, drop.heal };
             for (int i = 0; i < bonus.Length; i++)
             {
                 Assert.Equal(before[i] + bonus[i], after[i], 2);

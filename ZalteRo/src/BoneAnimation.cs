@@ -243,12 +243,7 @@ namespace ZalteRo
 		/// <returns></returns>
 		public Matrix[] GetPose(float time)
 		{
-			// Negative time is wrapped into one cycle, as in ApplytoShader.
-			if (time < 0)
-			{
-				float maxtime = frameCount * 1.0f / fps;
-				time = maxtime - (-time % maxtime);
-			}
+			time = WrapTime(time);
 
 			// At 30 fps, time 1.25 gives 37.5 frames, so amount is 0.5 and, with 10 frames, f is
 			// 7. A frameCount of zero would divide by zero here.
@@ -268,6 +263,21 @@ namespace ZalteRo
 		}
 
 		/// <summary>
+		/// Negative time is wrapped into one cycle. For example, with 10 frames at 30 fps,
+		/// maxtime is 1/3 s and -0.1 becomes about 0.233. An exact multiple gives maxtime
+		/// itself, which then wraps to frame 0.
+		/// </summary>
+		private float WrapTime(float time)
+		{
+			if (time < 0)
+			{
+				float maxtime = frameCount * 1.0f / fps;
+				time = maxtime - (-time % maxtime);
+			}
+			return time;
+		}
+
+		/// <summary>
 		/// Apply the bone transformation to a shader, where we've defined one
 		/// bind pose vertex attribute and an array of bone transformation 
 		/// matrices in the "BoneMatrix" parameter.
@@ -276,14 +286,7 @@ namespace ZalteRo
 		/// <param name="time"></param>
 		public void ApplytoShader(Effect effect, float time)
 		{
-			if (time < 0)
-			{
-				// Negative time is wrapped into one cycle. For example, with 10 frames at 30 fps,
-				// maxtime is 1/3 s and -0.1 becomes about 0.233. An exact multiple gives maxtime
-				// itself, which then wraps to frame 0.
-				float maxtime = frameCount * 1.0f / fps;
-				time = maxtime - (-time % maxtime);
-			}
+			time = WrapTime(time);
 
 			float amount = (time * fps) % 1.0f;
 			int f = ((int)(time * fps)) % frameCount;
@@ -311,12 +314,7 @@ namespace ZalteRo
 		/// <returns>A triangle that represents the AnimatedTriangle's velocity.</returns>
 		public Triangle GetTriangleVelocity(AnimatedTriangle triangle, float time)
 		{
-			// Negative time is wrapped into one cycle, as in ApplytoShader.
-			if (time < 0)
-			{
-				float maxtime = frameCount * 1.0f / fps;
-				time = maxtime - (-time % maxtime);
-			}
+			time = WrapTime(time);
 			int frame = ((int)(time * fps)) % frameCount;
 
 			// Create an empty set of bone matrices; then fill them
